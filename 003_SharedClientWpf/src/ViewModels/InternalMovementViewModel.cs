@@ -16,6 +16,7 @@ using Shared.Ui.Interfaces;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using Task = System.Threading.Tasks.Task;
+using Infrastructure = Shared.DI.Infrastructure;
 
 namespace Shared.Client.Wpf.ViewModels
 {

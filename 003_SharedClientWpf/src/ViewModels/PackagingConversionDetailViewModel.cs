@@ -23,8 +23,6 @@ using Shared.Common.Models;
 using Shared.Common.ValueObjects;
 using Shared.Common.Util;
 using Shared.Common.Validators;
-using Shared.Common.ValueObjects.Specifications;
-using Shared.Dtos.Services;
 using Shared.Events.Interfaces;
 using Shared.Ui.Interfaces;
 using Shared.Wpf.Interfaces;

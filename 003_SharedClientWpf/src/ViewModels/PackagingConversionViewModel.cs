@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Reporting.Entities;
 using Shared.Client.Managers;
 using Shared.Client.ViewModels;
 using Shared.Client.Wpf.TerminalDialogs;

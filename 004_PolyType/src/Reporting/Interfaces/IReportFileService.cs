@@ -1,0 +1,6 @@
+namespace Reporting.Interfaces;
+
+/// <summary>Resolved by callers; no member is called yet.</summary>
+public interface IReportFileService
+{
+}

@@ -1,0 +1,7 @@
+namespace Shared.Common.Dtos.Print;
+
+public enum PrinterType
+{
+    System,
+    Filesystem,
+}

@@ -1,0 +1,8 @@
+namespace Shared.Common.Entities;
+
+public class Driver
+{
+    public Guid? Id { get; set; }
+    public Guid? VehicleId { get; set; }
+    public Guid? EmployeeId { get; set; }
+}

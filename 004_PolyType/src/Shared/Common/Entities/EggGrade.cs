@@ -1,0 +1,8 @@
+namespace Shared.Common.Entities;
+
+public class EggGrade
+{
+    public Guid? Id { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+}

@@ -1,0 +1,8 @@
+namespace Shared.Common.Entities;
+
+public class EggGrader
+{
+    public Guid? Id { get; set; }
+    public Guid? PackingCenterLocationId { get; set; }
+    public Location? PackingCenterLocation { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Common.Entities;
+
+public class EggProductionSystem
+{
+    public Guid? Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+}

@@ -1,0 +1,6 @@
+namespace Shared.Common.Entities;
+
+public class ProductionRunSupplyStatus
+{
+    public Guid? Id { get; set; }
+}

@@ -1,0 +1,9 @@
+namespace Shared.Common.Enums;
+
+public enum DocumentLineType
+{
+    Receipt,
+    Issue,
+    Component,
+    FinishedProduct
+}

@@ -1,0 +1,8 @@
+using Shared.Common.Entities;
+
+namespace Shared.Common.Interfaces;
+
+public interface IEggGraderService
+{
+    Task<EggGrader?> FindByIdAsync(Guid id, string[]? includes = null);
+}

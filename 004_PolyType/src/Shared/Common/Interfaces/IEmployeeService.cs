@@ -1,0 +1,8 @@
+using Shared.Common.Entities;
+
+namespace Shared.Common.Interfaces;
+
+public interface IEmployeeService
+{
+    Task<List<Employee>> GetAllAsync();
+}
