@@ -53,6 +53,7 @@ namespace Shared.Client.Wpf.TerminalDialogs
         private ProductModel? selectedItem;
 
         [ObservableProperty]
+        [NotifyCanExecuteChangedFor(nameof(ClearProductTypeOptionCommand))]
         private Option<ProductType>? selectedProductTypeOption;
 
         [ObservableProperty]
@@ -327,16 +328,19 @@ namespace Shared.Client.Wpf.TerminalDialogs
 
         partial void OnSelectedProductTypeOptionChanged(Option<ProductType>? oldValue, Option<ProductType>? newValue)
         {
+            CurrentPage = 1;
             RefreshItemsAsync();
         }
 
         partial void OnHasStockChanged(bool oldValue, bool newValue)
         {
+            CurrentPage = 1;
             RefreshItemsAsync();
         }
 
         partial void OnHasOutstandingOrdersChanged(bool oldValue, bool newValue)
         {
+            CurrentPage = 1;
             RefreshItemsAsync();
         }
 
@@ -435,6 +439,7 @@ namespace Shared.Client.Wpf.TerminalDialogs
         [RelayCommand]
         public async Task Search()
         {
+            CurrentPage = 1;
             await RefreshItemsAsync();
         }
 
@@ -442,6 +447,7 @@ namespace Shared.Client.Wpf.TerminalDialogs
         public async Task ClearSearch()
         {
             SearchQuery = string.Empty;
+            CurrentPage = 1;
             await RefreshItemsAsync();
         }
     }

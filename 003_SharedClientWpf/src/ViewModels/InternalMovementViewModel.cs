@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Shared.Client.Enums;
-using Shared.Client.Filters;
 using Shared.Client.Managers;
 using Shared.Client.Services;
 using Shared.Common.Dtos.Print;

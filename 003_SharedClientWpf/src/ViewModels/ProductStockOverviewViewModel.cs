@@ -150,6 +150,9 @@ public partial class ProductStockOverviewViewModel : ObservableObject
         {
             ProductTypeIds = [rawEggProductType.Id!.Value]
         }, true, true);
+        filteredStockLevels = filteredStockLevels.Where(sl => (SelectedEggProductionSystem == null || sl.Lot?.EggProductionSystemId == SelectedEggProductionSystem.Id)
+            && (SelectedEggProducer == null || sl.Lot?.EggProducerCode == SelectedEggProducer.Code)
+            && (SelectedLayDate == null || sl.Lot?.LayDate == SelectedLayDate)).ToList();
 
         foreach (var filteredStockLevel in filteredStockLevels)
         {

@@ -12,7 +12,6 @@ using Microsoft.Extensions.Logging;
 using Shared.Client.Interfaces;
 using Shared.Client.ViewModels;
 using Shared.Client.Wpf.TerminalDialogs;
-using Shared.Common.Collections;
 using Shared.Common.Filters;
 using Shared.Common.Services;
 using Shared.Common.Entities;

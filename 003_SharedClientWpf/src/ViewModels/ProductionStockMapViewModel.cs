@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Shared.Client.Wpf.Helpers;
 using Shared.Client.Wpf.TerminalDialogs;
 using Shared.Common.Entities;
 using Shared.Common.Enums;

@@ -3,7 +3,9 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 using Shared.Client.Interfaces;
 using Shared.Client.Managers;
+using Shared.Client.Processors;
 using Shared.Client.Services;
+using Shared.Common.Services;
 using Shared.Events.Eventing;
 using Shared.Events.Interfaces;
 
@@ -17,9 +19,11 @@ public static class ClientRuntimeServiceCollectionExtensions
     private static readonly string[] ForwardedNamespaces = ["Shared.Common.Interfaces", "Reporting.Interfaces"];
 
     /// <summary>
-    /// Registers (each only if not registered yet, all singletons) the entity event store, the
-    /// <see cref="ApiClient"/> for <paramref name="serverUrl"/> (also as <see cref="IApiClient"/>), the
-    /// <see cref="SessionManager"/>, and a <see cref="HubServiceProxy"/> for every interface that
+    /// Registers (each only if not registered yet, all singletons but the transient
+    /// <see cref="BarcodeProcessor"/>) the entity event store, the <see cref="ApiClient"/> for
+    /// <paramref name="serverUrl"/> (also as <see cref="IApiClient"/>), the <see cref="SessionManager"/>,
+    /// the <see cref="DocumentPrintingService"/>, the <see cref="DocumentSynchronizer"/> as
+    /// <see cref="IDocumentSynchronizer"/>, and a <see cref="HubServiceProxy"/> for every interface that
     /// <see cref="GetHubServiceInterfaces"/> lists. Logging is not registered here.
     /// </summary>
     public static IServiceCollection AddClientRuntime(this IServiceCollection services, string serverUrl)
@@ -28,6 +32,10 @@ public static class ClientRuntimeServiceCollectionExtensions
         services.TryAddSingleton(sp => new ApiClient(serverUrl, sp.GetRequiredService<IEntityEventStore>(), sp.GetService<ILogger<ApiClient>>()));
         services.TryAddSingleton<IApiClient>(sp => sp.GetRequiredService<ApiClient>());
         services.TryAddSingleton<SessionManager>();
+        services.TryAddSingleton<DocumentPrintingService>();
+        services.TryAddSingleton<IDocumentSynchronizer, DocumentSynchronizer>();
+        services.TryAddTransient<BarcodeProcessor>();
+        services.TryAddTransient<ProductionReplenishmentService>();
 
         foreach (var interfaceType in GetHubServiceInterfaces())
         {

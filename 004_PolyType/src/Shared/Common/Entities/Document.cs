@@ -4,8 +4,10 @@ public class Document
 {
     public Guid? Id { get; set; }
     public int Number { get; set; }
+    public string? Barcode { get; set; }
     public DateTime Date { get; set; }
     public DateTime? DispatchDate { get; set; }
+    public DateTime? LayDate { get; set; }
     public DateTime CreatedAt { get; set; }
     public Guid? DocumentTypeId { get; set; }
     public DocumentType? DocumentType { get; set; }

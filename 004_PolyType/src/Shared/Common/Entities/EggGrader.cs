@@ -5,4 +5,5 @@ public class EggGrader
     public Guid? Id { get; set; }
     public Guid? PackingCenterLocationId { get; set; }
     public Location? PackingCenterLocation { get; set; }
+    public List<EggGraderEquipment> EggGraderEquipments { get; set; } = [];
 }

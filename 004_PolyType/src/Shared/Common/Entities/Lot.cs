@@ -16,6 +16,8 @@ public class Lot
     public TradeLot? TradeLot { get; set; }
     public string? EggProducerCode { get; set; }
     public DateTime? LayDate { get; set; }
+    public DateTime? ProductionDate { get; set; }
+    public DateTime? BestBeforeDate { get; set; }
     public bool HasBestBeforeDate { get; set; }
     public bool HasEggProducerCode { get; set; }
     public bool HasLayDate { get; set; }

@@ -4,4 +4,5 @@ public class ProductionState
 {
     public Guid? Id { get; set; }
     public string Code { get; set; } = string.Empty;
+    public int SortOrder { get; set; }
 }

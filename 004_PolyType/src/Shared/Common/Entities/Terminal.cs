@@ -21,4 +21,5 @@ public class Terminal
     public string? PackagingLabelPrinter { get; set; }
     public string? PackagingLabelReport { get; set; }
     public int? PackagingLabelNumCopies { get; set; }
+    public List<TerminalDocumentType> TerminalDocumentTypes { get; set; } = [];
 }

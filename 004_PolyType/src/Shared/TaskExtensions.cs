@@ -1,0 +1,22 @@
+using Microsoft.Extensions.Logging;
+
+namespace Shared;
+
+public static class TaskExtensions
+{
+    /// <summary>
+    /// Awaits a task that is started without being awaited by its caller and logs its exception under the
+    /// given name instead of leaving it unobserved.
+    /// </summary>
+    public static async Task LogExceptions(this Task task, ILogger logger, string name)
+    {
+        try
+        {
+            await task;
+        }
+        catch (Exception exception)
+        {
+            logger.LogError(exception, "{Name} failed", name);
+        }
+    }
+}
