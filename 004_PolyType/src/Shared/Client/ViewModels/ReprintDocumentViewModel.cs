@@ -16,11 +16,11 @@ namespace Shared.Client.ViewModels;
 public partial class ReprintDocumentViewModel : ViewModelBase
 {
     private readonly IDocumentService _documentService;
-    private readonly DocumentPrintingService _documentPrintingService;
+    protected readonly DocumentPrintingService _documentPrintingService;
     private readonly IMessageDialogService _messageDialogService;
     private readonly DocumentType _documentType;
-    private readonly string _printer;
-    private readonly string _reportFileId;
+    protected readonly string _printer;
+    protected readonly string _reportFileId;
     private Location? _selectedLocation;
     private Document? _selectedDocument;
 
@@ -90,6 +90,12 @@ public partial class ReprintDocumentViewModel : ViewModelBase
         });
     }
 
+    /// <summary>Prints the document again, one copy.</summary>
+    protected virtual Task PrintAsync(Guid documentId)
+    {
+        return _documentPrintingService.PrintDocument(documentId, _printer, _reportFileId, 1, false);
+    }
+
     private bool CanReprint() => SelectedDocument?.Id != null;
 
     [RelayCommand(CanExecute = nameof(CanReprint))]
@@ -98,7 +104,7 @@ public partial class ReprintDocumentViewModel : ViewModelBase
         IsBusy = true;
         try
         {
-            await _documentPrintingService.PrintDocument(SelectedDocument!.Id!.Value, _printer, _reportFileId, 1, false);
+            await PrintAsync(SelectedDocument!.Id!.Value);
         }
         catch (Exception exception)
         {
