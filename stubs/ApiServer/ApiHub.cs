@@ -24,7 +24,26 @@ public class ApiHub(
     EntityWriter writer,
     DocumentLeaseService leases,
     SequenceCounterService counters,
-    PrintServer printServer) : Hub
+    PrintServer printServer
+    // ---- issue 10 ----
+
+    // ---- issue 11 ----
+
+    // ---- issue 12 ----
+
+    // ---- issue 13 ----
+
+    // ---- issue 14 ----
+
+    // ---- issue 15 ----
+
+    // ---- issue 16 ----
+
+    // ---- issue 17 ----
+
+    // ---- issue 18 ----
+
+    ) : Hub
 {
     public Task<Company> Company_GetAsync() => catalog.FirstAsync<Company>();
 
@@ -178,4 +197,23 @@ public class ApiHub(
 
     public Task PrintServer_PrintPackagingLabelAsync(PackagingLabelDto packagingLabel, string printer, string reportFileId, int numCopies) =>
         printServer.PrintAsync(nameof(PrintServer_PrintPackagingLabelAsync), packagingLabel, printer, reportFileId, numCopies);
+
+    // ---- issue 10 ----
+
+    // ---- issue 11 ----
+
+    // ---- issue 12 ----
+
+    // ---- issue 13 ----
+
+    // ---- issue 14 ----
+
+    // ---- issue 15 ----
+
+    // ---- issue 16 ----
+
+    // ---- issue 17 ----
+
+    // ---- issue 18 ----
+
 }

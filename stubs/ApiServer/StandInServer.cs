@@ -32,6 +32,24 @@ public static class StandInServer
         builder.Services.AddScoped<SequenceCounterService>();
         builder.Services.AddSingleton<EntityEvents>();
         builder.Services.AddSingleton<PrintServer>();
+        // ---- issue 10 ----
+
+        // ---- issue 11 ----
+
+        // ---- issue 12 ----
+
+        // ---- issue 13 ----
+
+        // ---- issue 14 ----
+
+        // ---- issue 15 ----
+
+        // ---- issue 16 ----
+
+        // ---- issue 17 ----
+
+        // ---- issue 18 ----
+
 
         var app = builder.Build();
         using (var scope = app.Services.CreateScope())
