@@ -22,6 +22,10 @@ public static class WpfServiceCollectionExtensions
         // ---- issue 10 ----
 
         // ---- issue 11 ----
+        services.AddTransient<ViewModels.EggTransportViewModel>();
+        services.AddTransient<ViewModels.InternalMovementViewModel>();
+        services.AddSingleton<Func<Shared.Client.ViewModels.ReprintDocumentViewModel, IReprintDocumentDialog>>(
+            _ => viewModel => new TerminalDialogs.ReprintDocumentDialog(viewModel));
 
         // ---- issue 12 ----
 

@@ -28,6 +28,7 @@ public class ApiHub(
     // ---- issue 10 ----
 
     // ---- issue 11 ----
+    , InternalMovementService internalMovements
 
     // ---- issue 12 ----
 
@@ -201,6 +202,7 @@ public class ApiHub(
     // ---- issue 10 ----
 
     // ---- issue 11 ----
+    public Task<List<DocumentLine>> DocumentLine_GetAvailableInLocationAsync(Guid locationId) => internalMovements.GetAvailableInLocationAsync(locationId);
 
     // ---- issue 12 ----
 

@@ -35,6 +35,7 @@ public static class StandInServer
         // ---- issue 10 ----
 
         // ---- issue 11 ----
+        builder.Services.AddScoped<InternalMovementService>();
 
         // ---- issue 12 ----
 

@@ -12,6 +12,7 @@ using Shared.Events.Events;
 using Shared.Events.Interfaces;
 using Shared.Ui.Enums;
 using Shared.Ui.Interfaces;
+using Shared.Wpf.Interfaces;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using Task = System.Threading.Tasks.Task;
@@ -20,7 +21,7 @@ using Infrastructure = Shared.DI.Infrastructure;
 namespace Shared.Client.Wpf.ViewModels
 {
     /// <summary>Represents the InternalMovementViewModel class.</summary>
-    public partial class InternalMovementViewModel : ObservableObject
+    public partial class InternalMovementViewModel : ObservableObject, ITextInputHandler
     {
         /// <summary>The entity event store.</summary>
         private readonly IEntityEventStore _entityEventStore;
@@ -110,7 +111,25 @@ namespace Shared.Client.Wpf.ViewModels
         private string _buffer = string.Empty;
         /// <summary>Processes the barcode.</summary>
         /// <param name="lpnToMove">The lpn to move.</param>
-        public static void ProcessBarcode(string lpnToMove) { }
+        public void ProcessBarcode(string lpnToMove)
+        {
+            // The scanned LPN picks the available line that holds that unit, as a double-click on it
+            // does. A unit that is not in the origin is reported.
+            var line = AvailableLines.FirstOrDefault(l => l.DocumentLineAllocations.Any(a => a.DestinationHandlingUnit?.HandlingUnitIdentifier == lpnToMove));
+            if (line == null)
+            {
+                Infrastructure.ServiceLocator.GetRequiredService<Client.Interfaces.IToastManager>().ShowError($"Palete não encontrada na origem: {lpnToMove}");
+                return;
+            }
+            SelectedLines.Add(line);
+            AvailableLines.Remove(line);
+        }
+        /// <summary>Handles a scan: the whole code, as TerminalViewModel routes it.</summary>
+        public Task HandleTextInputAsync(string text)
+        {
+            ProcessBarcode(text);
+            return Task.CompletedTask;
+        }
         /// <summary>Processes the text.</summary>
         /// <param name="text">The text.</param>
         public void ProcessText(string text)
@@ -221,7 +240,7 @@ namespace Shared.Client.Wpf.ViewModels
             // The Value calls throw when the session has no terminal, or the terminal has no
             // series or location. During start-up this surfaces through the catch in
             // InitializeAsync.
-            var temp = await _terminalService.FindByIdAsync(_sessionManager.TerminalId.Value);
+            var temp = await _terminalService.FindByIdAsync(_sessionManager.TerminalId.Value, Shared.Common.Util.TerminalUtil.PdaIncludes);
             _terminal = new TerminalModel(temp);
             _terminalSeries = await _seriesService.FindByIdAsync(_terminal.SeriesId.Value);
             _terminalBuilding = await _locationService.FindByIdAsync(_terminal.LocationId.Value);
@@ -411,7 +430,7 @@ namespace Shared.Client.Wpf.ViewModels
                 });
                 return;
             }
-            List<DocumentLine> documentLines = [];
+            List<DocumentLine> documentLines = await _documentLineService.GetAvailableInLocationAsync(SelectedOriginLocation.Id!.Value);
 
             var tcs = new TaskCompletionSource<bool>();
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
@@ -517,6 +536,7 @@ namespace Shared.Client.Wpf.ViewModels
             if (!options.IsValid())
             {
                 _messageDialogService.ShowError("Configuração inválida ou incompleta", "");
+                return;
             }
 
             // The reprint dialog receives the current destination list and selection as its

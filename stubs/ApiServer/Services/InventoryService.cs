@@ -12,7 +12,8 @@ namespace ApiServer.Services;
 /// out of the origin, into the destination (an allocation without locations takes the document's), for locations
 /// that hold stock. Documents whose status is "open" or "draft" have not moved anything yet: they only reserve
 /// what they take out (Quantity is the physical stock, Available what is not reserved); "canceled" ones count not
-/// at all. Quantities are in the allocation's main unit when it has a conversion, else in its own unit.
+/// at all; "in_transit" ones (a GT on its way) put what they move in the transit location, not the destination.
+/// Quantities are in the allocation's main unit when it has a conversion, else in its own unit.
 /// </summary>
 public class InventoryService(StandInDbContext db)
 {
@@ -123,6 +124,7 @@ public class InventoryService(StandInDbContext db)
         var stockLocationIds = (await db.Set<Location>().Where(l => EF.Property<bool>(l, "HasStock"))
             .Select(l => l.Id!.Value).ToListAsync()).ToHashSet();
         var statusCodes = await db.Set<DocumentStatus>().ToDictionaryAsync(s => s.Id!.Value, s => s.Code);
+        var transitId = await db.Set<Location>().Where(l => EF.Property<bool>(l, "IsTransit")).Select(l => l.Id).FirstOrDefaultAsync();
         var documents = await db.Set<Document>().WithIncludes(["DocumentLines.DocumentLineAllocations"]).ToListAsync();
 
         var moves = new List<Move>();
@@ -142,7 +144,8 @@ public class InventoryService(StandInDbContext db)
                 {
                     moves.Add(new Move(a.ProductId!.Value, a.ProductPackagingId, from, a.LotId, a.OriginHandlingUnitId, uomId, -quantity, physical, document.Date));
                 }
-                if (physical && (a.DestinationLocationId ?? document.DestinationLocationId) is Guid to && stockLocationIds.Contains(to))
+                if (physical && (status == "in_transit" ? transitId : a.DestinationLocationId ?? document.DestinationLocationId) is Guid to
+                    && stockLocationIds.Contains(to))
                 {
                     moves.Add(new Move(a.ProductId!.Value, a.ProductPackagingId, to, a.LotId, a.DestinationHandlingUnitId, uomId, quantity, true, document.Date));
                 }

@@ -1,6 +1,12 @@
+using Shared.Common.Entities;
+
 namespace Shared.Common.Interfaces;
 
-/// <summary>Resolved by callers; no member is called yet.</summary>
 public interface IDocumentLineService
 {
+    /// <summary>
+    /// The units (handling units) now in the location, each as the document line that put it there, with its product,
+    /// unit and the allocations of those units (DestinationHandlingUnit loaded).
+    /// </summary>
+    Task<List<DocumentLine>> GetAvailableInLocationAsync(Guid locationId);
 }
