@@ -34,6 +34,7 @@ public class ApiHub(
     // ---- issue 13 ----
 
     // ---- issue 14 ----
+    , ShipmentService shipments
 
     // ---- issue 15 ----
 
@@ -153,7 +154,11 @@ public class ApiHub(
 
     public Task<Document?> Document_FindByBarcodeAsync(string barcode) => documents.FindByBarcodeAsync(barcode);
 
-    public Task<Guid> Document_SaveDocumentAsync(Document document) => documents.SaveDocumentAsync(document);
+    public async Task<Guid> Document_SaveDocumentAsync(Document document)
+    {
+        await shipments.AllocateAsync(document);
+        return await documents.SaveDocumentAsync(document);
+    }
 
     public Task<Dictionary<Guid, decimal>> Document_GetFulfilledQuantitiesAsync(List<Guid> documentIds) => documents.GetFulfilledQuantitiesAsync(documentIds);
 
@@ -207,6 +212,8 @@ public class ApiHub(
     // ---- issue 13 ----
 
     // ---- issue 14 ----
+    public async Task<List<Customer>> Customer_GetAllAsync(CustomerFilter? filter) =>
+        (await catalog.GetAllAsync<Customer>()).Where(c => filter?.IsActive == null || c.IsActive == filter.IsActive).OrderBy(c => c.Name).ToList();
 
     // ---- issue 15 ----
 

@@ -41,6 +41,7 @@ public static class StandInServer
         // ---- issue 13 ----
 
         // ---- issue 14 ----
+        builder.Services.AddScoped<ShipmentService>();
 
         // ---- issue 15 ----
 

@@ -65,7 +65,7 @@ public class DocumentService(StandInDbContext db, EntityWriter writer)
         });
     }
 
-    /// <summary>Per line of the given documents: the summed quantity of the EX lines whose OriginDocumentLineId is that line.</summary>
+    /// <summary>Per line of the given documents: the summed quantity of the finished EX lines whose OriginDocumentLineId is that line.</summary>
     public async Task<Dictionary<Guid, decimal>> GetFulfilledQuantitiesAsync(List<Guid> documentIds)
     {
         var lineIds = await db.Set<Document>().Where(d => documentIds.Contains(d.Id!.Value))
@@ -76,7 +76,7 @@ public class DocumentService(StandInDbContext db, EntityWriter writer)
 
     /// <summary>
     /// What confirmed customer orders (EC) promised for <paramref name="referenceDate"/> or later still wait for:
-    /// each order line less its EX lines. The promised date is the order's DispatchDate, else its Date.
+    /// each order line less its finished EX lines. The promised date is the order's DispatchDate, else its Date.
     /// </summary>
     public async Task<List<OutstandingOrderDemandEntry>> GetOutstandingOrderDemandAsync(DateTime referenceDate)
     {
@@ -96,7 +96,8 @@ public class DocumentService(StandInDbContext db, EntityWriter writer)
 
     private Task<List<DocumentLine>> ShippedLinesAsync(List<Guid> orderLineIds)
     {
-        return db.Set<Document>().Where(d => d.DocumentTypeId == DocumentType.EXId).SelectMany(d => d.DocumentLines)
+        return db.Set<Document>().Where(d => d.DocumentTypeId == DocumentType.EXId && d.DocumentStatusId == DocumentStatus.FinishedId)
+            .SelectMany(d => d.DocumentLines)
             .Where(l => l.OriginDocumentLineId != null && orderLineIds.Contains(l.OriginDocumentLineId.Value))
             .AsNoTracking().ToListAsync();
     }

@@ -3,5 +3,8 @@ namespace Shared.Common.Entities;
 public class Customer
 {
     public Guid? Id { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public bool IsActive { get; set; }
     public List<CustomerAddress> CustomerAddresses { get; set; } = [];
 }

@@ -1,6 +1,9 @@
+using Shared.Common.Entities;
+using Shared.Common.Filters;
+
 namespace Shared.Common.Interfaces;
 
-/// <summary>Resolved by callers; no member is called yet.</summary>
 public interface ICustomerService
 {
+    Task<List<Customer>> GetAllAsync(CustomerFilter? filter = null);
 }

@@ -41,7 +41,11 @@ public class DocumentModel : ObservableObject
 
     public DateTime CreatedAt => _document.CreatedAt;
 
-    public Customer? Customer => _document.Customer;
+    public Customer? Customer
+    {
+        get => _document.Customer;
+        set => SetHeader(value?.Id != _document.Customer?.Id, () => (_document.Customer, _document.CustomerId) = (value, value?.Id));
+    }
 
     public Supplier? Supplier => _document.Supplier;
 
