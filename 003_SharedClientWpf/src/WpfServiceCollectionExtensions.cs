@@ -28,6 +28,8 @@ public static class WpfServiceCollectionExtensions
         // ---- issue 13 ----
 
         // ---- issue 14 ----
+        services.AddTransient<ViewModels.ShippingViewModel>();
+        services.AddTransient<ViewModels.LogisticAdjustmentsViewModel>();
 
         // ---- issue 15 ----
 

@@ -130,7 +130,7 @@ namespace Shared.Client.Wpf.ViewModels
                         dl.FulfilledQuantity = 0;
                         continue;
                     }
-                    else if (!quantities.TryGetValue(dl.Id.Value, out var fulfilledQuantity))
+                    if (!quantities.TryGetValue(dl.Id.Value, out var fulfilledQuantity))
                     {
                         dl.FulfilledQuantity = 0;
                         continue;

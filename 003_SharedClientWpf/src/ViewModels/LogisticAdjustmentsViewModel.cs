@@ -314,10 +314,8 @@ namespace Shared.Client.Wpf.ViewModels
         {
             // The building id comes from RefreshTerminal, so this throws if initialization failed
             // before the building was loaded.
-            ProductionStockMapViewModel viewModel = new(showOnlyFinishedProducts: false,
-                                                        _terminalBuilding.Id.Value,
-                                                        locationId: null,
-                                                        supplierId: null);
+            ProductionStockMapViewModel viewModel = new(isSelection: false,
+                                                        _terminalBuilding.Id.Value);
             ProductionStockMapDialog dialog = new(viewModel);
             dialog.ShowDialog();
         }

@@ -289,10 +289,8 @@ public partial class ShippingViewModel : ViewModelBase, ITextInputHandler
     {
         // Stock is limited to the terminal's building, so RefreshTerminal must have run first or
         // this throws.
-        ProductionStockMapViewModel viewModel = new(showAll: false,
-                                                    buildingId: _terminalBuilding!.Id!.Value,
-                                                    locationId: null,
-                                                    productId: null);
+        ProductionStockMapViewModel viewModel = new(isSelection: false,
+                                                    buildingId: _terminalBuilding!.Id!.Value);
 
         new ProductionStockMapDialog(viewModel).ShowDialog();
     }
