@@ -30,6 +30,8 @@ public static class WpfServiceCollectionExtensions
         // ---- issue 14 ----
 
         // ---- issue 15 ----
+        services.AddTransient<ViewModels.ProductionRunViewModel>();
+        services.AddTransient<ViewModels.ProductionReplenishmentsViewModel>();
 
         // ---- issue 16 ----
 

@@ -342,6 +342,7 @@ public abstract partial class ProductionRunViewModelBase : ViewModelBase
             SelectedReplenishment = null;
             SelectedConsumable = null;
             Replenishments.Clear();
+            RefreshReplenishmentStats();
             Consumables.Clear();
             ProductionRunProductsWithReplenishments = [];
             // A new empty model has no status, so the screen shows as stopped.
@@ -1060,9 +1061,9 @@ public abstract partial class ProductionRunViewModelBase : ViewModelBase
             // Find the virtual location for this equipment's zone
             var matchingLocation = locations.First(l => l.EggGraderTrackNum == equipment.EggGraderTrack);
 
-            // Look up stock for this product at the specific virtual location
+            // Look up stock for this product on this equipment's track, as the rows were deduplicated
             var stockLevel = stockLevels.FirstOrDefault(x =>
-                x.Product.Id == consumable.Product.Id && x.Location.Id == matchingLocation.Id);
+                x.Product.Id == consumable.Product.Id && x.Location.EggGraderTrackNum == equipment.EggGraderTrack);
 
             var model = new ConsumableModel
             {

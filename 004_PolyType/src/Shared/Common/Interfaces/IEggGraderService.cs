@@ -5,4 +5,7 @@ namespace Shared.Common.Interfaces;
 public interface IEggGraderService
 {
     Task<EggGrader?> FindByIdAsync(Guid id, string[]? includes = null);
+
+    /// <summary>Stores the grader with its equipments and their consumables.</summary>
+    Task UpdateAsync(EggGrader eggGrader);
 }

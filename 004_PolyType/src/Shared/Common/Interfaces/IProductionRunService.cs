@@ -25,4 +25,7 @@ public interface IProductionRunService
     Task ConfirmBatchFinishedProductsAsync(Guid productionRunId, Guid productionBatchId);
 
     Task ConfirmBatchByproductsAsync(Guid productionRunId, Guid productionBatchId);
+
+    /// <summary>Stores the product's packaging and next packaging.</summary>
+    Task UpdateProductAsync(Guid productionRunProductId, Guid? productPackagingId, Guid? nextProductPackagingId);
 }
