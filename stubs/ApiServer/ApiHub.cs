@@ -36,6 +36,7 @@ public class ApiHub(
     // ---- issue 14 ----
 
     // ---- issue 15 ----
+    , ProductionRunProductService productionRunProducts
 
     // ---- issue 16 ----
 
@@ -209,6 +210,10 @@ public class ApiHub(
     // ---- issue 14 ----
 
     // ---- issue 15 ----
+    public Task ProductionRun_UpdateProductAsync(Guid productionRunProductId, Guid? productPackagingId, Guid? nextProductPackagingId) =>
+        productionRunProducts.UpdateProductAsync(productionRunProductId, productPackagingId, nextProductPackagingId);
+
+    public Task EggGrader_UpdateAsync(EggGrader eggGrader) => writer.SaveAsync(eggGrader);
 
     // ---- issue 16 ----
 

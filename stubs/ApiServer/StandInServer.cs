@@ -43,6 +43,7 @@ public static class StandInServer
         // ---- issue 14 ----
 
         // ---- issue 15 ----
+        builder.Services.AddScoped<ProductionRunProductService>();
 
         // ---- issue 16 ----
 
