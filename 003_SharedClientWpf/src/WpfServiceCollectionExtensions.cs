@@ -36,6 +36,8 @@ public static class WpfServiceCollectionExtensions
         services.AddTransient<ViewModels.LogisticAdjustmentsViewModel>();
 
         // ---- issue 15 ----
+        services.AddTransient<ViewModels.ProductionRunViewModel>();
+        services.AddTransient<ViewModels.ProductionReplenishmentsViewModel>();
 
         // ---- issue 16 ----
 

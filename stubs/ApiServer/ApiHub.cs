@@ -38,6 +38,7 @@ public class ApiHub(
     , ShipmentService shipments
 
     // ---- issue 15 ----
+    , ProductionRunProductService productionRunProducts
 
     // ---- issue 16 ----
 
@@ -218,6 +219,10 @@ public class ApiHub(
         (await catalog.GetAllAsync<Customer>()).Where(c => filter?.IsActive == null || c.IsActive == filter.IsActive).OrderBy(c => c.Name).ToList();
 
     // ---- issue 15 ----
+    public Task ProductionRun_UpdateProductAsync(Guid productionRunProductId, Guid? productPackagingId, Guid? nextProductPackagingId) =>
+        productionRunProducts.UpdateProductAsync(productionRunProductId, productPackagingId, nextProductPackagingId);
+
+    public Task EggGrader_UpdateAsync(EggGrader eggGrader) => writer.SaveAsync(eggGrader);
 
     // ---- issue 16 ----
 

@@ -45,6 +45,7 @@ public static class StandInServer
         builder.Services.AddScoped<ShipmentService>();
 
         // ---- issue 15 ----
+        builder.Services.AddScoped<ProductionRunProductService>();
 
         // ---- issue 16 ----
 
