@@ -215,5 +215,7 @@ public class ApiHub(
     // ---- issue 17 ----
 
     // ---- issue 18 ----
+    public Task<List<TerminalTemplate>> TerminalTemplate_GetAllAsync() => catalog.GetAllAsync<TerminalTemplate>();
+    public Task<List<EggGrader>> EggGrader_GetAllAsync() => catalog.GetAllAsync<EggGrader>();
 
 }

@@ -223,7 +223,9 @@ public partial class TerminalViewModel : ObservableObject
     {
         // Throws if the terminal has not been loaded or has no id.
         new TerminalConfigurationDialog(new TerminalConfigurationViewModel(_terminal!.Id!.Value)).ShowDialog();
-        await Task.CompletedTask;
+        // The settings may have changed the template: reload the terminal and its screens.
+        await RefreshTerminal();
+        await RefreshTerminalScreens();
     }
 
     [RelayCommand]

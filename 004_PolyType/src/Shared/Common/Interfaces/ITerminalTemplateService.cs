@@ -5,4 +5,6 @@ namespace Shared.Common.Interfaces;
 public interface ITerminalTemplateService
 {
     Task<TerminalTemplate?> FindByIdAsync(Guid id, string[]? includes = null);
+
+    Task<List<TerminalTemplate>> GetAllAsync();
 }
