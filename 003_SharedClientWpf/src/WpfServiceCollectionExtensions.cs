@@ -26,6 +26,7 @@ public static class WpfServiceCollectionExtensions
         // ---- issue 12 ----
 
         // ---- issue 13 ----
+        services.AddTransient<Shared.Client.Wpf.ViewModels.TransportReceiptViewModel>();
 
         // ---- issue 14 ----
 

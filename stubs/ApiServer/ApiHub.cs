@@ -32,6 +32,7 @@ public class ApiHub(
     // ---- issue 12 ----
 
     // ---- issue 13 ----
+    , TransportReceiptService transportReceipts
 
     // ---- issue 14 ----
 
@@ -205,6 +206,8 @@ public class ApiHub(
     // ---- issue 12 ----
 
     // ---- issue 13 ----
+    public Task Document_SetDocumentStatusAsync(Guid documentId, Guid documentStatusId) => transportReceipts.SetDocumentStatusAsync(documentId, documentStatusId);
+    public Task Document_SyncManyAsync(List<Document> documents) => transportReceipts.SyncManyAsync(documents);
 
     // ---- issue 14 ----
 

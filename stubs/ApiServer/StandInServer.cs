@@ -39,6 +39,7 @@ public static class StandInServer
         // ---- issue 12 ----
 
         // ---- issue 13 ----
+        builder.Services.AddScoped<TransportReceiptService>();
 
         // ---- issue 14 ----
 

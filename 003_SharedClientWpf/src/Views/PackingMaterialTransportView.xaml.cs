@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Input;
 using Shared.Client.Wpf.ViewModels;
 using Shared.DI.Infrastructure;
+using Shared.Wpf.Interfaces;
 
 namespace Shared.Client.Wpf.Views;
 
@@ -19,6 +20,7 @@ public partial class PackingMaterialTransportView
         
         var vm = ServiceLocator.GetRequiredService<SupplierReceiptViewModel>();
         DataContext = vm;
+        Loaded += async (_, _) => await vm.EnsureInitializedAsync();
         PreviewTextInput += OnPreviewTextInput;
     }
     
@@ -55,8 +57,12 @@ public partial class PackingMaterialTransportView
         e.Handled = true;
     }
 
-    private static async Task ParseText(string text)
+    /// <summary>
+    /// Hands the text to the view model as the terminal hands scanned text to the other screens.
+    /// </summary>
+    private async Task ParseText(string text)
     {
-        await Task.CompletedTask;
+        if (DataContext is ITextInputHandler handler)
+            await handler.HandleTextInputAsync(text);
     }
 }

@@ -124,6 +124,8 @@ public class InventoryService(StandInDbContext db)
             .Select(l => l.Id!.Value).ToListAsync()).ToHashSet();
         var statusCodes = await db.Set<DocumentStatus>().ToDictionaryAsync(s => s.Id!.Value, s => s.Code);
         var documents = await db.Set<Document>().WithIncludes(["DocumentLines.DocumentLineAllocations"]).ToListAsync();
+        // Goods in transit (a GT not yet received) count at the transit location, not yet at their destination.
+        var transitId = await db.Set<Location>().Where(l => EF.Property<bool>(l, "IsTransit")).Select(l => l.Id).FirstOrDefaultAsync();
 
         var moves = new List<Move>();
         foreach (var document in documents)
@@ -142,7 +144,7 @@ public class InventoryService(StandInDbContext db)
                 {
                     moves.Add(new Move(a.ProductId!.Value, a.ProductPackagingId, from, a.LotId, a.OriginHandlingUnitId, uomId, -quantity, physical, document.Date));
                 }
-                if (physical && (a.DestinationLocationId ?? document.DestinationLocationId) is Guid to && stockLocationIds.Contains(to))
+                if (physical && (status == "in_transit" ? transitId : a.DestinationLocationId ?? document.DestinationLocationId) is Guid to && stockLocationIds.Contains(to))
                 {
                     moves.Add(new Move(a.ProductId!.Value, a.ProductPackagingId, to, a.LotId, a.DestinationHandlingUnitId, uomId, quantity, true, document.Date));
                 }

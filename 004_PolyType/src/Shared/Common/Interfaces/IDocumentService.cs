@@ -18,6 +18,12 @@ public interface IDocumentService
 
     Task<Guid> SaveDocumentAsync(Document document);
 
+    /// <summary>Sets the document's status (receiving a GT in transit finishes it).</summary>
+    Task SetDocumentStatusAsync(Guid documentId, Guid documentStatusId);
+
+    /// <summary>Stores documents made by another system as they are (number, barcode, status), with the lots and pallets they bring.</summary>
+    Task SyncManyAsync(List<Document> documents);
+
     /// <summary>Fulfilled quantity per document line id of the given documents.</summary>
     Task<Dictionary<Guid, decimal>> GetFulfilledQuantitiesAsync(List<Guid> documentIds);
 
