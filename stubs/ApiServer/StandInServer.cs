@@ -40,6 +40,7 @@ public static class StandInServer
         // ---- issue 12 ----
 
         // ---- issue 13 ----
+        builder.Services.AddScoped<TransportReceiptService>();
 
         // ---- issue 14 ----
         builder.Services.AddScoped<ShipmentService>();
