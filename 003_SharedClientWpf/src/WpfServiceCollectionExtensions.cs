@@ -34,6 +34,7 @@ public static class WpfServiceCollectionExtensions
         // ---- issue 16 ----
 
         // ---- issue 17 ----
+        services.AddTransient<Shared.Client.Wpf.ViewModels.PackagingConversionViewModel>();
 
         // ---- issue 18 ----
 

@@ -11,7 +11,7 @@ using Shared.Client.Interfaces;
 using Shared.Client.Managers;
 using Shared.Client.Processors;
 using Shared.Client.Services;
-using Shared.Client.Wpf.Util;
+using Shared.Ui.Enums;
 using Shared.Common.Common;
 using Shared.Common.Dtos.Print;
 using Shared.Common.Entities;
@@ -120,6 +120,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     /// The screen is read-only when another terminal holds the lease or the status is final.
     /// </summary>
     public bool IsViewMode => DocumentModel.IsLocked || IsClosed;
+    public bool IsEditMode => DocumentModel.Id != null;
 
     [ObservableProperty]
     private bool _isLeased;
@@ -228,7 +229,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
         {
 
             _logger.LogError(error, "DocumentRMDetailVM.InitializeAsync");
-            _messageDialogService.Show(error.Message, "Erro interno", MessageDialogButton.Ok, MessageDialogIcon.Error);
+            _messageDialogService.Show(error.Message, "Erro interno", MessageDialogButton.OK, MessageDialogIcon.Error);
 
             // Any failure during loading closes the screen instead of leaving it half-initialised.
             RequestClose?.Invoke();
@@ -1033,7 +1034,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
             return createResult.Value;
         }
 
-        _messageDialogService.Show(createResult.FirstErrorMessage(), "Erro Validação", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+        _messageDialogService.Show(createResult.FirstErrorMessage(), "Erro Validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
         return null;
     }
 
@@ -1045,7 +1046,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
         var allocations = DocumentModel.DocumentLines.SelectMany(dl => dl.DocumentLineAllocations).Where(dla => dla.DestinationHandlingUnit == null).ToList();
         if (allocations.Count == 0)
         {
-            _messageDialogService.Show("Não existem produtos para paletizar", "Erro Validação", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+            _messageDialogService.Show("Não existem produtos para paletizar", "Erro Validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
             return;
         }
 
@@ -1273,8 +1274,8 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     [RelayCommand(CanExecute = nameof(CanCancelDocument))]
     public async Task CancelDocument()
     {
-        var dlgResult = _messageDialogService.Show("Tem a certeza que quer cancelar este documento?\nEsta ação não pode ser anulada.", "Confirmação", MessageDialogButton.OkCancel, MessageDialogIcon.Question);
-        if (dlgResult != MessageDialogResult.Ok)
+        var dlgResult = _messageDialogService.Show("Tem a certeza que quer cancelar este documento?\nEsta ação não pode ser anulada.", "Confirmação", MessageDialogButton.OKCancel, MessageDialogIcon.Question);
+        if (dlgResult != MessageDialogResult.OK)
         {
             return;
         }

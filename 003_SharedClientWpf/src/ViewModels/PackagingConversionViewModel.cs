@@ -165,7 +165,7 @@ namespace Shared.Client.Wpf.ViewModels {
 
             //Open
             var openFilter = new DocumentFilter {
-                DocumentTypeId = DocumentType.EXId,
+                DocumentTypeId = DocumentType.CEId,
                 DocumentStatusIds = [DocumentStatus.OpenId],
                 MaxDate = DateTime.Today
             };
@@ -173,7 +173,7 @@ namespace Shared.Client.Wpf.ViewModels {
 
             //Closed
             var closedFilter = new DocumentFilter {
-                DocumentTypeId = DocumentType.EXId,
+                DocumentTypeId = DocumentType.CEId,
                 DocumentStatusIds = [DocumentStatus.ClosedId, DocumentStatus.FinishedId],
                 Date = DateTime.Today
             };
@@ -181,7 +181,7 @@ namespace Shared.Client.Wpf.ViewModels {
 
             //Late
             var lateFilter = new DocumentFilter {
-                DocumentTypeId = DocumentType.EXId,
+                DocumentTypeId = DocumentType.CEId,
                 DocumentStatusIds = [DocumentStatus.OpenId],
                 MaxDate = DateTime.Today.AddDays(-1)
             };
@@ -194,7 +194,7 @@ namespace Shared.Client.Wpf.ViewModels {
 
         protected async Task RefreshOpenDocuments() {
             var openFilter = new DocumentFilter {
-                DocumentTypeId = DocumentType.EXId,
+                DocumentTypeId = DocumentType.CEId,
                 DocumentStatusIds = [DocumentStatus.OpenId],
             };
             // Results are re-sorted by number in descending order so the newest documents come
@@ -223,7 +223,7 @@ namespace Shared.Client.Wpf.ViewModels {
 
         protected async Task RefreshPreviousDocuments() {
             var previousFilter = new DocumentFilter {
-                DocumentTypeId = DocumentType.EXId,
+                DocumentTypeId = DocumentType.CEId,
                 ExcludedDocumentStatusIds = [DocumentStatus.OpenId],
             };
             // Every document that is not open counts as previous, whatever its other status.
@@ -382,12 +382,12 @@ namespace Shared.Client.Wpf.ViewModels {
                 return false;
             }
 
-            // The prefix is everything before the first dot, so a code such as "ex.123" yields
-            // "ex", which passes the case-insensitive check below; the full trimmed code, not the
+            // The prefix is everything before the first dot, so a code such as "ce.123" yields
+            // "ce", which passes the case-insensitive check below; the full trimmed code, not the
             // prefix, is what gets looked up.
             var docTypeAbv = barcode.Substring(0, dotIndex);
 
-            if (!string.Equals(docTypeAbv, "EX", StringComparison.OrdinalIgnoreCase)) {
+            if (!string.Equals(docTypeAbv, "CE", StringComparison.OrdinalIgnoreCase)) {
                 _toastManager.ShowError("Código de barras inválido: " + barcode);
                 return false;
             }
