@@ -79,6 +79,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     [NotifyCanExecuteChangedFor(nameof(CancelDocumentCommand))]
     [NotifyCanExecuteChangedFor(nameof(PrintDocumentCommand))]
     [NotifyCanExecuteChangedFor(nameof(PrintAllLabelsCommand))]
+    [NotifyCanExecuteChangedFor(nameof(PrintLastLabelCommand))]
     [NotifyPropertyChangedFor(nameof(IsEditMode))]
     [NotifyPropertyChangedFor(nameof(DocumentTitle))]
     [NotifyPropertyChangedFor(nameof(IsViewMode))]
@@ -99,10 +100,12 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     private Document? _originDocument;
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(ApplyCommand))]
+    [NotifyCanExecuteChangedFor(nameof(DestinationProductSearchCommand))]
     private StockLevel? _originStockLevel;
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsProductPackagingEnabled))]
     [NotifyCanExecuteChangedFor(nameof(ApplyCommand))]
+    [NotifyCanExecuteChangedFor(nameof(DestinationProductSearchCommand))]
     private PackagingConversionOperation? _selectedPackagingConversionOperation;
     public ObservableCollection<PackagingConversionOperation> PackagingConversionOperations { get; } = [];
     [ObservableProperty]
@@ -1317,11 +1320,28 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     }
 
     [RelayCommand(CanExecute = nameof(CanPrintDocument))]
-    private void PrintDocument()
+    private async Task PrintDocument()
     {
         if (DocumentModel.Id == null)
         {
             return;
+        }
+
+        // The document prints as the terminal is set up to print CE documents.
+        try
+        {
+            var terminal = await _terminalService.FindByIdAsync(_terminal.Id!.Value, TerminalUtil.EditIncludes);
+            var printOptions = new TerminalModel(terminal!).GetDocumentPrintOptions(_ceDocumentType!.Id!.Value);
+            if (!printOptions.IsValid())
+            {
+                throw new Exception("Configuração de impressão inválida ou incompleta");
+            }
+
+            await _documentPrintingService.PrintDocument(DocumentModel.Id.Value, printOptions.Printer!, printOptions.ReportFileId!, printOptions.NumCopies, false);
+        }
+        catch (Exception exception)
+        {
+            _toastManager.ShowError("Erro impressão: " + exception.Message, "Erro", "WindowArea");
         }
     }
 
