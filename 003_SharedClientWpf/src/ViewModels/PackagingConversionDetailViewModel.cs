@@ -91,7 +91,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     [ObservableProperty]
     private ObservableCollection<Location> _destinationLocations = [];
     [ObservableProperty]
-    private List<Series> _series = [];
+    private ObservableCollection<Series> _series = [];
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(RemoveLineCommand))]
     [NotifyCanExecuteChangedFor(nameof(PackLinesCommand))]
@@ -484,6 +484,10 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
 
         await _uiThreadHelper.RunOnUIThreadAsync(async () =>
         {
+            // The combos select by reference, so the loaded destination and series are swapped for
+            // the listed instances before the model is shown.
+            documentModel.DestinationLocation = DestinationLocations.FirstOrDefault(l => l.Id == documentModel.DestinationLocation?.Id) ?? documentModel.DestinationLocation;
+            documentModel.Series = Series.FirstOrDefault(s => s.Id == documentModel.Series?.Id) ?? documentModel.Series;
             DocumentModel = documentModel;
 
             if (DocumentModel.DocumentStatus != null)
