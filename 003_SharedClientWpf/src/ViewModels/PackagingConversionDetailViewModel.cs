@@ -11,7 +11,7 @@ using Shared.Client.Interfaces;
 using Shared.Client.Managers;
 using Shared.Client.Processors;
 using Shared.Client.Services;
-using Shared.Client.Wpf.Util;
+using Shared.Ui.Enums;
 using Shared.Common.Common;
 using Shared.Common.Dtos.Print;
 using Shared.Common.Entities;
@@ -79,6 +79,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     [NotifyCanExecuteChangedFor(nameof(CancelDocumentCommand))]
     [NotifyCanExecuteChangedFor(nameof(PrintDocumentCommand))]
     [NotifyCanExecuteChangedFor(nameof(PrintAllLabelsCommand))]
+    [NotifyCanExecuteChangedFor(nameof(PrintLastLabelCommand))]
     [NotifyPropertyChangedFor(nameof(IsEditMode))]
     [NotifyPropertyChangedFor(nameof(DocumentTitle))]
     [NotifyPropertyChangedFor(nameof(IsViewMode))]
@@ -90,7 +91,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     [ObservableProperty]
     private ObservableCollection<Location> _destinationLocations = [];
     [ObservableProperty]
-    private List<Series> _series = [];
+    private ObservableCollection<Series> _series = [];
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(RemoveLineCommand))]
     [NotifyCanExecuteChangedFor(nameof(PackLinesCommand))]
@@ -99,10 +100,12 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     private Document? _originDocument;
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(ApplyCommand))]
+    [NotifyCanExecuteChangedFor(nameof(DestinationProductSearchCommand))]
     private StockLevel? _originStockLevel;
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsProductPackagingEnabled))]
     [NotifyCanExecuteChangedFor(nameof(ApplyCommand))]
+    [NotifyCanExecuteChangedFor(nameof(DestinationProductSearchCommand))]
     private PackagingConversionOperation? _selectedPackagingConversionOperation;
     public ObservableCollection<PackagingConversionOperation> PackagingConversionOperations { get; } = [];
     [ObservableProperty]
@@ -120,6 +123,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     /// The screen is read-only when another terminal holds the lease or the status is final.
     /// </summary>
     public bool IsViewMode => DocumentModel.IsLocked || IsClosed;
+    public bool IsEditMode => DocumentModel.Id != null;
 
     [ObservableProperty]
     private bool _isLeased;
@@ -228,7 +232,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
         {
 
             _logger.LogError(error, "DocumentRMDetailVM.InitializeAsync");
-            _messageDialogService.Show(error.Message, "Erro interno", MessageDialogButton.Ok, MessageDialogIcon.Error);
+            _messageDialogService.Show(error.Message, "Erro interno", MessageDialogButton.OK, MessageDialogIcon.Error);
 
             // Any failure during loading closes the screen instead of leaving it half-initialised.
             RequestClose?.Invoke();
@@ -480,6 +484,10 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
 
         await _uiThreadHelper.RunOnUIThreadAsync(async () =>
         {
+            // The combos select by reference, so the loaded destination and series are swapped for
+            // the listed instances before the model is shown.
+            documentModel.DestinationLocation = DestinationLocations.FirstOrDefault(l => l.Id == documentModel.DestinationLocation?.Id) ?? documentModel.DestinationLocation;
+            documentModel.Series = Series.FirstOrDefault(s => s.Id == documentModel.Series?.Id) ?? documentModel.Series;
             DocumentModel = documentModel;
 
             if (DocumentModel.DocumentStatus != null)
@@ -1033,7 +1041,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
             return createResult.Value;
         }
 
-        _messageDialogService.Show(createResult.FirstErrorMessage(), "Erro Validação", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+        _messageDialogService.Show(createResult.FirstErrorMessage(), "Erro Validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
         return null;
     }
 
@@ -1045,7 +1053,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
         var allocations = DocumentModel.DocumentLines.SelectMany(dl => dl.DocumentLineAllocations).Where(dla => dla.DestinationHandlingUnit == null).ToList();
         if (allocations.Count == 0)
         {
-            _messageDialogService.Show("Não existem produtos para paletizar", "Erro Validação", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+            _messageDialogService.Show("Não existem produtos para paletizar", "Erro Validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
             return;
         }
 
@@ -1273,8 +1281,8 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     [RelayCommand(CanExecute = nameof(CanCancelDocument))]
     public async Task CancelDocument()
     {
-        var dlgResult = _messageDialogService.Show("Tem a certeza que quer cancelar este documento?\nEsta ação não pode ser anulada.", "Confirmação", MessageDialogButton.OkCancel, MessageDialogIcon.Question);
-        if (dlgResult != MessageDialogResult.Ok)
+        var dlgResult = _messageDialogService.Show("Tem a certeza que quer cancelar este documento?\nEsta ação não pode ser anulada.", "Confirmação", MessageDialogButton.OKCancel, MessageDialogIcon.Question);
+        if (dlgResult != MessageDialogResult.OK)
         {
             return;
         }
@@ -1316,11 +1324,28 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     }
 
     [RelayCommand(CanExecute = nameof(CanPrintDocument))]
-    private void PrintDocument()
+    private async Task PrintDocument()
     {
         if (DocumentModel.Id == null)
         {
             return;
+        }
+
+        // The document prints as the terminal is set up to print CE documents.
+        try
+        {
+            var terminal = await _terminalService.FindByIdAsync(_terminal.Id!.Value, TerminalUtil.EditIncludes);
+            var printOptions = new TerminalModel(terminal!).GetDocumentPrintOptions(_ceDocumentType!.Id!.Value);
+            if (!printOptions.IsValid())
+            {
+                throw new Exception("Configuração de impressão inválida ou incompleta");
+            }
+
+            await _documentPrintingService.PrintDocument(DocumentModel.Id.Value, printOptions.Printer!, printOptions.ReportFileId!, printOptions.NumCopies, false);
+        }
+        catch (Exception exception)
+        {
+            _toastManager.ShowError("Erro impressão: " + exception.Message, "Erro", "WindowArea");
         }
     }
 
