@@ -24,6 +24,8 @@ public static class WpfServiceCollectionExtensions
         // ---- issue 11 ----
 
         // ---- issue 12 ----
+        services.AddTransient<ViewModels.SupplierReceiptViewModel>();
+        services.AddTransient<ViewModels.EggReceiptViewModel>();
 
         // ---- issue 13 ----
 

@@ -291,15 +291,44 @@ namespace Shared.Client.Wpf.ViewModels
         #region Commands
 
         [RelayCommand]
-        public static async Task AddLine()
+        public async Task AddLine()
         {
+            var product = SearchEggProduct();
+            if (product == null) return;
+
+            // A new line is one of the chosen product in its base unit; its quantity is typed in the grid.
+            var line = NewLine(product, 1);
+            this.Items.Add(line);
+            this.SelectedItem = line;
         }
 
         [RelayCommand(CanExecute = nameof(CanEditLine))]
         public async Task EditLine()
         {
             var item = this.SelectedItem;
+            var product = SearchEggProduct();
+            if (product == null) return;
+
+            // The line is replaced, keeping its quantity, so the grid shows the new product.
+            var line = NewLine(product, item.Quantity);
+            this.Items[this.Items.IndexOf(item)] = line;
+            this.SelectedItem = line;
         }
+
+        private static Product? SearchEggProduct()
+        {
+            var dialog = new ProductSearchDialog(new ProductFilter { ProductTypeIds = [ProductType.RawEggId] });
+            return dialog.ShowDialog() == true ? dialog.Result : null;
+        }
+
+        private static DocumentLine NewLine(Product product, decimal quantity) => new()
+        {
+            Product = product,
+            ProductId = product.Id,
+            UOM = product.UOM,
+            UOMId = product.UOM?.Id,
+            Quantity = quantity,
+        };
 
         public bool CanEditLine()
         {
@@ -401,7 +430,8 @@ namespace Shared.Client.Wpf.ViewModels
                 DocumentTypeId = this._documentType.Id,
                 DocumentStatusId = this._closedDocumentStatus.Id,
                 SeriesId = this._series.Id,
-                Date = DateTime.Now,
+                Date = this.Date,
+                SupplierDocumentReference = this.SupplierDocumentReference,
 
                 SupplierId = this.SelectedSupplier?.Id,
                 DestinationLocationId = this.SelectedLocation?.Id,

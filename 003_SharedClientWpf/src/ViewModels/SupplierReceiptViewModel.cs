@@ -306,7 +306,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
     [RelayCommand]
     private static async Task StockMap()
     {
-        var dialog = new ProductStockOverviewDialog(new ProductStockOverviewViewModel());
+        var dialog = new ProductStockOverviewDialog(new ProductStockOverviewViewModel(false));
         dialog.ShowDialog();
     }
 

@@ -5,6 +5,7 @@ public class Document
     public Guid? Id { get; set; }
     public int Number { get; set; }
     public string? Barcode { get; set; }
+    public string? SupplierDocumentReference { get; set; }
     public DateTime Date { get; set; }
     public DateTime? DispatchDate { get; set; }
     public DateTime? LayDate { get; set; }
