@@ -65,7 +65,10 @@ public class DocumentService(StandInDbContext db, EntityWriter writer)
         });
     }
 
-    /// <summary>Per line of the given documents: the summed quantity of the EX lines whose OriginDocumentLineId is that line.</summary>
+    /// <summary>
+    /// Per line of the given documents: the summed quantity of the EX lines, and of the finished RM lines, whose
+    /// OriginDocumentLineId is that line (shipped against an order, received against a delivery note).
+    /// </summary>
     public async Task<Dictionary<Guid, decimal>> GetFulfilledQuantitiesAsync(List<Guid> documentIds)
     {
         var lineIds = await db.Set<Document>().Where(d => documentIds.Contains(d.Id!.Value))
@@ -96,7 +99,9 @@ public class DocumentService(StandInDbContext db, EntityWriter writer)
 
     private Task<List<DocumentLine>> ShippedLinesAsync(List<Guid> orderLineIds)
     {
-        return db.Set<Document>().Where(d => d.DocumentTypeId == DocumentType.EXId).SelectMany(d => d.DocumentLines)
+        return db.Set<Document>().Where(d => d.DocumentTypeId == DocumentType.EXId
+                || d.DocumentTypeId == DocumentType.RMId && d.DocumentStatusId == DocumentStatus.FinishedId)
+            .SelectMany(d => d.DocumentLines)
             .Where(l => l.OriginDocumentLineId != null && orderLineIds.Contains(l.OriginDocumentLineId.Value))
             .AsNoTracking().ToListAsync();
     }

@@ -134,7 +134,10 @@ public class InventoryService(StandInDbContext db)
                 continue;
             }
             var physical = status is not ("open" or "draft");
-            foreach (var a in document.DocumentLines.SelectMany(l => l.DocumentLineAllocations).Where(a => a.ProductId != null))
+            // A receipt (RM) line without allocations (an eggs receipt's) moves its own quantity.
+            foreach (var a in document.DocumentLines.SelectMany(l => l.DocumentLineAllocations.Count == 0 && document.DocumentTypeId == DocumentType.RMId
+                ? [new DocumentLineAllocation { ProductId = l.ProductId, UOMId = l.UOMId, Quantity = l.Quantity }]
+                : l.DocumentLineAllocations).Where(a => a.ProductId != null))
             {
                 var quantity = a.UOMToMainDenominator > 0 ? a.Quantity * a.UOMToMainNumerator / a.UOMToMainDenominator : a.Quantity;
                 var uomId = a.MainUOMId ?? a.UOMId;
