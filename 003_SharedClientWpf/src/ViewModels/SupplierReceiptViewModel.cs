@@ -145,7 +145,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
         var docRFOpenFilter = new DocumentFilter
         {
             DocumentTypeId = DocumentType.RFId,
-            DocumentStatusIds = [DocumentStatus.OpenId]
+            DocumentStatusIds = [DocumentStatus.ConfirmedId]
         };
 
         // The RF count has no date filter, so it counts every open delivery note that could start

@@ -8,6 +8,8 @@ namespace Shared.Client.Wpf.Views;
 
 public partial class SupplierReceiptView : UserControl
 {
+    private readonly SupplierReceiptViewModel _viewModel = null!;
+
     public SupplierReceiptView()
     {
         InitializeComponent();
@@ -15,15 +17,25 @@ public partial class SupplierReceiptView : UserControl
         if (DesignerProperties.GetIsInDesignMode(this))
             return;
 
-        var viewModel = ServiceLocator.GetRequiredService<SupplierReceiptViewModel>();
-        DataContext = viewModel;
+        _viewModel = ServiceLocator.GetRequiredService<SupplierReceiptViewModel>();
+        DataContext = _viewModel;
+        Loaded += SupplierReceiptView_Loaded;
+    }
 
-        // Initialization runs once however often Loaded fires; the view model is disposed with its window.
-        Loaded += async (_, _) =>
+    /// <summary>Initialization runs once however often Loaded fires; the view model is disposed with its window.</summary>
+    private async void SupplierReceiptView_Loaded(object? sender, RoutedEventArgs e)
+    {
+        if (Window.GetWindow(this) is { } owner)
         {
-            if (Window.GetWindow(this) is { } owner)
-                owner.Closed += async (_, _) => await viewModel.DisposeAsync();
-            await viewModel.EnsureInitializedAsync();
-        };
+            owner.Closed -= OwnerWindow_Closed;
+            owner.Closed += OwnerWindow_Closed;
+        }
+
+        await _viewModel.EnsureInitializedAsync();
+    }
+
+    private async void OwnerWindow_Closed(object? sender, EventArgs e)
+    {
+        await _viewModel.DisposeAsync();
     }
 }
