@@ -224,6 +224,8 @@ public partial class DocumentRMDetailViewModel : ViewModelBase
         {
             // The lease lasts 30 seconds and is renewed every 15, and again on every reconnect.
             _documentLease = await _documentLeaseStore.AcquireAsync(documentId, _terminal.Id!.Value, TimeSpan.FromSeconds(30));
+            // Null when another terminal took it in the meantime.
+            documentModel.IsLocked = _documentLease == null;
             _apiClient.Connected -= RenewDocumentLease;
             _apiClient.Connected += RenewDocumentLease;
             _timer ??= new Timer(static s => _ = ((DocumentRMDetailViewModel)s!).RenewDocumentLease(), this, TimeSpan.FromSeconds(15), TimeSpan.FromSeconds(15));
