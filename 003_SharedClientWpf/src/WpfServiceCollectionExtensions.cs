@@ -28,6 +28,8 @@ public static class WpfServiceCollectionExtensions
             _ => viewModel => new TerminalDialogs.ReprintDocumentDialog(viewModel));
 
         // ---- issue 12 ----
+        services.AddTransient<ViewModels.SupplierReceiptViewModel>();
+        services.AddTransient<ViewModels.EggReceiptViewModel>();
 
         // ---- issue 13 ----
         services.AddTransient<Shared.Client.Wpf.ViewModels.TransportReceiptViewModel>();
