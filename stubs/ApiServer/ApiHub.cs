@@ -38,6 +38,7 @@ public class ApiHub(
     // ---- issue 15 ----
 
     // ---- issue 16 ----
+    , ProductionConfirmationService productionConfirmation
 
     // ---- issue 17 ----
 
@@ -211,6 +212,29 @@ public class ApiHub(
     // ---- issue 15 ----
 
     // ---- issue 16 ----
+    public async Task<string> ProductionRun_ReportBoxLabeledSimulatedAsync(Guid productionRunId, Guid productionBatchId, string gtin) =>
+        (await productionConfirmation.AddBoxesAsync(productionRunId, productionBatchId, gtin, 1, false))[0];
+
+    public Task ProductionRun_ConfirmBoxAsync(Guid eggGraderId, string batchCode, string gtin, string boxCode) =>
+        productionConfirmation.ConfirmBoxAsync(eggGraderId, batchCode, gtin, boxCode);
+
+    public async Task<string> ProductionRun_ConfirmBoxSimulatedAsync(Guid productionRunId, Guid productionBatchId, string gtin) =>
+        (await productionConfirmation.AddBoxesAsync(productionRunId, productionBatchId, gtin, 1, true))[0];
+
+    public async Task<string> ProductionRun_ConfirmBoxManualAsync(Guid productionRunId, Guid productionBatchId, string gtin) =>
+        (await productionConfirmation.AddBoxesAsync(productionRunId, productionBatchId, gtin, 1, true))[0];
+
+    public Task<List<string>> ProductionRun_PreprintBoxesAsync(Guid productionRunId, Guid productionBatchId, string gtin, int quantity) =>
+        productionConfirmation.AddBoxesAsync(productionRunId, productionBatchId, gtin, quantity, false);
+
+    public Task ProductionRun_ConfirmBatchFinishedProductsAsync(Guid productionRunId, Guid productionBatchId) =>
+        productionConfirmation.ConfirmBatchFinishedProductsAsync(productionRunId, productionBatchId);
+
+    public Task ProductionRun_ConfirmBatchByproductsAsync(Guid productionRunId, Guid productionBatchId) =>
+        productionConfirmation.ConfirmBatchByproductsAsync(productionRunId, productionBatchId);
+
+    public Task ProductionRun_ConfirmSupplyBatchAsync(Guid productionRunSupplyBatchId, decimal dirtyQuantity, decimal crackedQuantity, bool confirm) =>
+        productionConfirmation.ConfirmSupplyBatchAsync(productionRunSupplyBatchId, dirtyQuantity, crackedQuantity, confirm);
 
     // ---- issue 17 ----
 

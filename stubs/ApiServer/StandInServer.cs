@@ -45,6 +45,7 @@ public static class StandInServer
         // ---- issue 15 ----
 
         // ---- issue 16 ----
+        builder.Services.AddScoped<ProductionConfirmationService>();
 
         // ---- issue 17 ----
 

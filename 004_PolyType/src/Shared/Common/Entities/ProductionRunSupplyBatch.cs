@@ -7,4 +7,6 @@ public class ProductionRunSupplyBatch
     public Guid? ProductionBatchId { get; set; }
     public Guid? ProductionRunSupplyId { get; set; }
     public bool IsConfirmed { get; set; }
+    public decimal DirtyQuantity { get; set; }
+    public decimal CrackedQuantity { get; set; }
 }

@@ -25,4 +25,7 @@ public interface IProductionRunService
     Task ConfirmBatchFinishedProductsAsync(Guid productionRunId, Guid productionBatchId);
 
     Task ConfirmBatchByproductsAsync(Guid productionRunId, Guid productionBatchId);
+
+    /// <summary>Stores the dirty and cracked egg quantities of a supply batch and, when <paramref name="confirm"/>, confirms it.</summary>
+    Task ConfirmSupplyBatchAsync(Guid productionRunSupplyBatchId, decimal dirtyQuantity, decimal crackedQuantity, bool confirm);
 }

@@ -28,6 +28,10 @@ public class ProductionRunSupplyBatchModel : ObservableObject
 
     public bool IsConfirmed => _productionRunSupplyBatch.IsConfirmed;
 
+    public decimal DirtyQuantity => _productionRunSupplyBatch.DirtyQuantity;
+
+    public decimal CrackedQuantity => _productionRunSupplyBatch.CrackedQuantity;
+
     public UOM? DirtyUOM
     {
         get => _dirtyUOM;
