@@ -32,6 +32,8 @@ public static class WpfServiceCollectionExtensions
         // ---- issue 15 ----
 
         // ---- issue 16 ----
+        services.AddTransient<ViewModels.ProductionConfirmationViewModel>();
+        services.AddTransient<ViewModels.ProductionByproductsViewModel>();
 
         // ---- issue 17 ----
 

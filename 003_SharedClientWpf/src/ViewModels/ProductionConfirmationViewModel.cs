@@ -331,9 +331,10 @@ public partial class ProductionConfirmationViewModel : ViewModelBase
 
     ProductionRunModel productionRun = new(unfinishedProductionRun);
 
-    // One row per batch-product pair: batches with no product rows add nothing, and draft products
-    // are left out.
+    // One row per batch-product pair of the chosen production system ("Todos" has no id and keeps
+    // every batch): batches with no product rows add nothing, and draft products are left out.
     IEnumerable<ProductionRunProductBatchModel> productionRunProductBatches = productionRun.ActiveProductionBatches
+      .Where(pb => this.SelectedEggProductionSystem?.Id == null || pb.EggProductionSystem?.Id == this.SelectedEggProductionSystem.Id)
       .Where(pb => pb.ProductionRunProductBatches != null && pb.ProductionRunProductBatches.Any())
       .SelectMany(pb => pb.ProductionRunProductBatches!)
       .Where(x => x.ProductionRunProduct != null && x.ProductionRunProduct.IsNotDraft);
@@ -1187,7 +1188,7 @@ public partial class ProductionConfirmationViewModel : ViewModelBase
     _ = this.RefreshItemsAsync();
   }
 
-  partial void OnEggProductionSystemsChanged(ObservableCollection<EggProductionSystem> oldValue, ObservableCollection<EggProductionSystem> newValue)
+  partial void OnSelectedEggProductionSystemChanged(EggProductionSystem? oldValue, EggProductionSystem? newValue)
   {
     if (!this.IsInitialized)
     {
