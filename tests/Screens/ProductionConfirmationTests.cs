@@ -1,8 +1,12 @@
+using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
+using Shared.Common.Entities;
 using Shared.Common.Filters;
 using Shared.Common.Interfaces;
 using Shared.Common.Models;
 using Shared.Common.Util;
+using Shared.Events.Events;
+using Shared.Events.Interfaces;
 using Tests.Server;
 
 namespace Tests.Screens;
@@ -65,8 +69,17 @@ public class ProductionConfirmationTests(StandInServerFixture server) : IClassFi
     {
         await Runs.ConfirmBoxSimulatedAsync(RunId, BatchId, Gtin);
         var confirmedBoxes = (await BatchAsync()).ProductionRunProductBatches.Single().Quantity;
+        var changed = new ConcurrentQueue<Guid>();
+        server.Client.GetRequiredService<IEntityEventStore>().RegisterHandler<EntityChangedEvent<ProductionRun, Guid>>(e => changed.Enqueue(e.EntityId));
 
         await Runs.ConfirmBatchFinishedProductsAsync(RunId, BatchId);
+
+        // The screens do not reload after this call: the run's change event does.
+        for (var i = 0; i < 200 && !changed.Contains(RunId); i++)
+        {
+            await Task.Delay(25);
+        }
+        Assert.Contains(RunId, changed);
 
         // A box of the packaging holds 12 units of the product.
         Assert.Equal(confirmedBoxes * 12, await StockAsync(BoxedProductId));
