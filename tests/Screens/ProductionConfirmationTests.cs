@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
+using Shared.Common.Dtos.Print;
 using Shared.Common.Entities;
 using Shared.Common.Filters;
 using Shared.Common.Interfaces;
@@ -103,5 +104,30 @@ public class ProductionConfirmationTests(StandInServerFixture server) : IClassFi
         Assert.Equal(6, await StockAsync(DirtyProductId));
         Assert.Equal(2, await StockAsync(CrackedProductId));
         Assert.True((await BatchAsync()).ByproductsConfirmed);
+    }
+
+    [Fact]
+    public async Task Label_print_options_chosen_on_the_screen_are_saved_on_the_terminal_with_its_other_settings()
+    {
+        var terminals = server.Client.GetRequiredService<ITerminalService>();
+        var terminal = (await terminals.FindByIdAsync(StandInServerFixture.TerminalId, TerminalUtil.EditIncludes))!;
+        (terminal.PackagingLabelPrinter, terminal.PackagingLabelReport, terminal.PackagingLabelNumCopies) = ("Zebra 2", "caixa-10x15", 2);
+
+        await terminals.SaveAsync(terminal);
+
+        var saved = (await terminals.FindByIdAsync(StandInServerFixture.TerminalId, [.. TerminalUtil.EditIncludes, "EggGrader"]))!;
+        Assert.Equal(("Zebra 2", "caixa-10x15", 2), (saved.PackagingLabelPrinter, saved.PackagingLabelReport, saved.PackagingLabelNumCopies));
+        Assert.Equal(terminal.TerminalDocumentTypes.Count, saved.TerminalDocumentTypes.Count);
+        Assert.NotNull(saved.EggGrader);
+    }
+
+    /// <summary>The terminal's label settings are used as they are only when all three are set; otherwise the screen asks for them.</summary>
+    [Fact]
+    public void Print_options_need_a_printer_a_report_and_at_least_one_copy()
+    {
+        Assert.True(new PrintOptions(PrinterType.System, "Etiquetas Caixas", null, "packaging-label", 1).IsValid());
+        Assert.False(new PrintOptions(PrinterType.System, "Etiquetas Caixas", null, "packaging-label", 0).IsValid());
+        Assert.False(new PrintOptions(PrinterType.System, "", null, "packaging-label", 1).IsValid());
+        Assert.False(new PrintOptions(PrinterType.System, "Etiquetas Caixas", null, " ", 1).IsValid());
     }
 }
