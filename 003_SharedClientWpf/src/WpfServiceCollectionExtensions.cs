@@ -43,6 +43,8 @@ public static class WpfServiceCollectionExtensions
         services.AddTransient<ViewModels.ProductionReplenishmentsViewModel>();
 
         // ---- issue 16 ----
+        services.AddTransient<ViewModels.ProductionConfirmationViewModel>();
+        services.AddTransient<ViewModels.ProductionByproductsViewModel>();
 
         // ---- issue 17 ----
         services.AddTransient<Shared.Client.Wpf.ViewModels.PackagingConversionViewModel>();

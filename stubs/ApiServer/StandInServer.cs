@@ -49,6 +49,7 @@ public static class StandInServer
         builder.Services.AddScoped<ProductionRunProductService>();
 
         // ---- issue 16 ----
+        builder.Services.AddScoped<ProductionConfirmationService>();
 
         // ---- issue 17 ----
 

@@ -28,4 +28,7 @@ public interface IProductionRunService
 
     /// <summary>Stores the product's packaging and next packaging.</summary>
     Task UpdateProductAsync(Guid productionRunProductId, Guid? productPackagingId, Guid? nextProductPackagingId);
+
+    /// <summary>Stores the dirty and cracked egg quantities of a supply batch and, when <paramref name="confirm"/>, confirms it.</summary>
+    Task ConfirmSupplyBatchAsync(Guid productionRunSupplyBatchId, decimal dirtyQuantity, decimal crackedQuantity, bool confirm);
 }
