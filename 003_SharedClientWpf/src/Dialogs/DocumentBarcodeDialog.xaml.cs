@@ -1,12 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Shared.Common.Entities;
-using Shared.Common.Interfaces;
 using Shared.Common.Util;
-using Shared.DI.Infrastructure;
-using Shared.Ui.Enums;
-using Shared.Ui.Interfaces;
-using Shared.Wpf.Components;
 
 namespace Shared.Client.Wpf.Dialogs;
 
@@ -15,13 +10,8 @@ namespace Shared.Client.Wpf.Dialogs;
 /// Receive finishes it, so its stock counts at its destination. A barcode that finds nothing, or a document that is
 /// not a GT in transit, is told to the user.
 /// </summary>
-[ObservableObject]
-public partial class DocumentBarcodeDialog : TerminalDialog
+public partial class DocumentBarcodeDialog : DocumentDialog
 {
-    private const string Caption = "Receção de Transporte";
-    private readonly IDocumentService _documentService = ServiceLocator.GetRequiredService<IDocumentService>();
-    private readonly IMessageDialogService _messageDialogService = ServiceLocator.GetRequiredService<IMessageDialogService>();
-
     [ObservableProperty]
     private string barcode = string.Empty;
 
@@ -29,54 +19,35 @@ public partial class DocumentBarcodeDialog : TerminalDialog
     [NotifyCanExecuteChangedFor(nameof(ReceiveCommand))]
     private Document? document;
 
-    public DocumentBarcodeDialog()
-    {
-        DataContext = this;
-        InitializeComponent();
-    }
+    public DocumentBarcodeDialog() : base("Receção de Transporte") => InitializeComponent();
 
     [RelayCommand]
     private async Task Search()
     {
         Document = null;
-        try
+        await RunAsync(async () =>
         {
             var found = await _documentService.FindByBarcodeAsync(Barcode);
             if (found == null)
             {
-                _messageDialogService.Show($"Documento não encontrado para o código de barras: {Barcode}", Caption, MessageDialogButton.OK, MessageDialogIcon.Warning);
+                Warn($"Documento não encontrado para o código de barras: {Barcode}");
                 return;
             }
             if (found.DocumentType?.Code != "GT" || found.DocumentStatus?.Code != "in_transit")
             {
-                _messageDialogService.Show($"O documento {found.Barcode} não é uma guia de transporte em trânsito ({found.DocumentStatus?.Code})", Caption, MessageDialogButton.OK, MessageDialogIcon.Warning);
+                Warn($"O documento {found.Barcode} não é uma guia de transporte em trânsito ({found.DocumentStatus?.Code})");
                 return;
             }
             Document = await _documentService.FindByIdAsync(found.Id!.Value, DocumentUtil.DocumentGTIncludes);
-        }
-        catch (Exception ex)
-        {
-            _messageDialogService.ShowError(ex.Message, Caption);
-        }
+        });
     }
 
     [RelayCommand(CanExecute = nameof(CanReceive))]
-    private async Task Receive()
+    private Task Receive() => RunAsync(async () =>
     {
-        try
-        {
-            await _documentService.SetDocumentStatusAsync(Document!.Id!.Value, DocumentStatus.FinishedId);
-            _messageDialogService.Show($"Documento {Document.Barcode} rececionado em {Document.DestinationLocation?.Name}", Caption, MessageDialogButton.OK, MessageDialogIcon.Success);
-            DialogResult = true;
-        }
-        catch (Exception ex)
-        {
-            _messageDialogService.ShowError(ex.Message, Caption);
-        }
-    }
+        await _documentService.SetDocumentStatusAsync(Document!.Id!.Value, DocumentStatus.FinishedId);
+        Done($"Documento {Document.Barcode} rececionado em {Document.DestinationLocation?.Name}");
+    });
 
     private bool CanReceive() => Document != null;
-
-    [RelayCommand]
-    private void Cancel() => Close();
 }

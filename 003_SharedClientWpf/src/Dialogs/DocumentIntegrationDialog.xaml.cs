@@ -2,11 +2,6 @@ using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Shared.Common.Entities;
-using Shared.Common.Interfaces;
-using Shared.DI.Infrastructure;
-using Shared.Ui.Enums;
-using Shared.Ui.Interfaces;
-using Shared.Wpf.Components;
 
 namespace Shared.Client.Wpf.Dialogs;
 
@@ -16,13 +11,8 @@ namespace Shared.Client.Wpf.Dialogs;
 /// here as it is (number, barcode, status), so a GT in transit can then be received by its barcode. A code that is no
 /// document, or a document that is here already, is told to the user.
 /// </summary>
-[ObservableObject]
-public partial class DocumentIntegrationDialog : TerminalDialog
+public partial class DocumentIntegrationDialog : DocumentDialog
 {
-    private const string Caption = "Integração de Documento";
-    private readonly IDocumentService _documentService = ServiceLocator.GetRequiredService<IDocumentService>();
-    private readonly IMessageDialogService _messageDialogService = ServiceLocator.GetRequiredService<IMessageDialogService>();
-
     [ObservableProperty]
     private string qrCode = string.Empty;
 
@@ -30,17 +20,13 @@ public partial class DocumentIntegrationDialog : TerminalDialog
     [NotifyCanExecuteChangedFor(nameof(IntegrateCommand))]
     private Document? document;
 
-    public DocumentIntegrationDialog()
-    {
-        DataContext = this;
-        InitializeComponent();
-    }
+    public DocumentIntegrationDialog() : base("Integração de Documento") => InitializeComponent();
 
     [RelayCommand]
     private async Task Read()
     {
         Document = null;
-        try
+        await RunAsync(async () =>
         {
             Document? read;
             try
@@ -53,39 +39,24 @@ public partial class DocumentIntegrationDialog : TerminalDialog
             }
             if (read?.Id == null)
             {
-                _messageDialogService.Show("Código QR inválido: não contém um documento", Caption, MessageDialogButton.OK, MessageDialogIcon.Warning);
+                Warn("Código QR inválido: não contém um documento");
                 return;
             }
             if (await _documentService.FindByIdAsync(read.Id.Value) != null)
             {
-                _messageDialogService.Show($"O documento {read.Barcode} já está integrado", Caption, MessageDialogButton.OK, MessageDialogIcon.Warning);
+                Warn($"O documento {read.Barcode} já está integrado");
                 return;
             }
             Document = read;
-        }
-        catch (Exception ex)
-        {
-            _messageDialogService.ShowError(ex.Message, Caption);
-        }
+        });
     }
 
     [RelayCommand(CanExecute = nameof(CanIntegrate))]
-    private async Task Integrate()
+    private Task Integrate() => RunAsync(async () =>
     {
-        try
-        {
-            await _documentService.SyncManyAsync([Document!]);
-            _messageDialogService.Show($"Documento {Document!.Barcode} integrado", Caption, MessageDialogButton.OK, MessageDialogIcon.Success);
-            DialogResult = true;
-        }
-        catch (Exception ex)
-        {
-            _messageDialogService.ShowError(ex.Message, Caption);
-        }
-    }
+        await _documentService.SyncManyAsync([Document!]);
+        Done($"Documento {Document!.Barcode} integrado");
+    });
 
     private bool CanIntegrate() => Document != null;
-
-    [RelayCommand]
-    private void Cancel() => Close();
 }

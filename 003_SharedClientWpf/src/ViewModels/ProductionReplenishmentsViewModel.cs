@@ -1,7 +1,9 @@
+using System.ComponentModel;
 using Microsoft.Extensions.Logging;
 using Shared.Client.Interfaces;
 using Shared.Client.Managers;
 using Shared.Common.Interfaces;
+using Shared.Common.Models;
 using Shared.Common.Services;
 using Shared.Events.Interfaces;
 using Shared.Ui.Interfaces;
@@ -13,11 +15,8 @@ namespace Shared.Client.Wpf.ViewModels;
 /// A packaging the pass promotes is not stored here (the production screen stores it); the list is computed again
 /// from the promoted packaging.
 /// </summary>
-public partial class ProductionReplenishmentsViewModel : ProductionRunViewModelBase
+public partial class ProductionReplenishmentsViewModel : ProductionRunViewModel
 {
-    private readonly ITerminalService _terminalService;
-    private readonly SessionManager _sessionManager;
-
     public ProductionReplenishmentsViewModel(
         IEggGraderService eggGraderService,
         IEggProductionSystemService eggProductionSystemService,
@@ -36,26 +35,14 @@ public partial class ProductionReplenishmentsViewModel : ProductionRunViewModelB
         SessionManager sessionManager)
         : base(eggGraderService, eggProductionSystemService, inventoryService, logger, locationService, messageDialogService,
             productionReplenishmentService, productionRunService, productionRunStatusService, productionRunSupplyStatusService,
-            productionStateService, toastManager, entityEventStore)
+            productionStateService, toastManager, entityEventStore, terminalService, sessionManager)
     {
-        _terminalService = terminalService;
-        _sessionManager = sessionManager;
         IsViewMode = true;
     }
 
-    protected override async Task InitializeCoreAsync()
+    /// <summary>Nothing is stored here, so promoted products are not kept.</summary>
+    protected override void OnProductionRunProductPropertyChanged(ProductionRunProductModel productionRunProductModel, PropertyChangedEventArgs e)
     {
-        if (_sessionManager.TerminalId == null)
-        {
-            throw new InvalidOperationException("Sessão sem terminal");
-        }
-
-        var terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId.Value, ["EggGrader"])
-            ?? throw new Exception("Terminal não encontrado");
-        var eggGrader = terminal.EggGrader
-            ?? throw new Exception("Terminal sem classificadora definida");
-
-        await LoadCurrentRunForEggGraderAsync(eggGrader.Id!.Value);
     }
 
     protected override Task OnReplenishmentsPromotedPackagingAsync() => RefreshReplenishments();

@@ -58,20 +58,7 @@ public class InternalMovementService(StandInDbContext db)
                 .Where(a => EF.Property<Guid?>(a, "DocumentLineId") == line.OriginDocumentLineId)
                 .Select(a => a.DestinationHandlingUnitId).ToListAsync();
             line.DocumentLineAllocations = levels.Where(l => l.HandlingUnitId != null && unitIds.Contains(l.HandlingUnitId))
-                .Select(l => new DocumentLineAllocation
-                {
-                    OriginLocationId = originId,
-                    DestinationLocationId = document.DestinationLocationId ?? document.DestinationLocation?.Id,
-                    ProductId = l.ProductId,
-                    ProductPackagingId = l.ProductPackagingId,
-                    LotId = l.LotId,
-                    OriginHandlingUnitId = l.HandlingUnitId,
-                    DestinationHandlingUnitId = l.HandlingUnitId,
-                    UOMId = l.UOMId,
-                    Quantity = l.Quantity,
-                    UOMToMainNumerator = 1,
-                    UOMToMainDenominator = 1,
-                }).ToList();
+                .Select(l => InventoryService.Take(l, l.Quantity, document.DestinationLocationId ?? document.DestinationLocation?.Id, l.HandlingUnitId)).ToList();
         }
     }
 

@@ -119,6 +119,23 @@ public class InventoryService(StandInDbContext db)
         }).ToList();
     }
 
+    /// <summary>An allocation that takes <paramref name="quantity"/> of the level out of its location, in its unit.</summary>
+    public static DocumentLineAllocation Take(StockLevel level, decimal quantity, Guid? destinationLocationId = null, Guid? destinationHandlingUnitId = null) => new()
+    {
+        ProductId = level.ProductId,
+        ProductPackagingId = level.ProductPackagingId,
+        OriginLocationId = level.LocationId,
+        DestinationLocationId = destinationLocationId,
+        LotId = level.LotId,
+        OriginHandlingUnitId = level.HandlingUnitId,
+        DestinationHandlingUnitId = destinationHandlingUnitId,
+        UOMId = level.UOMId,
+        MainUOMId = level.UOMId,
+        Quantity = quantity,
+        UOMToMainNumerator = 1,
+        UOMToMainDenominator = 1,
+    };
+
     private async Task<List<StockLevel>> ComputeLevelsAsync()
     {
         var stockLocationIds = (await db.Set<Location>().Where(l => EF.Property<bool>(l, "HasStock"))

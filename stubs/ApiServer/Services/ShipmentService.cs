@@ -29,17 +29,7 @@ public class ShipmentService(InventoryService inventory)
                     break;
                 }
                 var take = Math.Min(left, level.Available);
-                line.DocumentLineAllocations.Add(new DocumentLineAllocation
-                {
-                    ProductId = level.ProductId,
-                    ProductPackagingId = level.ProductPackagingId,
-                    OriginLocationId = level.LocationId,
-                    LotId = level.LotId,
-                    OriginHandlingUnitId = level.HandlingUnitId,
-                    UOMId = level.UOMId,
-                    MainUOMId = level.UOMId,
-                    Quantity = take,
-                });
+                line.DocumentLineAllocations.Add(InventoryService.Take(level, take));
                 left -= take;
             }
         }
