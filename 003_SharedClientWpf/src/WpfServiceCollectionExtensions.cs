@@ -20,6 +20,9 @@ public static class WpfServiceCollectionExtensions
         services.AddSingleton<IToastManager, ToastManager>();
         services.AddSingleton<TerminalInterfaceManager>();
         // ---- issue 10 ----
+        services.AddTransient<ViewModels.StockEntryViewModel>();
+        services.AddSingleton<Func<Shared.Client.ViewModels.ReprintLabelsViewModel, Shared.Client.Dialogs.IReprintLabelsDialog>>(
+            _ => viewModel => new TerminalDialogs.ReprintLabelsDialog(viewModel));
 
         // ---- issue 11 ----
 

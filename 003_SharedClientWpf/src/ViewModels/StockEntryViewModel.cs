@@ -215,7 +215,7 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
         catch (Exception exception)
         {
             _logger.LogError(exception, $"Erro - {nameof(StockEntryViewModel)}.{nameof(InitializeAsync)}");
-            _messageDialogService.Show(exception.Message, $"Erro - {nameof(StockEntryViewModel)}.{nameof(InitializeAsync)}", MessageDialogButton.Ok, MessageDialogIcon.Error);
+            _messageDialogService.Show(exception.Message, $"Erro - {nameof(StockEntryViewModel)}.{nameof(InitializeAsync)}", MessageDialogButton.OK, MessageDialogIcon.Error);
         }
     }
 
@@ -299,9 +299,9 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
         {
             var employees = await _employeeService.GetAllAsync();
 
-            Employees.Clear();
-
             var selectedEmployeeId = SelectedEmployee?.Id;
+
+            Employees.Clear();
 
             foreach (var employee in employees)
             {
@@ -326,7 +326,7 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
             ParentId = _terminalBuilding!.Id!.Value
         };
 
-        var includes = new[] { "Parent", "EggProducerSite" };
+        var includes = new[] { "Parent", "EggProducerSite", "EggProducerSite.EggProductionSystem" };
 
         // The query runs before switching to the UI thread, so only the collection update happens
         // there.
@@ -367,6 +367,13 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
     {
         await _uiThreadHelper.RunOnUIThreadAsync(async () =>
         {
+            Guid? selectedWarehouseId = null;
+
+            if (SelectedWarehouse != null)
+            {
+                selectedWarehouseId = SelectedWarehouse.Id;
+            }
+
             Warehouses.Clear();
 
             // The list stays empty until a pavilion is selected. The filter itself uses the
@@ -383,13 +390,6 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
             };
 
             var warehouses = await _locationService.GetAllAsync(null, filter, ["Parent"]);
-
-            Guid? selectedWarehouseId = null;
-
-            if (SelectedWarehouse != null)
-            {
-                selectedWarehouseId = SelectedWarehouse.Id;
-            }
 
             // 1. ressetting SelectedWarehouse
 
@@ -597,31 +597,31 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
     {
         if (SelectedEmployee == null)
         {
-            _messageDialogService.Show($"Funcionário vazio ou inválido", $"Erro validação", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+            _messageDialogService.Show($"Funcionário vazio ou inválido", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
             return await Task.FromResult(false);
         }
 
         if (SelectedPavilion == null)
         {
-            _messageDialogService.Show($"Pavilhao origem vazio ou inválido", $"Erro validação", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+            _messageDialogService.Show($"Pavilhao origem vazio ou inválido", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
             return await Task.FromResult(false);
         }
 
         if (SelectedWarehouse == null)
         {
-            _messageDialogService.Show($"Armazem destino vazio ou inválido", $"Erro validação", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+            _messageDialogService.Show($"Armazem destino vazio ou inválido", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
             return await Task.FromResult(false);
         }
 
         if (SelectedProduct == null)
         {
-            _messageDialogService.Show($"Produto vazio ou inválido", $"Erro validação", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+            _messageDialogService.Show($"Produto vazio ou inválido", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
             return await Task.FromResult(false);
         }
 
         if (SelectedPackSpecProduct == null)
         {
-            _messageDialogService.Show($"Acondicionamento vazio ou inválido", $"Erro validação", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+            _messageDialogService.Show($"Acondicionamento vazio ou inválido", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
             return await Task.FromResult(false);
         }
 
@@ -629,19 +629,19 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
         // pack spec has a TotalQuantity, and enough stock of every listed packaging material.
         if (ExpirationDays <= 0)
         {
-            _messageDialogService.Show($"Dias Validade inválido", $"Erro validação", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+            _messageDialogService.Show($"Dias Validade inválido", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
             return await Task.FromResult(false);
         }
 
         if (Quantity <= 0)
         {
-            _messageDialogService.Show($"Quantidade inválida", $"Erro validação", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+            _messageDialogService.Show($"Quantidade inválida", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
             return await Task.FromResult(false);
         }
 
         if (SelectedPackSpecProduct.TotalQuantity > 0 && Quantity != Math.Floor(Quantity))
         {
-            _messageDialogService.Show($"Quantidade inválida", $"Erro validação", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+            _messageDialogService.Show($"Quantidade inválida", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
             return await Task.FromResult(false);
         }
 
@@ -651,7 +651,7 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
             // The save is refused if any single material is short.
             if (packagingMaterial.RequiredQuantity > packagingMaterial.AvailableQuantity)
             {
-                _messageDialogService.Show($"Materiais de Embalamento - stock insuficiente", $"Erro validação", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+                _messageDialogService.Show($"Materiais de Embalamento - stock insuficiente", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
                 return await Task.FromResult(false);
             }
         }
@@ -683,7 +683,7 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
 
         if (!validatorResult.IsValid)
         {
-            _messageDialogService.Show(validatorResult.Reason, $"Erro validação", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+            _messageDialogService.Show(validatorResult.Reason, $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
             return false;
         }
 
@@ -769,6 +769,8 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
                 Lot = LotUtil.CreateHatcheryLot(_hatcheryLotType!, _terminalSeries, SelectedProduct!, LayDate, eggProductionSystem, SelectedPavilion.EggProducerSite.Code!),
                 SelectedUomOption = documentLine!.SelectedUomOption
             };
+            documentLineAllocation.Lot!.BestBeforeDate = LayDate.Date.AddDays(ExpirationDays);
+            documentLineAllocation.Lot.HasBestBeforeDate = true;
 
             if (EnablePackagingMaterials)
             {
@@ -787,7 +789,7 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
                     // stops here before any document is created.
                     if (stockLevels.Count == 0)
                     {
-                        _messageDialogService.Show($"Sem stock: {packagingMaterial.Product.Name}", $"Erro stock Material de Embalamento", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+                        _messageDialogService.Show($"Sem stock: {packagingMaterial.Product.Name}", $"Erro stock Material de Embalamento", MessageDialogButton.OK, MessageDialogIcon.Warning);
                         return;
                     }
 
@@ -843,6 +845,8 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
         }
 
         var document = documentModel.GetEntity();
+        document.CreatedByEmployeeId = SelectedEmployee!.Id;
+        document.CreatedByUserId = _user!.Id;
 
         if (!ValidateDocument(document))
         {
@@ -892,7 +896,7 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
             catch (Exception exception)
             {
                 _logger.LogError(exception, "Erro impressão");
-                _messageDialogService.Show(exception.Message, $"Erro impressão", MessageDialogButton.Ok, MessageDialogIcon.Warning);
+                _messageDialogService.Show(exception.Message, $"Erro impressão", MessageDialogButton.OK, MessageDialogIcon.Warning);
             }
         }
         finally
@@ -908,7 +912,7 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
         // Success
         //
 
-        _messageDialogService.Show($"Documento criado com sucesso", $"Sucesso", MessageDialogButton.Ok, MessageDialogIcon.Success);
+        _messageDialogService.Show($"Documento criado com sucesso", $"Sucesso", MessageDialogButton.OK, MessageDialogIcon.Success);
     }
 
     /// <summary>

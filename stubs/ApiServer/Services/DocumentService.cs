@@ -43,9 +43,10 @@ public class DocumentService(StandInDbContext db, EntityWriter writer)
             .FirstOrDefaultAsync(d => d.Barcode != null && d.Barcode.ToUpper() == text);
     }
 
-    public Task<Guid> SaveDocumentAsync(Document document)
+    public async Task<Guid> SaveDocumentAsync(Document document)
     {
-        return writer.SaveAsync(document, async (stored, d) =>
+        await new HandlingUnitNumbering(db).NumberNewAsync(document);
+        return await writer.SaveAsync(document, async (stored, d) =>
         {
             if (stored != null)
             {
