@@ -989,6 +989,21 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
 
     [ObservableProperty]
     private bool _enablePackagingMaterials;
+    /// <summary>
+    /// Switching the check on lists the materials at once; switching it off drops the list, which Validate would
+    /// otherwise still check.
+    /// </summary>
+    partial void OnEnablePackagingMaterialsChanged(bool value)
+    {
+        if (value)
+        {
+            RefreshPackagingMaterialStocks();
+        }
+        else
+        {
+            PackagingMaterialStocks.Clear();
+        }
+    }
 
     [ObservableProperty]
     private ObservableCollection<Employee> _employees = new();
