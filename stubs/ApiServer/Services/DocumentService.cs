@@ -45,6 +45,7 @@ public class DocumentService(StandInDbContext db, EntityWriter writer)
 
     public async Task<Guid> SaveDocumentAsync(Document document)
     {
+        await new HandlingUnitNumbering(db).NumberNewAsync(document);
         await new InternalMovementService(db).AllocateAsync(document);
         return await writer.SaveAsync(document, async (stored, d) =>
         {
