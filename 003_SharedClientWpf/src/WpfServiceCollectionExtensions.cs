@@ -1,5 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
+using Shared.Client.Dialogs;
 using Shared.Client.Interfaces;
+using Shared.Client.ViewModels;
+using Shared.Client.Wpf.TerminalDialogs;
+using Shared.Client.Wpf.ViewModels;
 using Shared.Ui.Interfaces;
 using Shared.Wpf.Managers;
 using Shared.Wpf.Services;
@@ -19,41 +23,21 @@ public static class WpfServiceCollectionExtensions
         services.AddSingleton<IWindowService, WindowService>();
         services.AddSingleton<IToastManager, ToastManager>();
         services.AddSingleton<TerminalInterfaceManager>();
-        // ---- issue 10 ----
-        services.AddTransient<ViewModels.StockEntryViewModel>();
-        services.AddSingleton<Func<Shared.Client.ViewModels.ReprintLabelsViewModel, Shared.Client.Dialogs.IReprintLabelsDialog>>(
-            _ => viewModel => new TerminalDialogs.ReprintLabelsDialog(viewModel));
-
-        // ---- issue 11 ----
-        services.AddTransient<ViewModels.EggTransportViewModel>();
-        services.AddTransient<ViewModels.InternalMovementViewModel>();
-        services.AddSingleton<Func<Shared.Client.ViewModels.ReprintDocumentViewModel, IReprintDocumentDialog>>(
-            _ => viewModel => new TerminalDialogs.ReprintDocumentDialog(viewModel));
-
-        // ---- issue 12 ----
-        services.AddTransient<ViewModels.SupplierReceiptViewModel>();
-        services.AddTransient<ViewModels.EggReceiptViewModel>();
-
-        // ---- issue 13 ----
-        services.AddTransient<Shared.Client.Wpf.ViewModels.TransportReceiptViewModel>();
-
-        // ---- issue 14 ----
-        services.AddTransient<ViewModels.ShippingViewModel>();
-        services.AddTransient<ViewModels.LogisticAdjustmentsViewModel>();
-
-        // ---- issue 15 ----
-        services.AddTransient<ViewModels.ProductionRunViewModel>();
-        services.AddTransient<ViewModels.ProductionReplenishmentsViewModel>();
-
-        // ---- issue 16 ----
-        services.AddTransient<ViewModels.ProductionConfirmationViewModel>();
-        services.AddTransient<ViewModels.ProductionByproductsViewModel>();
-
-        // ---- issue 17 ----
-        services.AddTransient<Shared.Client.Wpf.ViewModels.PackagingConversionViewModel>();
-
-        // ---- issue 18 ----
-
+        services.AddTransient<StockEntryViewModel>();
+        services.AddTransient<EggTransportViewModel>();
+        services.AddTransient<InternalMovementViewModel>();
+        services.AddTransient<SupplierReceiptViewModel>();
+        services.AddTransient<EggReceiptViewModel>();
+        services.AddTransient<TransportReceiptViewModel>();
+        services.AddTransient<ShippingViewModel>();
+        services.AddTransient<LogisticAdjustmentsViewModel>();
+        services.AddTransient<ProductionRunViewModel>();
+        services.AddTransient<ProductionReplenishmentsViewModel>();
+        services.AddTransient<ProductionConfirmationViewModel>();
+        services.AddTransient<ProductionByproductsViewModel>();
+        services.AddTransient<PackagingConversionViewModel>();
+        services.AddSingleton<Func<ReprintLabelsViewModel, IReprintLabelsDialog>>(_ => viewModel => new ReprintLabelsDialog(viewModel));
+        services.AddSingleton<Func<ReprintDocumentViewModel, IReprintDocumentDialog>>(_ => viewModel => new ReprintDocumentDialog(viewModel));
         return services;
     }
 }

@@ -24,31 +24,12 @@ public class ApiHub(
     EntityWriter writer,
     DocumentLeaseService leases,
     SequenceCounterService counters,
-    PrintServer printServer
-    // ---- issue 10 ----
-
-    // ---- issue 11 ----
-    , InternalMovementService internalMovements
-
-    // ---- issue 12 ----
-
-    // ---- issue 13 ----
-    , TransportReceiptService transportReceipts
-
-    // ---- issue 14 ----
-    , ShipmentService shipments
-
-    // ---- issue 15 ----
-    , ProductionRunProductService productionRunProducts
-
-    // ---- issue 16 ----
-    , ProductionConfirmationService productionConfirmation
-
-    // ---- issue 17 ----
-
-    // ---- issue 18 ----
-
-    ) : Hub
+    PrintServer printServer,
+    InternalMovementService internalMovements,
+    TransportReceiptService transportReceipts,
+    ShipmentService shipments,
+    ProductionRunProductService productionRunProducts,
+    ProductionConfirmationService productionConfirmation) : Hub
 {
     public Task<Company> Company_GetAsync() => catalog.FirstAsync<Company>();
 
@@ -207,28 +188,19 @@ public class ApiHub(
     public Task PrintServer_PrintPackagingLabelAsync(PackagingLabelDto packagingLabel, string printer, string reportFileId, int numCopies) =>
         printServer.PrintAsync(nameof(PrintServer_PrintPackagingLabelAsync), packagingLabel, printer, reportFileId, numCopies);
 
-    // ---- issue 10 ----
-
-    // ---- issue 11 ----
     public Task<List<DocumentLine>> DocumentLine_GetAvailableInLocationAsync(Guid locationId) => internalMovements.GetAvailableInLocationAsync(locationId);
 
-    // ---- issue 12 ----
-
-    // ---- issue 13 ----
     public Task Document_SetDocumentStatusAsync(Guid documentId, Guid documentStatusId) => transportReceipts.SetDocumentStatusAsync(documentId, documentStatusId);
     public Task Document_SyncManyAsync(List<Document> documents) => transportReceipts.SyncManyAsync(documents);
 
-    // ---- issue 14 ----
     public async Task<List<Customer>> Customer_GetAllAsync(CustomerFilter? filter) =>
         (await catalog.GetAllAsync<Customer>()).Where(c => filter?.IsActive == null || c.IsActive == filter.IsActive).OrderBy(c => c.Name).ToList();
 
-    // ---- issue 15 ----
     public Task ProductionRun_UpdateProductAsync(Guid productionRunProductId, Guid? productPackagingId, Guid? nextProductPackagingId) =>
         productionRunProducts.UpdateProductAsync(productionRunProductId, productPackagingId, nextProductPackagingId);
 
     public Task EggGrader_UpdateAsync(EggGrader eggGrader) => writer.SaveAsync(eggGrader);
 
-    // ---- issue 16 ----
     public async Task<string> ProductionRun_ReportBoxLabeledSimulatedAsync(Guid productionRunId, Guid productionBatchId, string gtin) =>
         (await productionConfirmation.AddBoxesAsync(productionRunId, productionBatchId, gtin, 1, false))[0];
 
@@ -253,10 +225,7 @@ public class ApiHub(
     public Task ProductionRun_ConfirmSupplyBatchAsync(Guid productionRunSupplyBatchId, decimal dirtyQuantity, decimal crackedQuantity, bool confirm) =>
         productionConfirmation.ConfirmSupplyBatchAsync(productionRunSupplyBatchId, dirtyQuantity, crackedQuantity, confirm);
 
-    // ---- issue 17 ----
-
-    // ---- issue 18 ----
     public Task<List<TerminalTemplate>> TerminalTemplate_GetAllAsync() => catalog.GetAllAsync<TerminalTemplate>();
-    public Task<List<EggGrader>> EggGrader_GetAllAsync() => catalog.GetAllAsync<EggGrader>();
 
+    public Task<List<EggGrader>> EggGrader_GetAllAsync() => catalog.GetAllAsync<EggGrader>();
 }

@@ -32,29 +32,11 @@ public static class StandInServer
         builder.Services.AddScoped<SequenceCounterService>();
         builder.Services.AddSingleton<EntityEvents>();
         builder.Services.AddSingleton<PrintServer>();
-        // ---- issue 10 ----
-
-        // ---- issue 11 ----
         builder.Services.AddScoped<InternalMovementService>();
-
-        // ---- issue 12 ----
-
-        // ---- issue 13 ----
         builder.Services.AddScoped<TransportReceiptService>();
-
-        // ---- issue 14 ----
         builder.Services.AddScoped<ShipmentService>();
-
-        // ---- issue 15 ----
         builder.Services.AddScoped<ProductionRunProductService>();
-
-        // ---- issue 16 ----
         builder.Services.AddScoped<ProductionConfirmationService>();
-
-        // ---- issue 17 ----
-
-        // ---- issue 18 ----
-
 
         var app = builder.Build();
         using (var scope = app.Services.CreateScope())

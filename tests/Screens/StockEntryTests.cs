@@ -1,4 +1,3 @@
-using System.Reflection;
 using ApiServer.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -37,8 +36,7 @@ public class StockEntryTests(StandInServerFixture server) : IClassFixture<StandI
 
     private T Get<T>() where T : notnull => server.Client.GetRequiredService<T>();
 
-    private PrintServer Printer => ((WebApplication)typeof(StandInServerFixture)
-        .GetField("_app", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(server)!).Services.GetRequiredService<PrintServer>();
+    private PrintServer Printer => server.Printer;
 
     /// <summary>Opens the screen and saves an entry of <paramref name="pallets"/> pallets as StockEntryViewModel.Save builds it.</summary>
     private async Task<(Guid Id, Document Document, TerminalModel Terminal)> SaveEntryAsync(int pallets)

@@ -1,4 +1,5 @@
 using ApiServer;
+using ApiServer.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Shared.Client;
@@ -23,6 +24,9 @@ public sealed class StandInServerFixture : IAsyncLifetime
     private WebApplication _app = null!;
 
     public IServiceProvider Client { get; private set; } = null!;
+
+    /// <summary>The stand-in's print server, whose recorded jobs the tests read.</summary>
+    public PrintServer Printer => _app.Services.GetRequiredService<PrintServer>();
 
     public async Task InitializeAsync()
     {
