@@ -1,3 +1,5 @@
+using System.Windows.Controls;
+using System.Windows.Input;
 using Shared.Client.Wpf.ViewModels;
 using Shared.Wpf.Components;
 
@@ -18,5 +20,18 @@ public partial class PackagingConversionDetailDialog : TerminalDialog
 
         Loaded += async (_, _) => await viewModel.EnsureInitializedAsync();
         Closed += async (_, _) => await viewModel.DisposeAsync();
+    }
+
+    /// <summary>A scan (or typed code) ends with Enter and goes to the editor as the terminal's scans go to a screen.</summary>
+    private async void Scan_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || sender is not TextBox box || string.IsNullOrWhiteSpace(box.Text))
+        {
+            return;
+        }
+
+        var text = box.Text;
+        box.Clear();
+        await ((PackagingConversionDetailViewModel)DataContext).HandleTextInputAsync(text);
     }
 }

@@ -439,6 +439,12 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
             throw new Exception("Documento sem linhas");
         }
 
+        // The destination product is loaded as DestinationProductSearch loads it: the include list above lacks it.
+        if (document.ProductId != null)
+        {
+            document.Product = await _productService.FindByIdAsync(document.ProductId.Value, ProductUtil.ProductionRunIncludes);
+        }
+
         var documentModel = new DocumentModel(document);
 
         var existingLease = await _documentLeaseStore.FindByDocumentIdAsync(documentModel.Id!.Value);
@@ -837,6 +843,11 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
             return;
         }
 
+        await AddStockLevelAllocation(documentLine, stockLevel);
+    }
+
+    private async Task AddStockLevelAllocation(DocumentLineModel documentLine, StockLevel stockLevel)
+    {
         var product = await _productService.FindByIdAsync(stockLevel.Product.Id!.Value, ProductUtil.MinimalIncludes);
         if (product == null)
         {
@@ -1503,8 +1514,33 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
         return true;
     }
 
+    /// <summary>
+    /// A scanned pallet or item label allocates that stock to the line of its product, as picking it
+    /// from the stock list does.
+    /// </summary>
     public async Task HandleTextInputAsync(string text)
     {
+        if (IsViewMode)
+        {
+            return;
+        }
+
+        var reading = _barcodeProcessor.Read(text);
+        var stockLevels = await ServiceLocator.GetRequiredService<IInventoryService>().GetStockLevelsAsync(new InventoryFilter
+        {
+            ProductIds = DocumentModel.DocumentLines.Where(l => l.Product != null).Select(l => l.Product!.Id!.Value).ToList(),
+            IncludeTransit = false,
+        }, true, true);
+        var stockLevel = stockLevels.FirstOrDefault(l => reading.Matches(l.HandlingUnit))
+            ?? stockLevels.FirstOrDefault(l => l.ProductId == reading.Product?.Id && reading.Matches(l.Lot));
+        var documentLine = DocumentModel.DocumentLines.FirstOrDefault(l => l.Product?.Id == stockLevel?.ProductId);
+        if (stockLevel == null || documentLine == null)
+        {
+            _toastManager.ShowError($"Volume não encontrado: {text}", "Erro", "WindowArea");
+            return;
+        }
+
+        await AddStockLevelAllocation(documentLine, stockLevel);
     }
 
     /// <summary>
