@@ -260,8 +260,8 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
             // pallets and the destinations for it.
             SelectedOriginLocation = OriginLocations.FirstOrDefault();
             SelectedDestinationLocation = DestinationLocations.FirstOrDefault();
-            SelectedDriver = Drivers.FirstOrDefault();
             SelectedVehicle = Vehicles.FirstOrDefault();
+            SelectedDriver = Drivers.FirstOrDefault();
 
             var user = await _userService.FindByIdAsync(_sessionManager.UserId!.Value) ?? throw new Exception("Utilizador não encontrado");
             _user = user;
@@ -764,21 +764,17 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
             CreatedByUserId = _user!.Id
         };
 
-        var documentLines = new List<DocumentLine>();
+        // The levels of all picked pallets are grouped together, so one product gives one line.
+        var hasAvailable = new List<StockLevel>();
 
         foreach (var line in SelectedHandlingUnits)
         {
             var stockLevels = await _inventoryService.GetStockLevelsAsync(new InventoryFilter { HandlingUnitId = line.Id }, true, true);
             // Only stock levels with Available above zero become document lines.
-            var hasAvailable = stockLevels.Where(hu => hu.Available > 0).ToList();
-
-            foreach (var documentLine in await GenerateDocumentLines(hasAvailable))
-            {
-                documentLines.Add(documentLine);
-            }
+            hasAvailable.AddRange(stockLevels.Where(hu => hu.Available > 0));
         }
 
-        document.DocumentLines = documentLines;
+        document.DocumentLines = await GenerateDocumentLines(hasAvailable);
 
         // Lines are built before validation, so a rejected document leaves the selection untouched
         // for correction.

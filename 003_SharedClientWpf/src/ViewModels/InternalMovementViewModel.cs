@@ -367,7 +367,7 @@ namespace Shared.Client.Wpf.ViewModels
         {
             // Emptied at once so that a stale list is never shown while the reload is in flight.
             // With no origin the method stops here and leaves no destinations.
-            DestinationLocations.Clear();
+            System.Windows.Application.Current.Dispatcher.Invoke(DestinationLocations.Clear);
             if (SelectedOriginLocation == null) { return; }
             // The building is the origin's parent, or the origin itself when it has no parent. For
             // example, area A1 under building B gives B, and building B on its own also gives B.
@@ -588,7 +588,8 @@ namespace Shared.Client.Wpf.ViewModels
                 Date = DateTime.Now,
                 DispatchDate = SelectedDate!.Value.Date + SelectedTime!.Value,
                 DestinationLocationId = SelectedDestinationLocation!.Id,
-                OriginLocationId = SelectedOriginLocation!.Id
+                OriginLocationId = SelectedOriginLocation!.Id,
+                CreatedByUserId = SelectedUser?.Id
             };
             var msDocumentLines = new List<DocumentLine>();
             foreach (var line in SelectedLines)
@@ -610,7 +611,7 @@ namespace Shared.Client.Wpf.ViewModels
             // submitted twice. If SaveDocumentAsync throws, this is skipped and the selection
             // stays.
             SelectedLines.Clear();
-            _messageDialogService.Show("Sucesso", "Documento criado");
+            _messageDialogService.Show("Documento criado", "Sucesso");
         }
         /// <summary>Determines whether this instance can save.</summary>
         /// <returns>A bool value.</returns>
