@@ -1525,22 +1525,31 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
             return;
         }
 
-        var reading = _barcodeProcessor.Read(text);
-        var stockLevels = await ServiceLocator.GetRequiredService<IInventoryService>().GetStockLevelsAsync(new InventoryFilter
+        // The caller is the dialog's async void key handler, so a failure is shown here rather than
+        // left to end the program.
+        try
         {
-            ProductIds = DocumentModel.DocumentLines.Where(l => l.Product != null).Select(l => l.Product!.Id!.Value).ToList(),
-            IncludeTransit = false,
-        }, true, true);
-        var stockLevel = stockLevels.FirstOrDefault(l => reading.Matches(l.HandlingUnit))
-            ?? stockLevels.FirstOrDefault(l => l.ProductId == reading.Product?.Id && reading.Matches(l.Lot));
-        var documentLine = DocumentModel.DocumentLines.FirstOrDefault(l => l.Product?.Id == stockLevel?.ProductId);
-        if (stockLevel == null || documentLine == null)
-        {
-            _toastManager.ShowError($"Volume não encontrado: {text}", "Erro", "WindowArea");
-            return;
-        }
+            var reading = _barcodeProcessor.Read(text);
+            var stockLevels = await ServiceLocator.GetRequiredService<IInventoryService>().GetStockLevelsAsync(new InventoryFilter
+            {
+                ProductIds = DocumentModel.DocumentLines.Where(l => l.Product != null).Select(l => l.Product!.Id!.Value).ToList(),
+                IncludeTransit = false,
+            }, true, true);
+            var stockLevel = stockLevels.FirstOrDefault(l => reading.Matches(l.HandlingUnit))
+                ?? stockLevels.FirstOrDefault(l => l.ProductId == reading.Product?.Id && reading.Matches(l.Lot));
+            var documentLine = DocumentModel.DocumentLines.FirstOrDefault(l => l.Product?.Id == stockLevel?.ProductId);
+            if (stockLevel == null || documentLine == null)
+            {
+                _toastManager.ShowError($"Volume não encontrado: {text}", "Erro", "WindowArea");
+                return;
+            }
 
-        await AddStockLevelAllocation(documentLine, stockLevel);
+            await AddStockLevelAllocation(documentLine, stockLevel);
+        }
+        catch (Exception ex)
+        {
+            _toastManager.ShowError("Erro interno ao ler codigo barras: " + ex.Message, "Erro", "WindowArea");
+        }
     }
 
     /// <summary>
