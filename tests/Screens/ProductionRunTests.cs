@@ -53,7 +53,11 @@ public class ProductionRunTests(StandInServerFixture server) : IClassFixture<Sta
         Assert.NotNull(product.ProductionState);
         Assert.NotNull(Assert.Single(product.ProductPackaging!.ProductPackagingLines).Product);
         Assert.NotNull(Assert.Single(run.ProductionRunSupplies).ProductionRunSupplyStatus);
-        Assert.NotNull(Assert.Single(run.ProductionBatches).EggProductionSystem);
+        var batch = Assert.Single(run.ProductionBatches);
+        Assert.NotNull(batch.EggProductionSystem);
+        // The seeded terminal's confirmation and byproducts screens get a boxed row with labelled boxes and a supply row.
+        Assert.Equal(2, Assert.Single(batch.ProductionRunProductBatches).ProductionRunBoxes.Count(b => !b.IsConfirmed));
+        Assert.Single(batch.ProductionRunSupplyBatches);
         Assert.Equal("in_progress", run.ProductionRunStatus!.Code);
         Assert.NotNull(run.DestinationLocation);
         Assert.NotNull(Assert.Single(Assert.Single(run.EggGrader!.EggGraderEquipments).EggGraderEquipmentConsumables).Product);
