@@ -1,11 +1,11 @@
-// Stand-in for the backend server: production runs (reads only; the production operations come later).
+// Stand-in for the backend server: production runs (the box and batch operations are in ProductionConfirmationService).
 using ApiServer.Data;
 using Microsoft.EntityFrameworkCore;
 using Shared.Common.Entities;
 
 namespace ApiServer.Services;
 
-/// <summary>Production runs; EggGraderId and ProductionRunStatusId are shadow properties until the entity has them.</summary>
+/// <summary>Production runs.</summary>
 public class ProductionRunService(StandInDbContext db)
 {
     /// <summary>The egg grader's run whose status is not "finished".</summary>
