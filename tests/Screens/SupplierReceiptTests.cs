@@ -103,6 +103,23 @@ public class SupplierReceiptTests(StandInServerFixture server) : IClassFixture<S
     }
 
     [Fact]
+    public async Task Delivery_note_preview_loads_the_packaging_of_a_packaged_egg_line()
+    {
+        var documents = Get<IDocumentService>();
+        var rfId = await documents.SaveDocumentAsync(new Document
+        {
+            DocumentTypeId = DocumentType.RFId, DocumentStatusId = DocumentStatus.ConfirmedId, SeriesId = StandInServerFixture.SeriesAId,
+            Date = DateTime.Today, SupplierId = SupplierId,
+            DocumentLines = [new DocumentLine { LineNumber = 1, ProductId = new("00000000-0000-0000-0010-000000000005"),
+                ProductPackagingId = new("00000000-0000-0000-0012-000000000001"), UOMId = new("00000000-0000-0000-0006-000000000004"), Quantity = 5 }],
+        });
+
+        // As DocumentRFPreviewViewModel loads it: the packaging column shows for packagedegg lines.
+        var line = (await documents.FindByIdAsync(rfId, DocumentUtil.DocumentRFIncludes))!.DocumentLines.Single();
+        Assert.Equal(("packagedegg", "15601234000014"), (line.Product!.ProductType!.Code, line.ProductPackaging?.GTIN));
+    }
+
+    [Fact]
     public async Task Scanned_barcodes_find_receipts_by_full_text_and_nothing_for_unknown_ones()
     {
         var documents = Get<IDocumentService>();

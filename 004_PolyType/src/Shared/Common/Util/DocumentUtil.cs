@@ -206,6 +206,7 @@ public static class DocumentUtil
         "DocumentLines.Product.ProductUoms",
         "DocumentLines.Product.ProductUoms.UOM",
         "DocumentLines.Product.UOM",
+        "DocumentLines.ProductPackaging",
         "DocumentLines.UOM",
         "DocumentStatus",
         "DocumentType",
