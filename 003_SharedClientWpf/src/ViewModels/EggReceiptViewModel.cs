@@ -460,7 +460,7 @@ namespace Shared.Client.Wpf.ViewModels
 
             await this._documentService.SaveDocumentAsync(document);
 
-            this._messageDialogService.Show("Sucesso", "Documento criado", MessageDialogButton.OK, MessageDialogIcon.Information);
+            this._messageDialogService.Show("Documento criado", "Sucesso", MessageDialogButton.OK, MessageDialogIcon.Information);
 
         }
 
