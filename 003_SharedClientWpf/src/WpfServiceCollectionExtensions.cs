@@ -20,7 +20,6 @@ public static class WpfServiceCollectionExtensions
     {
         services.AddSingleton<IMessageDialogService, MessageDialogService>();
         services.AddSingleton<IUIThreadHelper, UIThreadHelper>();
-        services.AddSingleton<IWindowService, WindowService>();
         services.AddSingleton<IToastManager, ToastManager>();
         services.AddSingleton<TerminalInterfaceManager>();
         services.AddTransient<StockEntryViewModel>();
