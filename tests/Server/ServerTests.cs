@@ -172,7 +172,7 @@ public class ServerTests(StandInServerFixture server) : IClassFixture<StandInSer
     {
         var types = await Get<IDocumentTypeService>().GetAllAsync();
         var company = await Get<ICompanyService>().GetAsync();
-        Task<Shared.Common.ValueObjects.Result<HandlingUnit>> Create(string typeCode, Company owner) => DocumentUtil.TryCreateHandlingUnitAsync(
+        Task<Shared.Common.ValueObjects.Result<HandlingUnit>> Create(string typeCode, Company owner, ISequenceCounterService? counters = null) => DocumentUtil.TryCreateHandlingUnitAsync(
             new Shared.Common.Models.DocumentModel(new Document
             {
                 DocumentType = types.Single(t => t.Code == typeCode),
@@ -180,12 +180,13 @@ public class ServerTests(StandInServerFixture server) : IClassFixture<StandInSer
                 DestinationLocation = new Location { Id = RawEggWarehouseId, Code = "A1" },
                 Date = DateTime.Today,
             }),
-            owner, PalletTypeId, Get<ISequenceCounterService>(), Get<IHandlingUnitService>());
+            owner, PalletTypeId, counters ?? Get<ISequenceCounterService>(), Get<IHandlingUnitService>());
 
         var sscc = (await Create("EX", company)).Value!.HandlingUnitIdentifier;
         var first = (await Create("GR", company)).Value!;
         var second = (await Create("GR", company)).Value!;
         var failed = await Create("EX", new Company { GS1Prefix = "" });
+        var counterFailed = await Create("GR", company, new UnavailableCounters());
 
         var weighted = sscc[..17].Reverse().Select((c, i) => (c - '0') * (i % 2 == 0 ? 3 : 1)).Sum();
         Assert.Matches("^05601234[0-9]{10}$", sscc);
@@ -193,5 +194,13 @@ public class ServerTests(StandInServerFixture server) : IClassFixture<StandInSer
         Assert.Equal($"AA1{DateTime.Today:yyMMdd}{first.Counter:D4}", first.HandlingUnitIdentifier);
         Assert.Equal(first.Counter + 1, second.Counter);
         Assert.False(failed.Ok);
+        Assert.Equal("Contador indisponível", counterFailed.FirstErrorMessage());
+    }
+
+    private sealed class UnavailableCounters : ISequenceCounterService
+    {
+        public Task<long> AllocateNextSsccNumberAsync(string gs1Prefix, int extensionDigit) => throw new InvalidOperationException("Contador indisponível");
+
+        public Task<long> AllocateNextLpnNumberAsync(Series series, Location location, DateTime date) => throw new InvalidOperationException("Contador indisponível");
     }
 }

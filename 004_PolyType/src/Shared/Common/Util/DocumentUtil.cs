@@ -678,8 +678,8 @@ public static class DocumentUtil
         Company company, Guid palletHandlingUnitTypeId, ISequenceCounterService sequenceCounterService,
         IHandlingUnitService handlingUnitService)
     {
-        // Any exception from the counter or the save is turned into a failed Result with a fixed
-        // message, so the caller never sees the original exception.
+        // Any exception from the counter or the save is turned into a failed Result with its
+        // message, so the caller shows the real cause instead of catching the exception.
         try
         {
             // Determine if document is outgoing
@@ -766,9 +766,9 @@ public static class DocumentUtil
                 return Result<HandlingUnit>.Success(handlingUnit);
             }
         }
-        catch
+        catch (Exception exception)
         {
-            return Result<HandlingUnit>.Fail("O local de destino não está definido."); ;
+            return Result<HandlingUnit>.Fail(exception.Message);
         }
     }
 
