@@ -11,6 +11,7 @@ public partial class DocumentECPreviewDialog : TerminalDialog
         var viewModel = new DocumentECPreviewViewModel(documentId) { Window = this };
         viewModel.RequestClose += OnRequestClose;
         DataContext = viewModel;
+        Closed += (_, _) => viewModel.Dispose();
         InitializeComponent();
     }
 

@@ -12,6 +12,7 @@ public partial class DocumentRFPreviewDialog : TerminalDialog
         // Deferred to the dialog's own message loop, so a failed load can close it even before it shows.
         viewModel.RequestClose += accepted => Dispatcher.InvokeAsync(() => DialogResult = accepted);
         DataContext = viewModel;
+        Closed += (_, _) => viewModel.Dispose();
         InitializeComponent();
     }
 }

@@ -130,12 +130,13 @@ namespace Shared.Client.Wpf.TerminalDialogs
             StockLocation = stockLocation;
             this.InitializeComponent();
             // Any change to any product reloads the current page with the current filters.
-            _entityEventStore.RegisterHandler<EntityChangedEvent<Product, Guid>>((EntityChangedEvent<Product, Guid> evt) =>
+            var productChangedRegistration = _entityEventStore.RegisterHandler<EntityChangedEvent<Product, Guid>>((EntityChangedEvent<Product, Guid> evt) =>
             {
                 RefreshItemsAsync();
             });
+            Closed += (_, _) => productChangedRegistration.Dispose();
 
-            this.InitializeAsync();
+            _ = this.InitializeAsync().ShowExceptions(Shared.DI.Infrastructure.ServiceLocator.GetRequiredService<IMessageDialogService>());
         }
 
         private async Task InitializeAsync()
@@ -315,6 +316,10 @@ namespace Shared.Client.Wpf.TerminalDialogs
                         this.Items.Add(model);
                     }
                 });
+            }
+            catch (Exception ex)
+            {
+                Shared.DI.Infrastructure.ServiceLocator.GetRequiredService<IMessageDialogService>().ShowError(ex.Message, "Erro");
             }
             finally
             {

@@ -15,6 +15,7 @@ public partial class ProductStockOverviewDialog : TerminalDialog
     {
         viewModel.RequestClose += OnRequestClose;
         DataContext = viewModel;
+        Closed += (_, _) => viewModel.Dispose();
         InitializeComponent();
     }
 

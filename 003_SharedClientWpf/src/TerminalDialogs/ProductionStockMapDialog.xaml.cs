@@ -16,6 +16,7 @@ public partial class ProductionStockMapDialog : TerminalDialog
     public ProductionStockMapDialog(ProductionStockMapViewModel viewModel)
     {
         viewModel.RequestClose += OnRequestClose;
+        Closed += (_, _) => viewModel.Dispose();
         DataContext = viewModel;
         InitializeComponent();
     }

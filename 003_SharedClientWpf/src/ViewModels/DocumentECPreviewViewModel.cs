@@ -15,7 +15,7 @@ using System.Windows;
 
 namespace Shared.Client.Wpf.ViewModels
 {
-    public partial class DocumentECPreviewViewModel : ObservableObject
+    public partial class DocumentECPreviewViewModel : ObservableObject, IDisposable
     {
         /// <summary>
         /// Changing the model also raises DocumentTitle, so the window title follows each reload.
@@ -34,6 +34,7 @@ namespace Shared.Client.Wpf.ViewModels
         private readonly ILogger<DocumentECPreviewViewModel> _logger;
         private readonly IMessageDialogService _messageDialogService;
         private readonly IUIThreadHelper _uiThreadHelper;
+        private readonly IDisposable _documentUpdatedRegistration;
         private DocumentType _exDocumentType;
         public event Action<bool> RequestClose;
 
@@ -48,7 +49,7 @@ namespace Shared.Client.Wpf.ViewModels
 
             // Only updates for the document on screen trigger a reload; events for other documents
             // and those arriving before the first load are ignored.
-            _entityEventStore.RegisterHandler<EntityUpdatedEvent<Document, Guid>>(async (evt) =>
+            _documentUpdatedRegistration = _entityEventStore.RegisterHandler<EntityUpdatedEvent<Document, Guid>>(async (evt) =>
             {
                 if (DocumentModel.Id == null || DocumentModel.Id != evt.EntityId) return;
 
@@ -152,5 +153,7 @@ namespace Shared.Client.Wpf.ViewModels
         {
             RequestClose?.Invoke(true);
         }
+
+        public void Dispose() => _documentUpdatedRegistration.Dispose();
     }
 }

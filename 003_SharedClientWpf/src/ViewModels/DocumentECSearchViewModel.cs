@@ -28,6 +28,7 @@ namespace Shared.Client.Wpf.ViewModels
         private readonly IDocumentService _documentService;
         private readonly IMessageDialogService _messageDialogService;
         private readonly IUIThreadHelper _uiThreadHelper;
+        private int _documentsVersion;
         public event Action<bool, Document?>? RequestClose;
 
         public ObservableCollection<DocumentModel> Documents { get; } = [];
@@ -62,7 +63,7 @@ namespace Shared.Client.Wpf.ViewModels
             // starts a second fetch alongside the initial one.
             SelectedCustomer = customer;
 
-            InitializeAsync();
+            _ = InitializeAsync().ShowExceptions(_messageDialogService);
         }
 
         private async Task InitializeAsync()
@@ -77,6 +78,7 @@ namespace Shared.Client.Wpf.ViewModels
 
         private async Task RefreshDocuments()
         {
+            var version = Interlocked.Increment(ref _documentsVersion);
             var includes = new[] { nameof(Customer), nameof(Document.DeliveryCustomerAddress), nameof(Document.DocumentStatus) };
             // Only confirmed documents of the EC type are listed. A null customer leaves the
             // customer filter unset.
@@ -88,6 +90,7 @@ namespace Shared.Client.Wpf.ViewModels
             };
 
             var documents = await _documentService.GetAllAsync(filter: filter, includes: includes);
+            if (version != _documentsVersion) return;
             _uiThreadHelper.RunOnUIThread(() =>
             {
                 // The selection is captured by Id before Clear, because the cleared models are
@@ -109,8 +112,8 @@ namespace Shared.Client.Wpf.ViewModels
 
         partial void OnSelectedCustomerChanged(Customer? oldValue, Customer? newValue)
         {
-            // Fire-and-forget: any exception from the fetch is not observed here.
-            RefreshDocuments();
+            // Fire-and-forget: any exception from the fetch is shown to the user.
+            _ = RefreshDocuments().ShowExceptions(_messageDialogService);
         }
 
 

@@ -18,7 +18,7 @@ using Shared.Ui.Interfaces;
 
 namespace Shared.Client.Wpf.ViewModels
 {
-    public partial class DocumentRFPreviewViewModel : ObservableObject
+    public partial class DocumentRFPreviewViewModel : ObservableObject, IDisposable
     {
         private readonly IDocumentService _documentService;
         private readonly IDocumentTypeService _documentTypeService;
@@ -26,6 +26,7 @@ namespace Shared.Client.Wpf.ViewModels
         private readonly ILogger<DocumentRFPreviewViewModel> _logger;
         private readonly IMessageDialogService _messageDialogService;
         private readonly IUIThreadHelper _uiThreadHelper;
+        private readonly IDisposable _documentUpdatedRegistration;
         private DocumentType? _rfDocumentType;
         public event Action<bool>? RequestClose;
 
@@ -59,7 +60,7 @@ namespace Shared.Client.Wpf.ViewModels
             // Only update events for the document currently shown trigger a reload. The handler
             // returns early while no document is loaded, so events that arrive before the first
             // load are ignored.
-            _entityEventStore.RegisterHandler<EntityUpdatedEvent<Document, Guid>>(async evt =>
+            _documentUpdatedRegistration = _entityEventStore.RegisterHandler<EntityUpdatedEvent<Document, Guid>>(async evt =>
             {
                 if (DocumentModel.Id == null || evt.EntityId != DocumentModel.Id) return;
                 // The handler can run off the UI thread, so the reload is moved to the UI thread
@@ -130,5 +131,7 @@ namespace Shared.Client.Wpf.ViewModels
         {
             RequestClose?.Invoke(true);
         }
+
+        public void Dispose() => _documentUpdatedRegistration.Dispose();
     }
 }

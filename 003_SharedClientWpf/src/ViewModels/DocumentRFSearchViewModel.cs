@@ -36,6 +36,7 @@ namespace Shared.Client.Wpf.ViewModels
         private DocumentModel? _selectedDocument = null;
         
         private List<ProductType> _productTypes = [];
+        private int _documentsVersion;
 
         public ObservableCollection<DocumentModel> Documents { get; } = [];
 
@@ -57,8 +58,8 @@ namespace Shared.Client.Wpf.ViewModels
             // load before InitializeAsync runs, so documents may be fetched twice at startup.
             SelectedSupplier = supplier;
 
-            // Not awaited; an exception from loading is not observed here.
-            InitializeAsync();
+            // Not awaited; an exception from loading is shown to the user.
+            _ = InitializeAsync().ShowExceptions(_messageDialogService);
         }
 
         private async Task InitializeAsync()
@@ -79,6 +80,7 @@ namespace Shared.Client.Wpf.ViewModels
 
         private async Task RefreshDocuments()
         {
+            var version = Interlocked.Increment(ref _documentsVersion);
             // Only confirmed documents of the RF type are listed; a null supplier leaves the
             // supplier filter unset.
             var filter = new DocumentFilter
@@ -89,6 +91,7 @@ namespace Shared.Client.Wpf.ViewModels
             };
 
             var documents = await _documentService.GetAllAsync(filter: filter, includes: Shared.Common.Util.DocumentUtil.DocumentRFIncludes);
+            if (version != _documentsVersion) return;
             
             _uiThreadHelper.RunOnUIThread(() =>
             {
@@ -131,8 +134,8 @@ namespace Shared.Client.Wpf.ViewModels
         partial void OnSelectedSupplierChanged(Supplier? oldValue, Supplier? newValue)
         {
             // Not awaited, so the list reloads in the background each time the supplier changes,
-            // including when it is cleared.
-            RefreshDocuments();
+            // including when it is cleared; a failure is shown to the user.
+            _ = RefreshDocuments().ShowExceptions(_messageDialogService);
         }
 
         [RelayCommand]

@@ -65,6 +65,7 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
     private DocumentStatus? _inTransitDocumentStatus;
     private ProductType? _rawEggProductType;
     private List<DocumentStatus> _documentStatuses = [];
+    private bool _refreshingOriginLocations;
 
     [ObservableProperty] Shared.Common.Entities.Location? _selectedOriginLocation;
     [ObservableProperty] Shared.Common.Entities.Location? _selectedDestinationLocation;
@@ -397,6 +398,7 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
             var newLocations = await _locationService.GetAllAsync(null, filter, ["Parent"]);
             Guid? selectedOriginLocationId = SelectedOriginLocation?.Id;
 
+            _refreshingOriginLocations = true;
             OriginLocations.Clear();
             foreach (var location in newLocations)
             {
@@ -406,6 +408,9 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
             SelectedOriginLocation = null;
             if (selectedOriginLocationId.HasValue)
                 SelectedOriginLocation = OriginLocations.FirstOrDefault(p => p.Id == selectedOriginLocationId);
+            _refreshingOriginLocations = false;
+            if (SelectedOriginLocation?.Id != selectedOriginLocationId)
+                OnSelectedOriginLocationChanged(null, SelectedOriginLocation);
         });
     }
     protected async Task RefreshDestinationLocations()
@@ -811,13 +816,15 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
 
     /// <summary>
     /// Changing origin discards the picked pallets, since they belong to the old location. Both
-    /// reloads run without being awaited.
+    /// reloads run without being awaited; their failures are logged. Reloading the origin list keeps the picked pallets
+    /// while the same origin is re-selected.
     /// </summary>
     partial void OnSelectedOriginLocationChanged(Shared.Common.Entities.Location? oldValue, Shared.Common.Entities.Location? newValue)
     {
+        if (_refreshingOriginLocations) return;
         SelectedHandlingUnits.Clear();
-        _ = RefreshAvailableHandlingUnits();
-        _ = RefreshDestinationLocations();
+        _ = RefreshAvailableHandlingUnits().LogExceptions(_logger, nameof(RefreshAvailableHandlingUnits));
+        _ = RefreshDestinationLocations().LogExceptions(_logger, nameof(RefreshDestinationLocations));
     }
 
     /// <summary>

@@ -61,6 +61,8 @@ namespace Shared.Client.Wpf.ViewModels
         private DocumentType _msDocumentType;
         /// <summary>The closed document status.</summary>
         private DocumentStatus _closedDocumentStatus;
+        /// <summary>Set while the origin list is reloaded and its selection restored.</summary>
+        private bool _refreshingOriginLocations;
         /// <summary>The selected origin location.</summary>
         [ObservableProperty]
         [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
@@ -70,10 +72,11 @@ namespace Shared.Client.Wpf.ViewModels
         {
             // Selected lines belong to the previous origin, so they are dropped before the
             // available lines and destinations are reloaded for the new origin. These refresh
-            // calls are not awaited.
+            // calls are not awaited; their failures are shown to the user.
+            if (_refreshingOriginLocations) { return; }
             SelectedLines.Clear();
-            RefreshAvailableLines();
-            RefreshDestinationLocations();
+            _ = RefreshAvailableLines().ShowExceptions(_messageDialogService);
+            _ = RefreshDestinationLocations().ShowExceptions(_messageDialogService);
         }
         /// <summary>The selected destination location.</summary>
         [ObservableProperty]
@@ -340,18 +343,24 @@ namespace Shared.Client.Wpf.ViewModels
                     {
                         selectedOriginLocationId = SelectedOriginLocation.Id;
                     }
+                    _refreshingOriginLocations = true;
                     OriginLocations.Clear();
                     foreach (var originLocation in originLocations)
                     {
                         OriginLocations.Add(originLocation);
                     }
-                    // Same reset-and-reselect-by-Id as for users. Setting the origin here fires
-                    // OnSelectedOriginLocationChanged, which clears the selected lines and reloads
-                    // the dependent lists.
+                    // Same reset-and-reselect-by-Id as for users. Only when the origin has really
+                    // changed does OnSelectedOriginLocationChanged clear the selected lines and
+                    // reload the dependent lists.
                     SelectedOriginLocation = null;
                     if (selectedOriginLocationId.HasValue)
                     {
                         SelectedOriginLocation = OriginLocations.FirstOrDefault(p => p.Id == selectedOriginLocationId);
+                    }
+                    _refreshingOriginLocations = false;
+                    if (SelectedOriginLocation?.Id != selectedOriginLocationId)
+                    {
+                        OnSelectedOriginLocationChanged(null, SelectedOriginLocation);
                     }
                     tcs.SetResult(true);
                 }
@@ -596,7 +605,7 @@ namespace Shared.Client.Wpf.ViewModels
             {
                 var msDocumentLine = new DocumentLine()
                 {
-                    LineNumber = 1,
+                    LineNumber = msDocumentLines.Count + 1,
                     OriginDocumentLineId = line.Id,
                     ProductId = line.ProductId,
                     UOMId = line.UOMId,

@@ -40,6 +40,8 @@ namespace Shared.Client.Wpf.ViewModels
         private Terminal _terminal;
         private Location _terminalBuilding;
         private Series _terminalSeries;
+        private int _openDocumentsVersion;
+        private int _previousDocumentsVersion;
 
         public LogisticAdjustmentsViewModel(IDocumentService documentService,
                                             IDocumentLeaseStore documentLeaseStore,
@@ -65,16 +67,16 @@ namespace Shared.Client.Wpf.ViewModels
             _terminalService = terminalService;
             _toastManager = toastManager;
 
-            // Any document change or lease change reloads both lists; the handlers are registered
-            // as disposables so they end with the view model.
+            // Any document change reloads the counters and both lists, and a lease change reloads
+            // both lists; the handlers are registered as disposables so they end with the view model.
             _ = RegisterDisposable(_entityEventStore.RegisterHandler<EntityChangedEvent<Document, Guid>>(evt =>
             {
-                RefreshDocuments();
+                return RefreshData();
             }));
 
             _ = RegisterDisposable(_entityEventStore.RegisterHandler<DocumentLeaseChangedEvent>(evt =>
             {
-                RefreshDocuments();
+                return RefreshDocuments();
             }));
         }
 
@@ -87,7 +89,7 @@ namespace Shared.Client.Wpf.ViewModels
         /// </summary>
         partial void OnOpenSearchQueryChanged(string oldValue, string newValue)
         {
-            RefreshOpenDocuments();
+            _ = RefreshOpenDocuments().ShowExceptions(_messageDialogService);
         }
 
         [ObservableProperty]
@@ -95,7 +97,7 @@ namespace Shared.Client.Wpf.ViewModels
 
         partial void OnPreviousSearchQueryChanged(string oldValue, string newValue)
         {
-            RefreshPreviousDocuments();
+            _ = RefreshPreviousDocuments().ShowExceptions(_messageDialogService);
         }
 
 
@@ -150,8 +152,8 @@ namespace Shared.Client.Wpf.ViewModels
 
         protected async Task RefreshData()
         {
-            // Counts are loaded once at start; document change and lease events refresh only the
-            // lists, so the three counters stay as of initialization.
+            // Counts are loaded at start and on document changes; lease events refresh only the
+            // lists.
             await Task.WhenAll([RefreshStats()]);
             await RefreshDocuments();
         }
@@ -198,6 +200,7 @@ namespace Shared.Client.Wpf.ViewModels
 
         protected async Task RefreshOpenDocuments()
         {
+            var version = Interlocked.Increment(ref _openDocumentsVersion);
             DocumentFilter documentFilter = new()
             {
                 DocumentTypeId = DocumentType.EXId,
@@ -210,6 +213,7 @@ namespace Shared.Client.Wpf.ViewModels
                 .ToList();
 
             List<DocumentLease> documentLeases = await _documentLeaseStore.GetActiveAsync();
+            if (version != _openDocumentsVersion) return;
 
             // The list is rebuilt on the UI thread because the collection is bound to the view;
             // the previous selection is restored by id, and falls back to nothing if that document
@@ -241,6 +245,7 @@ namespace Shared.Client.Wpf.ViewModels
 
         protected async Task RefreshPreviousDocuments()
         {
+            var version = Interlocked.Increment(ref _previousDocumentsVersion);
             // Previous documents are every document of this type not in open status, whatever
             // their date.
             DocumentFilter documentFilter = new()
@@ -253,6 +258,7 @@ namespace Shared.Client.Wpf.ViewModels
             var previousDocuments = documents
                                         .OrderByDescending(d => d.Number)
                                         .ToList();
+            if (version != _previousDocumentsVersion) return;
 
             _uiThreadHelper.RunOnUIThread(() =>
             {
@@ -274,13 +280,13 @@ namespace Shared.Client.Wpf.ViewModels
         [RelayCommand]
         private async Task OpenSearch()
         {
-            RefreshDocuments();
+            await RefreshDocuments().ShowExceptions(_messageDialogService);
         }
 
         [RelayCommand]
         private async Task PreviousSearch()
         {
-            RefreshDocuments();
+            await RefreshDocuments().ShowExceptions(_messageDialogService);
         }
 
         [RelayCommand]
@@ -332,7 +338,7 @@ namespace Shared.Client.Wpf.ViewModels
         protected async Task AddDocument()
         {
             await ShowDocumentDetailDialogAsync();
-            await RefreshDocuments();
+            await RefreshDocuments().ShowExceptions(_messageDialogService);
         }
 
         private static bool CanAddDocument()
@@ -359,7 +365,7 @@ namespace Shared.Client.Wpf.ViewModels
             // The selection is checked again here because the command can be invoked directly, not
             // only through its CanExecute.
             await ShowDocumentDetailDialogAsync(documentId: SelectedOpenDocument.Id.Value);
-            await RefreshDocuments();
+            await RefreshDocuments().ShowExceptions(_messageDialogService);
         }
 
         private bool CanEditDocument()
@@ -377,7 +383,7 @@ namespace Shared.Client.Wpf.ViewModels
                 return;
 
             await ShowDocumentDetailDialogAsync(documentId: SelectedPreviousDocument.Id.Value);
-            await RefreshDocuments();
+            await RefreshDocuments().ShowExceptions(_messageDialogService);
         }
 
         private bool CanViewDocument()

@@ -70,6 +70,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
 
     private DocumentLease? _documentLease;
     private Timer? _timer;
+    private IDisposable? _documentUpdatedRegistration;
 
     private readonly Guid? _documentId;
 
@@ -459,19 +460,21 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
 
             // While another terminal holds the lease, every update event for this document
             // triggers a reload. Once that lease is gone, the reload takes the else branch and
-            // acquires the lease here.
-            RegisterDisposable(_entityEventStore.RegisterHandler<Shared.Events.Events.EntityUpdatedEvent<Document, Guid>>(evt =>
+            // acquires the lease here. The handler is registered once, on the first locked load.
+            _documentUpdatedRegistration ??= RegisterDisposable(_entityEventStore.RegisterHandler<Shared.Events.Events.EntityUpdatedEvent<Document, Guid>>(evt =>
             {
                 if (DocumentModel?.Id != evt.EntityId)
                 {
                     return;
                 }
 
-                LoadDocumentAsync(evt.EntityId);
+                _ = LoadDocumentAsync(evt.EntityId).LogExceptions(_logger, nameof(LoadDocumentAsync));
             }));
         }
         else
         {
+            IsLeased = false;
+            LeasedBy = string.Empty;
             // The lease lasts 30 seconds and is renewed every 15. A single missed renewal
             // therefore still leaves time before the lease lapses and another terminal can take
             // the document.
@@ -1098,8 +1101,13 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
         }
 
         // Saving reloads the document and rebuilds HandlingUnits from the saved allocations.
-        // Labels are printed afterwards so they refer to saved pallets.
+        // Labels are printed only after a successful save, so they refer to saved pallets; a
+        // failed save leaves the packed lines as unsaved changes.
         await Save();
+        if (DocumentModel.IsChanged)
+        {
+            return;
+        }
 
         // Automatically print created pallet labels after save.
         foreach (var hu in created)

@@ -45,6 +45,8 @@ namespace Shared.Client.Wpf.ViewModels {
         private Series _terminalSeries;
 
         private int _isProcessingBarcode;
+        private int _openDocumentsVersion;
+        private int _previousDocumentsVersion;
 		#endregion
 
 		#region Observed Properties
@@ -81,18 +83,18 @@ namespace Shared.Client.Wpf.ViewModels {
         [ObservableProperty]
         public partial string OpenSearchQuery { get; set; } = string.Empty;
         /// <summary>
-        /// Every change to the query text reloads the open list immediately; the returned task is
-        /// not awaited, so several reloads can overlap while typing.
+        /// Every change to the query text reloads the open list immediately; several reloads can
+        /// overlap while typing, and only the latest one fills the list.
         /// </summary>
         partial void OnOpenSearchQueryChanged(string oldValue, string newValue) {
-            RefreshOpenDocuments();
+            _ = RefreshOpenDocuments().ShowExceptions(_messageDialogService);
 
         }
 
         [ObservableProperty]
         public partial string PreviousSearchQuery { get; set; } = string.Empty;
         partial void OnPreviousSearchQueryChanged(string oldValue, string newValue) {
-            RefreshPreviousDocuments();
+            _ = RefreshPreviousDocuments().ShowExceptions(_messageDialogService);
 
         }
 		#endregion
@@ -113,13 +115,14 @@ namespace Shared.Client.Wpf.ViewModels {
 			_terminalService = terminalService;
 			_toastManager = toastManager;
 
-            // Any document change or lease change reloads both lists, so a document opened or
-            // closed at another terminal shows up without a manual search.
+            // Any document change reloads the counters and both lists, and a lease change reloads
+            // both lists, so a document opened or closed at another terminal shows up without a
+            // manual search.
             RegisterDisposable(_entityEventStore.RegisterHandler<EntityChangedEvent<Document, Guid>>(evt => {
-				RefreshDocuments();
+				return RefreshData();
             }));
             RegisterDisposable(_entityEventStore.RegisterHandler<DocumentLeaseChangedEvent>(evt => {
-                RefreshDocuments();
+                return RefreshDocuments();
             }));
         }
         #endregion
@@ -193,6 +196,7 @@ namespace Shared.Client.Wpf.ViewModels {
         }
 
         protected async Task RefreshOpenDocuments() {
+            var version = Interlocked.Increment(ref _openDocumentsVersion);
             var openFilter = new DocumentFilter {
                 DocumentTypeId = DocumentType.CEId,
                 DocumentStatusIds = [DocumentStatus.OpenId],
@@ -202,6 +206,9 @@ namespace Shared.Client.Wpf.ViewModels {
             var documents = await _documentService.GetAllAsync(OpenSearchQuery, filter: openFilter, DocumentUtil.DocumentEXIncludes);
             documents = [.. documents.OrderByDescending(d => d.Number)];
 			var documentLeases = await _documentLeaseStore.GetActiveAsync();
+            if (version != _openDocumentsVersion) {
+                return;
+            }
             _uiThreadHelper.RunOnUIThread(() => {
                 // The selected id is captured before Clear, because clearing the collection can
                 // reset the bound selection.
@@ -222,12 +229,16 @@ namespace Shared.Client.Wpf.ViewModels {
         }
 
         protected async Task RefreshPreviousDocuments() {
+            var version = Interlocked.Increment(ref _previousDocumentsVersion);
             var previousFilter = new DocumentFilter {
                 DocumentTypeId = DocumentType.CEId,
                 ExcludedDocumentStatusIds = [DocumentStatus.OpenId],
             };
             // Every document that is not open counts as previous, whatever its other status.
             var documents = await _documentService.GetAllAsync(PreviousSearchQuery, filter: previousFilter, DocumentUtil.DocumentEXIncludes);
+            if (version != _previousDocumentsVersion) {
+                return;
+            }
             documents = [.. documents.OrderByDescending(d => d.Number)];
             // Collection changes run on the UI thread because the refresh can be triggered from
             // entity events that arrive on other threads.
@@ -248,14 +259,13 @@ namespace Shared.Client.Wpf.ViewModels {
 
         [RelayCommand]
         private async Task OpenSearch() {
-            // Both lists are reloaded, not only the one being searched, and the reload is not
-            // awaited.
-            RefreshDocuments();
+            // Both lists are reloaded, not only the one being searched.
+            await RefreshDocuments().ShowExceptions(_messageDialogService);
         }
 
         [RelayCommand]
         private async Task PreviousSearch() {
-            RefreshDocuments();
+            await RefreshDocuments().ShowExceptions(_messageDialogService);
         }
 
         [RelayCommand]
@@ -275,6 +285,10 @@ namespace Shared.Client.Wpf.ViewModels {
         private void ShowFinishedProducts() {
             // The stock map is limited to the building resolved in RefreshTerminal, so this needs
             // initialisation to have finished.
+            if (_terminalBuilding == null) {
+                _messageDialogService.ShowError("Localização do terminal não carregada", "Erro");
+                return;
+            }
             var vm = new ProductionStockMapViewModel(false, _terminalBuilding!.Id!.Value);
             var dialog = new ProductionStockMapDialog(vm);
             dialog.ShowDialog();
@@ -288,7 +302,7 @@ namespace Shared.Client.Wpf.ViewModels {
         [RelayCommand(CanExecute = nameof(CanAddDocument))]
         protected async Task AddDocument() {
             await ShowDocumentDetailDialogAsync();
-            await RefreshDocuments();
+            await RefreshDocuments().ShowExceptions(_messageDialogService);
         }
 
         private static bool CanAddDocument() {
@@ -313,7 +327,7 @@ namespace Shared.Client.Wpf.ViewModels {
             // After the detail dialog closes the lists are reloaded, because the document may have
             // been changed or closed from the dialog.
             await ShowDocumentDetailDialogAsync(SelectedOpenDocument.Id!.Value);
-            await RefreshDocuments();
+            await RefreshDocuments().ShowExceptions(_messageDialogService);
         }
 
         private bool CanEditDocument() {
@@ -329,7 +343,7 @@ namespace Shared.Client.Wpf.ViewModels {
                 return;
             }
             await ShowDocumentDetailDialogAsync(SelectedPreviousDocument.Id!.Value);
-            await RefreshDocuments();
+            await RefreshDocuments().ShowExceptions(_messageDialogService);
         }
 
         private bool CanViewDocument() {

@@ -14,7 +14,7 @@ using System.Windows.Data;
 
 namespace Shared.Client.Wpf.ViewModels;
 
-public partial class ProductStockOverviewViewModel : ObservableObject
+public partial class ProductStockOverviewViewModel : ObservableObject, IDisposable
 {
     private readonly IDocumentService _documentService;
     private readonly IDocumentTypeService _documentTypeService;
@@ -27,6 +27,7 @@ public partial class ProductStockOverviewViewModel : ObservableObject
     private readonly ISupplierService _supplierService;
     private readonly IUIThreadHelper _uiThreadHelper;
     private readonly IUOMService _uomService;
+    private readonly IDisposable _documentChangedRegistration;
     private List<DocumentType> _documentTypes = [];
     private List<LotType> _lotTypes = [];
 
@@ -68,9 +69,9 @@ public partial class ProductStockOverviewViewModel : ObservableObject
         _uomService = ServiceLocator.GetRequiredService<IUOMService>();
 
         // Any document change reloads the stock, because documents move quantities.
-        _entityEventStore.RegisterHandler<EntityChangedEvent<Document, Guid>>(evt =>
+        _documentChangedRegistration = _entityEventStore.RegisterHandler<EntityChangedEvent<Document, Guid>>(evt =>
         {
-            RefreshItemsAsync();
+            _ = RefreshItemsAsync().ShowExceptions(_messageDialogService);
         });
 
         IsSelection = isSelection;
@@ -214,18 +215,20 @@ public partial class ProductStockOverviewViewModel : ObservableObject
     /// </summary>
     partial void OnSelectedEggProductionSystemChanged(EggProductionSystem? value)
     {
-        RefreshItemsAsync();
+        _ = RefreshItemsAsync().ShowExceptions(_messageDialogService);
     }
 
     partial void OnSelectedEggProducerChanged(EggOrigin? oldValue, EggOrigin? newValue)
     {
-        RefreshItemsAsync();
+        _ = RefreshItemsAsync().ShowExceptions(_messageDialogService);
     }
 
     partial void OnSelectedLayDateChanged(DateTime? oldValue, DateTime? newValue)
     {
-        RefreshItemsAsync();
+        _ = RefreshItemsAsync().ShowExceptions(_messageDialogService);
     }
+
+    public void Dispose() => _documentChangedRegistration.Dispose();
 }
 
 /// <summary>

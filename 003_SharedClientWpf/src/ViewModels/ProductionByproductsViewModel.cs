@@ -89,15 +89,15 @@ public partial class ProductionByproductsViewModel : ViewModelBase
         _sessionManager = sessionManager;
 
         // Any change to a production run or a document reloads the list. The refresh is not
-        // awaited, so an error in it is not seen by the handler.
+        // awaited, so an error in it is logged.
         _entityEventStore.RegisterHandler<EntityChangedEvent<ProductionRun, Guid>>(evt =>
         {
-            RefreshItemsAsync();
+            RefreshItemsAsync().LogExceptions(_logger, nameof(RefreshItemsAsync));
         });
 
         _entityEventStore.RegisterHandler<EntityChangedEvent<Document, Guid>>(evt =>
         {
-            RefreshItemsAsync();
+            RefreshItemsAsync().LogExceptions(_logger, nameof(RefreshItemsAsync));
         });
 
         // The default view is shared by every binding to Items, so grouping and sorting set here
@@ -184,10 +184,16 @@ public partial class ProductionByproductsViewModel : ViewModelBase
         }
 
         // Only the unfinished run of this terminal's grader is shown. When there is none the
-        // method returns early and the previous Items stay on screen unchanged.
+        // previous Items, selection and counts are cleared.
         var unfinishedProductionRun = await _productionRunService.FindUnfinishedByEggGraderIdAsync(_eggGrader.Id!.Value, ProductionRunUtil.Includes);
         if (unfinishedProductionRun == null)
         {
+            _uiThreadHelper.RunOnUIThread(() =>
+            {
+                Items.Clear();
+                SelectedItem = null;
+                RefreshStats();
+            });
             return;
         }
 
@@ -318,7 +324,7 @@ public partial class ProductionByproductsViewModel : ViewModelBase
         if (result == true)
         {
             // Refresh do ViewModel pai
-            await RefreshItemsAsync();
+            await RefreshItemsAsync().ShowExceptions(_messageDialogService);
         }
     }
 
@@ -370,9 +376,18 @@ public partial class ProductionByproductsViewModel : ViewModelBase
 
         // The list is not reloaded here; the resulting production run or document change events
         // are what bring it up to date.
-        await _productionRunService.ConfirmBatchByproductsAsync(
-            SelectedItem.ProductionBatch.ProductionRunId!.Value,
-            SelectedItem.ProductionBatch.Id!.Value);
+        try
+        {
+            await _productionRunService.ConfirmBatchByproductsAsync(
+                SelectedItem.ProductionBatch.ProductionRunId!.Value,
+                SelectedItem.ProductionBatch.Id!.Value);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Erro ao confirmar subprodutos");
+            _messageDialogService.Show($"Erro: {ex.Message}", "Erro Interno",
+                MessageDialogButton.OK, MessageDialogIcon.Error);
+        }
     }
 
     private bool CanConfirmProductionBatch()
@@ -409,6 +424,6 @@ public partial class ProductionByproductsViewModel : ViewModelBase
             return;
         }
 
-        RefreshItemsAsync();
+        RefreshItemsAsync().LogExceptions(_logger, nameof(RefreshItemsAsync));
     }
 }

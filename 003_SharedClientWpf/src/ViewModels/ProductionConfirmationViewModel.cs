@@ -128,11 +128,11 @@ public partial class ProductionConfirmationViewModel : ViewModelBase
       this.RequestItemsRefresh();
     });
 
-    // A terminal change reloads the terminal, grader and series. The task is discarded, so an
-    // exception from that reload is not observed here.
+    // A terminal change reloads the terminal, grader and series; an exception from that reload
+    // is logged.
     this._entityEventStore.RegisterHandler<EntityChangedEvent<Terminal, Guid>>(evt =>
     {
-      _ = this.RefreshTerminalAsync();
+      _ = this.RefreshTerminalAsync().LogExceptions(this._logger, nameof(this.RefreshTerminalAsync));
     });
 
     // The view groups rows by production batch, newest batch first. Within a batch, rows sort by
@@ -310,8 +310,8 @@ public partial class ProductionConfirmationViewModel : ViewModelBase
   }
 
   /// <summary>
-  /// Rebuilds the rows from the grader's unfinished production run. With no grader loaded or no
-  /// unfinished run, it returns early and the current rows stay as they are.
+  /// Rebuilds the rows from the grader's unfinished production run. With no grader loaded it returns
+  /// early and the current rows stay as they are; with no unfinished run the rows are cleared.
   /// </summary>
   protected async Task RefreshItemsAsync()
   {
@@ -326,6 +326,13 @@ public partial class ProductionConfirmationViewModel : ViewModelBase
 
     if (unfinishedProductionRun == null)
     {
+      this._uiThreadHelper.RunOnUIThread(() =>
+      {
+        this.Items.Clear();
+        this.SelectedItem = null;
+        this.RefreshStats();
+      });
+
       return;
     }
 
@@ -554,17 +561,15 @@ public partial class ProductionConfirmationViewModel : ViewModelBase
             if (this.PrintSimulatedLabels)
             {
               PrintOptions? printOptions = await this.GetPackagingLabelsPrintOptionsAsync();
-              if (printOptions == null)
+              if (printOptions != null)
               {
-                return;
+                await this.PrintBoxLabel(printOptions, boxCode);
               }
-
-              await this.PrintBoxLabel(printOptions, boxCode);
             }
           }
 
-          // The list is reloaded after a confirmation or a simulation. If the print options dialog
-          // is cancelled, the early return skips this reload.
+          // The list is reloaded after a confirmation or a simulation, also when the print options
+          // dialog is cancelled.
           await this.RefreshItemsAsync();
         }, CancellationToken.None);
       }
@@ -714,9 +719,22 @@ public partial class ProductionConfirmationViewModel : ViewModelBase
     if (this.SelectedItem.ProductionBatch.FinishedGoodsConfirmed) { return; }
     if (!this.SelectedItem.ProductionBatch.IsAwaitingConfirmation) { return; }
 
-    await this._productionRunService.ConfirmBatchFinishedProductsAsync(
-      this.SelectedItem.ProductionRunProduct.ProductionRunId!.Value,
-      this.SelectedItem.ProductionBatch.Id!.Value);
+    try
+    {
+      await this._productionRunService.ConfirmBatchFinishedProductsAsync(
+        this.SelectedItem.ProductionRunProduct.ProductionRunId!.Value,
+        this.SelectedItem.ProductionBatch.Id!.Value);
+    }
+    catch (Exception ex)
+    {
+      this._logger.LogError(ex, "Erro ao confirmar lote");
+
+      this._messageDialogService.Show(
+        $"Erro: {ex.Message}",
+        "Erro Interno",
+        MessageDialogButton.OK,
+        MessageDialogIcon.Error);
+    }
   }
 
   private bool CanConfirmProductionBatch()
@@ -1185,7 +1203,7 @@ public partial class ProductionConfirmationViewModel : ViewModelBase
       return;
     }
 
-    _ = this.RefreshItemsAsync();
+    _ = this.RefreshItemsAsync().LogExceptions(this._logger, nameof(this.RefreshItemsAsync));
   }
 
   partial void OnSelectedEggProductionSystemChanged(EggProductionSystem? oldValue, EggProductionSystem? newValue)
@@ -1195,6 +1213,6 @@ public partial class ProductionConfirmationViewModel : ViewModelBase
       return;
     }
 
-    _ = this.RefreshItemsAsync();
+    _ = this.RefreshItemsAsync().LogExceptions(this._logger, nameof(this.RefreshItemsAsync));
   }
 }

@@ -27,7 +27,7 @@ public abstract partial class ProductionRunViewModelBase
         {
             // Events for other graders are ignored. A model with no grader has a null id, so that
             // only matches an event whose EntityId is also null.
-            if (ProductionRunModel.EggGrader?.Id != evt.EntityId) return;
+            if (ProductionRunModel == null || ProductionRunModel.EggGrader?.Id != evt.EntityId) return;
             RefreshEggGraderAsync().LogExceptions(_logger, nameof(RefreshEggGraderAsync));
         }));
 

@@ -355,7 +355,7 @@ public abstract partial class ProductionRunViewModelBase : ViewModelBase
     /// Reference-counted suppression of external refresh triggers. While at least one suppression
     /// scope is active, <see cref="RequestProductionRunRefresh"/> only sets a pending flag
     /// instead of invoking an immediate fire-and-forget reload. When the outermost scope disposes,
-    /// the pending flag is cleared.
+    /// the pending flag is cleared and a pending refresh is replayed.
     /// </summary>
     protected IDisposable SuppressExternalRefresh()
     {
@@ -367,9 +367,10 @@ public abstract partial class ProductionRunViewModelBase : ViewModelBase
             // outermost one ends.
             if (Interlocked.Decrement(ref _suppressRefreshCount) == 0)
             {
-                // A refresh requested during suppression is dropped here, not replayed. The reload
-                // that opened the scope is expected to already reflect the server state.
-                Interlocked.Exchange(ref _refreshPending, 0);
+                // A refresh requested during suppression is replayed here, because the reload that
+                // opened the scope may have fetched the server state before that change.
+                if (Interlocked.Exchange(ref _refreshPending, 0) == 1)
+                    RequestProductionRunRefresh();
             }
         });
     }

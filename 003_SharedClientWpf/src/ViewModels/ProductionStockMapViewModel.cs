@@ -14,7 +14,7 @@ using System.Collections.ObjectModel;
 
 namespace Shared.Client.Wpf.ViewModels
 {
-    public partial class ProductionStockMapViewModel : ObservableObject
+    public partial class ProductionStockMapViewModel : ObservableObject, IDisposable
     {
         List<DocumentType> _documentTypes = [];
         List<LotType> _lotTypes = [];
@@ -30,6 +30,8 @@ namespace Shared.Client.Wpf.ViewModels
         private readonly ISupplierService _supplierService;
         private readonly IUIThreadHelper _uiThreadHelper;
         private readonly IUOMService _uomService;
+        private readonly IDisposable _documentChangedRegistration;
+        private int _itemsVersion;
 
         [ObservableProperty]
         public partial ObservableCollection<EggProductionSystem> EggProductionSystems { get; set; } = [];
@@ -38,10 +40,10 @@ namespace Shared.Client.Wpf.ViewModels
         public partial EggProductionSystem? SelectedEggProductionSystem { get; set; }
 
         /// <summary>
-        /// Each filter change starts a new refresh and does not await it. The list is rebuilt from
-        /// the service with the current filter values.
+        /// Each filter change starts a new refresh and does not await it; its error is shown. The
+        /// list is rebuilt from the service with the current filter values.
         /// </summary>
-        partial void OnSelectedEggProductionSystemChanged(EggProductionSystem? value) => RefreshItemsAsync();
+        partial void OnSelectedEggProductionSystemChanged(EggProductionSystem? value) => _ = RefreshItemsAsync().ShowExceptions(_messageDialogService);
 
 
         [ObservableProperty]
@@ -51,7 +53,7 @@ namespace Shared.Client.Wpf.ViewModels
         /// Clearing the producer (null) removes that filter, and the refresh then lists every
         /// producer.
         /// </summary>
-        partial void OnSelectedEggProducerChanged(EggOrigin? oldValue, EggOrigin? newValue) => RefreshItemsAsync();
+        partial void OnSelectedEggProducerChanged(EggOrigin? oldValue, EggOrigin? newValue) => _ = RefreshItemsAsync().ShowExceptions(_messageDialogService);
 
 
         [ObservableProperty]
@@ -61,7 +63,7 @@ namespace Shared.Client.Wpf.ViewModels
         /// A null lay date removes the date filter. A set date must equal the lot's LayDate
         /// exactly, time part included.
         /// </summary>
-        partial void OnSelectedLayDateChanged(DateTime? oldValue, DateTime? newValue) => RefreshItemsAsync();
+        partial void OnSelectedLayDateChanged(DateTime? oldValue, DateTime? newValue) => _ = RefreshItemsAsync().ShowExceptions(_messageDialogService);
 
 
         /// <summary>
@@ -105,7 +107,7 @@ namespace Shared.Client.Wpf.ViewModels
 
             // Any Document change event rebuilds the list, because lot origins come from
             // documents.
-            _entityEventStore.RegisterHandler<EntityChangedEvent<Document, Guid>>(_ => { RefreshItemsAsync(); });
+            _documentChangedRegistration = _entityEventStore.RegisterHandler<EntityChangedEvent<Document, Guid>>(_ => RefreshItemsAsync());
               
             IsSelection = isSelection;
             BuildingId = buildingId;
@@ -308,7 +310,9 @@ namespace Shared.Client.Wpf.ViewModels
 
         private async Task RefreshItemsAsync()
         {
+            var version = Interlocked.Increment(ref _itemsVersion);
             var items = await GetItems();
+            if (version != _itemsVersion) return;
 
             // Items is bound to the view, so it is replaced on the UI thread. GetItems may resume
             // on another thread.
@@ -351,5 +355,7 @@ namespace Shared.Client.Wpf.ViewModels
         }
 
         private bool CanConfirm() => SelectedItem is not null;
+
+        public void Dispose() => _documentChangedRegistration.Dispose();
     }
 }

@@ -36,6 +36,8 @@ public partial class ShippingViewModel : ViewModelBase, ITextInputHandler
     private Location? _terminalBuilding;
     private Series? _terminalSeries;
     private int _isProcessingBarcode;
+    private int _openDocumentsVersion;
+    private int _previousDocumentsVersion;
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(EditDocumentCommand))]
@@ -90,9 +92,10 @@ public partial class ShippingViewModel : ViewModelBase, ITextInputHandler
         _terminalService = terminalService;
         _toastManager = toastManager;
 
-        // Any document change or lease change reloads both lists, so this runs often and from
-        // event threads; the UI updates are marshalled inside the refresh methods.
-        RegisterDisposable(_entityEventStore.RegisterHandler<EntityChangedEvent<Document, Guid>>(evt => RefreshDocuments()));
+        // Any document change reloads the counters and both lists, and a lease change both lists,
+        // so this runs often and from event threads; the UI updates are marshalled inside the
+        // refresh methods.
+        RegisterDisposable(_entityEventStore.RegisterHandler<EntityChangedEvent<Document, Guid>>(evt => RefreshData()));
         RegisterDisposable(_entityEventStore.RegisterHandler<DocumentLeaseChangedEvent>(evt => RefreshDocuments()));
     }
 
@@ -174,6 +177,7 @@ public partial class ShippingViewModel : ViewModelBase, ITextInputHandler
 
     protected async Task RefreshOpenDocuments()
     {
+        var version = Interlocked.Increment(ref _openDocumentsVersion);
         DocumentFilter filter = new()
         {
             DocumentTypeId = DocumentType.EXId,
@@ -186,6 +190,7 @@ public partial class ShippingViewModel : ViewModelBase, ITextInputHandler
 
         // Buscar locks ativos
         List<DocumentLease> documentLeases = await _documentLeaseStore.GetActiveAsync();
+        if (version != _openDocumentsVersion) return;
 
         // Collections bound to the grid are rebuilt on the UI thread; the data is fetched
         // beforehand off it.
@@ -218,6 +223,7 @@ public partial class ShippingViewModel : ViewModelBase, ITextInputHandler
 
     protected async Task RefreshPreviousDocuments()
     {
+        var version = Interlocked.Increment(ref _previousDocumentsVersion);
         // Previous documents are every shipment whose status is not open, with no date limit.
         DocumentFilter filter = new()
         {
@@ -227,6 +233,7 @@ public partial class ShippingViewModel : ViewModelBase, ITextInputHandler
 
         List<Document> documents = await _documentService.GetAllAsync(PreviousSearchQuery, filter, [.. DocumentUtil.DocumentEXIncludes]);
         documents = documents.OrderByDescending(d => d.Number).ToList();
+        if (version != _previousDocumentsVersion) return;
 
         _uiThreadHelper.RunOnUIThread(() =>
         {
@@ -248,13 +255,13 @@ public partial class ShippingViewModel : ViewModelBase, ITextInputHandler
     [RelayCommand]
     private async Task OpenSearch()
     {
-        RefreshDocuments();
+        await RefreshDocuments().ShowExceptions(_messageDialogService);
     }
 
     [RelayCommand]
     private async Task PreviousSearch()
     {
-        RefreshDocuments();
+        await RefreshDocuments().ShowExceptions(_messageDialogService);
     }
 
     [RelayCommand]
@@ -309,7 +316,7 @@ public partial class ShippingViewModel : ViewModelBase, ITextInputHandler
     protected async Task AddDocument()
     {
         await ShowDocumentDetailDialogAsync();
-        await RefreshDocuments();
+        await RefreshDocuments().ShowExceptions(_messageDialogService);
     }
 
     private static bool CanAddDocument()
@@ -334,7 +341,7 @@ public partial class ShippingViewModel : ViewModelBase, ITextInputHandler
     {
         if (SelectedOpenDocument == null) return;
         await ShowDocumentDetailDialogAsync(documentId: SelectedOpenDocument.Id!.Value);
-        await RefreshDocuments();
+        await RefreshDocuments().ShowExceptions(_messageDialogService);
     }
 
     private bool CanEditDocument()
@@ -349,7 +356,7 @@ public partial class ShippingViewModel : ViewModelBase, ITextInputHandler
     {
         if (SelectedPreviousDocument == null) return;
         await ShowDocumentDetailDialogAsync(documentId: SelectedPreviousDocument.Id!.Value);
-        await RefreshDocuments();
+        await RefreshDocuments().ShowExceptions(_messageDialogService);
     }
 
     private bool CanViewDocument()
@@ -433,11 +440,11 @@ public partial class ShippingViewModel : ViewModelBase, ITextInputHandler
     /// </summary>
     partial void OnOpenSearchQueryChanged(string oldValue, string newValue)
     {
-        RefreshOpenDocuments();
+        _ = RefreshOpenDocuments().ShowExceptions(_messageDialogService);
     }
 
     partial void OnPreviousSearchQueryChanged(string oldValue, string newValue)
     {
-        RefreshPreviousDocuments();
+        _ = RefreshPreviousDocuments().ShowExceptions(_messageDialogService);
     }
 }

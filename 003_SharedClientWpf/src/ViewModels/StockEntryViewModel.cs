@@ -647,9 +647,10 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
 
         foreach (var packagingMaterial in PackagingMaterialStocks)
         {
-            // RequiredQuantity comes from the per-line split in RefreshPackagingMaterialStocks.
-            // The save is refused if any single material is short.
-            if (packagingMaterial.RequiredQuantity > packagingMaterial.AvailableQuantity)
+            // RequiredQuantity comes from the per-line split in RefreshPackagingMaterialStocks, so
+            // it is multiplied by the number of lines Save builds. The save is refused if any
+            // single material is short for the whole receipt.
+            if (packagingMaterial.RequiredQuantity * (SelectedPackSpecProduct.TotalQuantity > 0 ? Math.Floor(Quantity) : 1) > packagingMaterial.AvailableQuantity)
             {
                 _messageDialogService.Show($"Materiais de Embalamento - stock insuficiente", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
                 return await Task.FromResult(false);

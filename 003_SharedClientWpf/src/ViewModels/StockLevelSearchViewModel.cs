@@ -46,15 +46,16 @@ namespace Shared.Client.Wpf.ViewModels {
 
         /// <summary>
         /// Each change of the selected type reloads stock with that type as the only filter. Errors
-        /// are swallowed and the grid keeps its previous rows.
+        /// are shown and the grid is emptied, so no rows of the previous type stay to confirm.
         /// </summary>
         async partial void OnSelectedProductTypeChanged(ProductType oldValue, ProductType newValue) {
             IsBusy = true;
             try {
                 await RefreshStockLevelsAsync();
             }
-            catch {
-                // Silently fail - não é crítico
+            catch (Exception ex) {
+                StockLevels.Clear();
+                _messageDialogService.ShowError(ex.Message, "Erro");
             }
             finally {
                 IsBusy = false;

@@ -41,6 +41,8 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
     private Series _terminalSeries;
 
     private int _isProcessingBarcode;
+    private int _openDocumentsVersion;
+    private int _previousDocumentsVersion;
 
     public SupplierReceiptViewModel(
         IDocumentService documentService,
@@ -163,6 +165,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
 
     private async Task RefreshOpenDocuments()
     {
+        var version = Interlocked.Increment(ref _openDocumentsVersion);
         var filter = new DocumentFilter
         {
             DocumentTypeId = DocumentType.RMId,
@@ -184,6 +187,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
         // Leases are read after the document query, so a lease taken between the two calls is
         // still shown. A lease on a document that is not in the list is ignored.
         var documentLeases = await _documentLeaseStore.GetActiveAsync();
+        if (version != _openDocumentsVersion) return;
 
         // The collection is rebuilt on the UI thread because bound ObservableCollections must be
         // changed on the dispatcher thread. The fetch and the sort before this point can finish on
@@ -222,6 +226,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
 
     private async Task RefreshPreviousDocuments()
     {
+        var version = Interlocked.Increment(ref _previousDocumentsVersion);
         var filter = new DocumentFilter
         {
             DocumentTypeId = DocumentType.RMId,
@@ -234,6 +239,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
             includes: DocumentUtil.DocumentRMIncludes,
             track: false
         );
+        if (version != _previousDocumentsVersion) return;
 
         // Ordernar por número desc
         documents = documents
@@ -266,15 +272,13 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
     [RelayCommand]
     private async Task OpenSearch()
     {
-        // This is fire-and-forget, so the command finishes at once. Repeated searches can overlap,
-        // and whichever query returns last decides what the list shows.
-        _ = RefreshOpenDocuments();
+        await RefreshOpenDocuments().ShowExceptions(_messageDialogService);
     }
 
     [RelayCommand]
     private async Task PreviousSearch()
     {
-        _ = RefreshPreviousDocuments();
+        await RefreshPreviousDocuments().ShowExceptions(_messageDialogService);
     }
 
     [RelayCommand]
@@ -323,7 +327,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
         // This waits for the modal dialog to close before reloading, so the list shows whatever
         // was saved in the dialog.
         await ShowDocumentDetailDialogAsync();
-        await RefreshDocuments();
+        await RefreshDocuments().ShowExceptions(_messageDialogService);
     }
 
     private static bool CanAddDocument()
@@ -347,7 +351,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
 
         var documentId = SelectedOpenDocument.Id;
         await ShowDocumentDetailDialogAsync(documentId: documentId!.Value);
-        await RefreshDocuments();
+        await RefreshDocuments().ShowExceptions(_messageDialogService);
     }
 
     private bool CanEditDocument()
@@ -372,7 +376,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
 
         var documentId = SelectedPreviousDocument.Id;
         await ShowDocumentDetailDialogAsync(documentId: documentId!.Value);
-        await RefreshDocuments();
+        await RefreshDocuments().ShowExceptions(_messageDialogService);
     }
 
     private bool CanViewDocument()
@@ -430,12 +434,12 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
     /// </summary>
     partial void OnOpenSearchQueryChanged(string oldValue, string newValue)
     {
-        _ = RefreshOpenDocuments();
+        _ = RefreshOpenDocuments().ShowExceptions(_messageDialogService);
     }
 
     partial void OnPreviousSearchQueryChanged(string oldValue, string newValue)
     {
-        _ = RefreshPreviousDocuments();
+        _ = RefreshPreviousDocuments().ShowExceptions(_messageDialogService);
     }
 
     #endregion
@@ -445,16 +449,15 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
 
     private void OnDocumentChanged(EntityChangedEvent<Document, Guid> evt)
     {
-        // Any document change reloads both lists, whatever the entity is. The counts are not
-        // refreshed, so the header totals can fall behind until the next initialize.
-        _ = RefreshDocuments();
+        // Any document change reloads the counts and both lists, whatever the entity is.
+        _ = RefreshData().ShowExceptions(_messageDialogService);
     }
 
     private void OnDocumentLeaseChanged(DocumentLeaseChangedEvent evt)
     {
         // A lease change can only affect the lock flags on open documents, so the previous list is
         // left as it is.
-        _ = RefreshOpenDocuments();
+        _ = RefreshOpenDocuments().ShowExceptions(_messageDialogService);
     }
 
     #endregion

@@ -61,7 +61,7 @@ public partial class PackagingConversionView : UserControl
         // here instead of waiting.
         if (owner.IsLoaded)
         {
-            _ = InitializeViewModelOnceAsync();
+            _ = InitializeViewModelOnceAsync().ShowExceptions(ServiceLocator.GetRequiredService<IMessageDialogService>());
         }
         else
         {
@@ -71,7 +71,7 @@ public partial class PackagingConversionView : UserControl
 
     /// <summary>
     /// Unsubscribes first so initialization is requested at most once per owner; exceptions are
-    /// swallowed because async void would otherwise crash the dispatcher.
+    /// shown because async void would otherwise crash the dispatcher.
     /// </summary>
     private async void OwnerWindow_Loaded(object? sender, RoutedEventArgs e)
     {
@@ -82,8 +82,9 @@ public partial class PackagingConversionView : UserControl
         {
             await InitializeViewModelOnceAsync();
         }
-        catch
+        catch (Exception ex)
         {
+            ServiceLocator.GetRequiredService<IMessageDialogService>().ShowError(ex.Message, "Erro");
         }
     }
 

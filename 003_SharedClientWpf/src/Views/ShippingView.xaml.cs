@@ -61,7 +61,7 @@ public partial class ShippingView : UserControl
         // here.
         if (owner.IsLoaded)
         {
-            _ = InitializeViewModelOnceAsync();
+            _ = InitializeViewModelOnceAsync().ShowExceptions(ServiceLocator.GetRequiredService<IMessageDialogService>());
         }
         else
         {
@@ -70,7 +70,7 @@ public partial class ShippingView : UserControl
     }
 
     /// <summary>
-    /// Unsubscribes first so initialization is requested once; exceptions are swallowed because
+    /// Unsubscribes first so initialization is requested once; exceptions are shown because
     /// async void would otherwise crash the dispatcher.
     /// </summary>
     private async void OwnerWindow_Loaded(object? sender, RoutedEventArgs e)
@@ -82,8 +82,9 @@ public partial class ShippingView : UserControl
         {
             await InitializeViewModelOnceAsync();
         }
-        catch
+        catch (Exception ex)
         {
+            ServiceLocator.GetRequiredService<IMessageDialogService>().ShowError(ex.Message, "Erro");
         }
     }
 
