@@ -12,8 +12,7 @@ public sealed class IconAttribute : Attribute
     /// </summary>
     public static string GetIconUnicode(FontAwesomeIcon icon)
     {
-        var type = icon.GetType();
-        var memInfo = type.GetMember(icon.ToString());
+        var memInfo = icon.GetType().GetMember(icon.ToString());
         if (memInfo is { Length: > 0 })
         {
             // AllowMultiple is false, so the first attribute found is the only one.
@@ -27,7 +26,6 @@ public sealed class IconAttribute : Attribute
         return string.Empty;
     }
 
-    // This is a positional argument
     public IconAttribute(string unicode)
     {
         Unicode = unicode;
