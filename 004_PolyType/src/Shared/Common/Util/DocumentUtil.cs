@@ -626,7 +626,7 @@ public static class DocumentUtil
 
         // Order lines of the customer orders
         var orderLines = orders
-            .SelectMany(doc => doc.DocumentLines.Select(line => new { OrderLine = doc, Line = line }))
+            .SelectMany(doc => doc.DocumentLines.Select(line => new { Order = doc, Line = line }))
             .Where(x => x.Line.Id.HasValue);
 
         // If eggProductionSystemId is set, skip lines that don't match
@@ -639,7 +639,7 @@ public static class DocumentUtil
 
         // Lines of finished order documents that originate from the order lines
         var deliveredLines = finishedOrderDocs
-            .SelectMany(doc => doc.DocumentLines.Select(line => new { OrderLine = doc, Line = line }))
+            .SelectMany(doc => doc.DocumentLines.Select(line => new { Order = doc, Line = line }))
             .Where(x => x.Line.OriginDocumentLineId.HasValue && lineIds.Contains(x.Line.OriginDocumentLineId.Value));
 
         // Subtract the delivered quantities from each order line
@@ -663,8 +663,8 @@ public static class DocumentUtil
 
         // Return a list of unique customer order documents containing unsent lines
         return [.. orderLines
-            .GroupBy(x => x.OrderLine.Id)
-            .Select(g => g.First().OrderLine)
+            .GroupBy(x => x.Order.Id)
+            .Select(g => g.First().Order)
             .Where(doc => doc != null)];
     }
 
@@ -706,11 +706,11 @@ public static class DocumentUtil
                 string paddingFormat = $"D{totalDigits - 1 - company.GS1Prefix.Length}";
                 // Extension digit, then company prefix, then zero-padded serial, in that order.
                 // The check digit is computed over exactly this string.
-                string baseSSC = $"{extensionDigit}{company.GS1Prefix}{counter.ToString(paddingFormat)}";
+                string baseSscc = $"{extensionDigit}{company.GS1Prefix}{counter.ToString(paddingFormat)}";
                 // The check digit is computed over all 17 digits, so the padding and the order
                 // above must stay as they are for it to match.
-                string checkDigit = GtinUtil.CalculateCheckDigit(baseSSC);
-                string fullSSC = baseSSC + checkDigit;
+                string checkDigit = GtinUtil.CalculateCheckDigit(baseSscc);
+                string fullSscc = baseSscc + checkDigit;
 
                 // Counter is narrowed to int. A long counter above int.MaxValue would not fit this
                 // field.
@@ -718,7 +718,7 @@ public static class DocumentUtil
                 {
                     HandlingUnitTypeId = palletHandlingUnitTypeId,
                     Counter = (int)counter,
-                    HandlingUnitIdentifier = fullSSC,
+                    HandlingUnitIdentifier = fullSscc,
                     HandlingUnitIdentifierScheme = HandlingUnitIdentifierScheme.Sscc
                 };
 
@@ -761,8 +761,8 @@ public static class DocumentUtil
 
                 // Reloaded after saving, as in the outgoing branch, so PackSpec is available to
                 // the caller.
-                Guid id2 = await handlingUnitService.SaveAsync(handlingUnit);
-                handlingUnit = await handlingUnitService.FindByIdAsync(id2, ["PackSpec"]);
+                Guid id = await handlingUnitService.SaveAsync(handlingUnit);
+                handlingUnit = await handlingUnitService.FindByIdAsync(id, ["PackSpec"]);
                 return Result<HandlingUnit>.Success(handlingUnit);
             }
         }
@@ -797,8 +797,8 @@ public static class DocumentUtil
 
             // The product's UOM must be among the line's options. First throws if it is not, and
             // it also requires product.UOM to be set.
-            UomOption uom = line.UomOptions.First(u => u.Uom.Id == product.UOM.Id);
-            line.SelectedUomOption = uom;
+            UomOption uomOption = line.UomOptions.First(u => u.Uom.Id == product.UOM.Id);
+            line.SelectedUomOption = uomOption;
 
             // Added to the document only after the unit is selected, so a failure above leaves the
             // document unchanged.
@@ -849,8 +849,8 @@ public static class DocumentUtil
             line = new DocumentLineModel(new DocumentLine
             {
                 DocumentLineType = DocumentLineType.FinishedProduct,
-                Product = product!,
-                BOM = bom!,
+                Product = product,
+                BOM = bom,
                 ProductPackaging = productPackaging,
                 Quantity = 0                 // for LE or LS documents 
             });
