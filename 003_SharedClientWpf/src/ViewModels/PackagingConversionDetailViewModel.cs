@@ -244,10 +244,10 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     {
         _company = await _companyService.GetAsync();
 
-        var ceDocumentTypes = await _documentTypeService.GetAllAsync(null, null, null, false);
+        var documentTypes = await _documentTypeService.GetAllAsync(null, null, null, false);
         // First throws when no CE type or pallet type exists. InitializeAsync catches the
         // exception, shows it and closes the screen.
-        _ceDocumentType = ceDocumentTypes.First(t => t.Code == "CE");
+        _ceDocumentType = documentTypes.First(t => t.Code == "CE");
 
         _terminals = await _terminalService.GetAllAsync(null, null, null, false);
 
@@ -295,20 +295,16 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
 
     protected async Task RefreshTerminal()
     {
-        var terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId!.Value);
-        _terminal = terminal;
+        _terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId!.Value);
 
-        var series = await _seriesService.FindByIdAsync(_terminal.SeriesId!.Value);
-        _terminalSeries = series;
+        _terminalSeries = await _seriesService.FindByIdAsync(_terminal.SeriesId!.Value);
 
-        var location = await _locationService.FindByIdAsync(_terminal.LocationId!.Value);
-        _terminalBuilding = location;
+        _terminalBuilding = await _locationService.FindByIdAsync(_terminal.LocationId!.Value);
         // The building is the parent of the terminal's location, one level up only. A location
         // without a parent is itself the building.
         if (_terminalBuilding.ParentId != null)
         {
-            var upper = await _locationService.FindByIdAsync(_terminalBuilding.ParentId.Value);
-            _terminalBuilding = upper;
+            _terminalBuilding = await _locationService.FindByIdAsync(_terminalBuilding.ParentId.Value);
         }
     }
 
@@ -373,14 +369,11 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
 
     protected async Task RefreshDestinationLocations()
     {
-        var originLocations = new List<Location>();
-
         var locations = await _locationService.GetAllAsync(null, new LocationFilter
         {
             HasStock = true,
             ParentId = _terminalBuilding!.Id!.Value,
         });
-        originLocations = locations;
 
 
         await _uiThreadHelper.RunOnUIThreadAsync(async () =>
@@ -388,7 +381,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
             var selectedDestinationLocationId = DocumentModel.DestinationLocation?.Id;
             DestinationLocations.Clear();
 
-            foreach (var p in originLocations)
+            foreach (var p in locations)
             {
                 DestinationLocations.Add(p);
             }
@@ -540,14 +533,13 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
             }
             else if (originDocumentIds.Count > 0)
             {
-                var originDocument = await _documentService.FindByIdAsync(originDocumentIds.First());
-                OriginDocument = originDocument!;
+                OriginDocument = await _documentService.FindByIdAsync(originDocumentIds.First());
             }
 
             // The document is closed when its current status is final for the CE type. This
             // requires a mapping for that status, or First throws.
-            var initialDocumentStatusMapping = _documentTypeDocumentStatusMappings.First(m => m.DocumentTypeId == _ceDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
-            IsClosed = initialDocumentStatusMapping.IsFinal;
+            var documentStatusMapping = _documentTypeDocumentStatusMappings.First(m => m.DocumentTypeId == _ceDocumentType?.Id && m.DocumentStatusId == DocumentModel.DocumentStatusId);
+            IsClosed = documentStatusMapping.IsFinal;
 
             RefreshVisibilities();
         });
@@ -563,8 +555,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
         {
             if (_documentLease != null)
             {
-                var lease = await _documentLeaseStore.RenewAsync(_documentLease, TimeSpan.FromSeconds(30));
-                _documentLease = lease;
+                _documentLease = await _documentLeaseStore.RenewAsync(_documentLease, TimeSpan.FromSeconds(30));
             }
 
             // If no lease is held after the renewal step, a new one is acquired for the document
@@ -771,9 +762,8 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     [RelayCommand(CanExecute = nameof(CanEditDocumentLineAllocation))]
     public async Task EditDocumentLineAllocation(DocumentLineAllocationModel documentLineAllocation)
     {
-        // The casts to object force reference equality, so the exact allocation instance shown in
-        // the grid is found even if the model type redefines ==.
-        var documentLine = DocumentModel.DocumentLines.FirstOrDefault(dl => dl.DocumentLineAllocations.Any(dla => (object)dla == (object)documentLineAllocation));
+        // The match is by reference, so the exact allocation instance shown in the grid is found.
+        var documentLine = DocumentModel.DocumentLines.FirstOrDefault(dl => dl.DocumentLineAllocations.Any(dla => dla == documentLineAllocation));
         if (documentLine is null)
         {
             return;
@@ -934,8 +924,8 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     [RelayCommand(CanExecute = nameof(CanEditComponentAllocation))]
     public async Task EditComponentAllocation(DocumentLineAllocationModel documentLineAllocation)
     {
-        // The casts to object force a reference match on the allocation instance being edited.
-        var documentLine = DocumentModel.DocumentLines.FirstOrDefault(dl => dl.DocumentLineAllocations.Any(dla => (object)dla == (object)documentLineAllocation));
+        // The match is by reference on the allocation instance being edited.
+        var documentLine = DocumentModel.DocumentLines.FirstOrDefault(dl => dl.DocumentLineAllocations.Any(dla => dla == documentLineAllocation));
         if (documentLine is null)
         {
             return;
@@ -977,7 +967,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     [RelayCommand(CanExecute = nameof(CanDeleteComponentAllocation))]
     public async Task DeleteComponentAllocation(DocumentLineAllocationModel documentLineAllocation)
     {
-        var documentLine = DocumentModel.DocumentLines.FirstOrDefault(dl => dl.DocumentLineAllocations.Any(dla => (object)dla == (object)documentLineAllocation));
+        var documentLine = DocumentModel.DocumentLines.FirstOrDefault(dl => dl.DocumentLineAllocations.Any(dla => dla == documentLineAllocation));
         if (documentLine is null)
         {
             return;
@@ -1183,8 +1173,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
 
         try
         {
-            var documentId = await _documentService.SaveDocumentAsync(clone);
-            return documentId;
+            return await _documentService.SaveDocumentAsync(clone);
         }
         catch (Exception exception)
         {

@@ -160,7 +160,7 @@ namespace Shared.Client.Wpf.ViewModels {
 
 		protected async Task RefreshData() {
             // Stats are loaded before the document lists rather than in parallel with them.
-            await Task.WhenAll([RefreshStats()]);
+            await RefreshStats();
             await RefreshDocuments();
         }
 
