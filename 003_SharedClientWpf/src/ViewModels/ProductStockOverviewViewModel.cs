@@ -118,7 +118,7 @@ public partial class ProductStockOverviewViewModel : ObservableObject, IDisposab
 
     private async Task RefreshDataAsync()
     {
-        await Task.WhenAll(RefreshEggProductionSystems());
+        await RefreshEggProductionSystems();
     }
 
     private async Task RefreshEggProductionSystems()

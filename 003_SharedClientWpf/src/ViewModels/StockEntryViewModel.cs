@@ -150,11 +150,11 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
         PavilionsView = new CollectionViewSource();
         // Pavilions and warehouses are grouped by the name of their parent location, which needs
         // the "Parent" include in their queries.
-        PavilionsView.GroupDescriptions.Add(new System.Windows.Data.PropertyGroupDescription("Parent.Name"));
+        PavilionsView.GroupDescriptions.Add(new PropertyGroupDescription("Parent.Name"));
         PavilionsView.Source = Pavilions;
 
         WarehousesView = new CollectionViewSource();
-        WarehousesView.GroupDescriptions.Add(new System.Windows.Data.PropertyGroupDescription("Parent.Name"));
+        WarehousesView.GroupDescriptions.Add(new PropertyGroupDescription("Parent.Name"));
         WarehousesView.Source = Warehouses;
 
         // The default view of Products is sorted by egg grade code, which requires "EggGrade"
@@ -170,9 +170,8 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
             // Each required record below is found by its code with First. A missing user, status,
             // type or screen throws, and the catch block logs it and shows the message, which
             // leaves the screen without these values.
-            var user = await _userService.FindByIdAsync(_sessionManager.UserId!.Value) ?? throw new Exception($"Utilizador não encontrado");
+            _user = await _userService.FindByIdAsync(_sessionManager.UserId!.Value) ?? throw new Exception($"Utilizador não encontrado");
 
-            _user = user;
             _documentStatuses = await _documentStatusService.GetAllAsync();
 
             _closedDocumentStatus = _documentStatuses.Where(ds => ds.Code == "finished").First();
@@ -188,8 +187,8 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
             _productTypes = await _productTypeService.GetAllAsync();
             _rawEggType = _productTypes.Where(p => p.Code == "rawegg").First();
 
-            List<DocumentType> documentsType = await _documentTypeService.GetAllAsync();
-            _grDocumentType = documentsType.Where(d => d.Code == "GR").First();
+            List<DocumentType> documentTypes = await _documentTypeService.GetAllAsync();
+            _grDocumentType = documentTypes.Where(d => d.Code == "GR").First();
 
             await RefreshEmployees();
 
@@ -232,31 +231,25 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
 
             _terminal = new(terminal);
 
-            var terminalSeries = await _seriesService.FindByIdAsync(_terminal.SeriesId!.Value);
+            _terminalSeries = await _seriesService.FindByIdAsync(_terminal.SeriesId!.Value);
 
-            _terminalSeries = terminalSeries;
-
-            var terminalLocation = await _locationService.FindByIdAsync(_terminal.LocationId!.Value);
-
-            _terminalBuilding = terminalLocation;
+            _terminalBuilding = await _locationService.FindByIdAsync(_terminal.LocationId!.Value);
 
             // Pavilions and warehouses are looked up as children of _terminalBuilding. So when the
             // terminal's own location has a parent, the parent is used as the building.
             if (_terminalBuilding.ParentId != null)
             {
-                var terminalBuilding = await _locationService.FindByIdAsync(_terminalBuilding.ParentId!.Value);
-
-                _terminalBuilding = terminalBuilding;
+                _terminalBuilding = await _locationService.FindByIdAsync(_terminalBuilding.ParentId!.Value);
             }
 
             var terminalScreens = await _terminalScreenService.GetAllAsync();
 
-            var eggEntryterminalScreen = terminalScreens.Where(ts => ts.Code == "eggEntry").First();
+            var eggEntryTerminalScreen = terminalScreens.Where(ts => ts.Code == "eggEntry").First();
 
             var terminalStates = await _terminalStateService.GetAllAsync();
 
             // check if we have a saved state for this screen
-            var terminalState = terminalStates.FirstOrDefault(ts => ts.TerminalId == _terminal.Id && ts.TerminalScreenId == eggEntryterminalScreen?.Id);
+            var terminalState = terminalStates.FirstOrDefault(ts => ts.TerminalId == _terminal.Id && ts.TerminalScreenId == eggEntryTerminalScreen?.Id);
             // If this terminal has no stored state for this screen, a new one is made in memory.
             // It is only persisted after a save in which a stock level was chosen.
             if (terminalState == null)
@@ -264,7 +257,7 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
                 terminalState = new TerminalState()
                 {
                     TerminalId = _terminal.Id,
-                    TerminalScreenId = eggEntryterminalScreen?.Id
+                    TerminalScreenId = eggEntryTerminalScreen?.Id
                 };
             }
 
@@ -391,7 +384,7 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
 
             var warehouses = await _locationService.GetAllAsync(null, filter, ["Parent"]);
 
-            // 1. ressetting SelectedWarehouse
+            // Resetting SelectedWarehouse
 
             SelectedWarehouse = null;
 
@@ -465,7 +458,7 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
                                 };
 
 
-            var producsFilter = new ProductFilter()
+            var productsFilter = new ProductFilter()
             {
                 ProductTypeIds = new List<Guid>()
                 {
@@ -474,7 +467,7 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
             };
 
 
-            var productsFromDb = await _productService.GetAllAsync(null, producsFilter, includes);
+            var productsFromDb = await _productService.GetAllAsync(null, productsFilter, includes);
 
 
             // The query only filters by raw-egg product type. The match to the pavilion's
@@ -598,31 +591,31 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
         if (SelectedEmployee == null)
         {
             _messageDialogService.Show($"Funcionário vazio ou inválido", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
-            return await Task.FromResult(false);
+            return false;
         }
 
         if (SelectedPavilion == null)
         {
             _messageDialogService.Show($"Pavilhao origem vazio ou inválido", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
-            return await Task.FromResult(false);
+            return false;
         }
 
         if (SelectedWarehouse == null)
         {
             _messageDialogService.Show($"Armazem destino vazio ou inválido", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
-            return await Task.FromResult(false);
+            return false;
         }
 
         if (SelectedProduct == null)
         {
             _messageDialogService.Show($"Produto vazio ou inválido", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
-            return await Task.FromResult(false);
+            return false;
         }
 
         if (SelectedPackSpecProduct == null)
         {
             _messageDialogService.Show($"Acondicionamento vazio ou inválido", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
-            return await Task.FromResult(false);
+            return false;
         }
 
         // Validate goes beyond CanSave: it also requires an employee, a whole Quantity when the
@@ -630,19 +623,19 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
         if (ExpirationDays <= 0)
         {
             _messageDialogService.Show($"Dias Validade inválido", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
-            return await Task.FromResult(false);
+            return false;
         }
 
         if (Quantity <= 0)
         {
             _messageDialogService.Show($"Quantidade inválida", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
-            return await Task.FromResult(false);
+            return false;
         }
 
         if (SelectedPackSpecProduct.TotalQuantity > 0 && Quantity != Math.Floor(Quantity))
         {
             _messageDialogService.Show($"Quantidade inválida", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
-            return await Task.FromResult(false);
+            return false;
         }
 
         foreach (var packagingMaterial in PackagingMaterialStocks)
@@ -653,11 +646,11 @@ public partial class StockEntryViewModel : Shared.Client.ViewModels.ViewModelBas
             if (packagingMaterial.RequiredQuantity * (SelectedPackSpecProduct.TotalQuantity > 0 ? Math.Floor(Quantity) : 1) > packagingMaterial.AvailableQuantity)
             {
                 _messageDialogService.Show($"Materiais de Embalamento - stock insuficiente", $"Erro validação", MessageDialogButton.OK, MessageDialogIcon.Warning);
-                return await Task.FromResult(false);
+                return false;
             }
         }
 
-        return await Task.FromResult(true);
+        return true;
     }
 
     /// <summary>

@@ -128,8 +128,7 @@ namespace Shared.Client.Wpf.ViewModels {
         }
 
         private async Task RefreshProductTypesAsync() {
-            var response = await _productTypeService.GetAllAsync(null, false);
-            var productTypes = response;
+            var productTypes = await _productTypeService.GetAllAsync(null, false);
 
             if (_filter != null && _filter.ProductTypeIds != null) {
                 // Keeps only the product types allowed by the filter, so the picker cannot offer a
@@ -155,8 +154,7 @@ namespace Shared.Client.Wpf.ViewModels {
                 finalFilter.ProductTypeIds = [SelectedProductType.Id.Value];
             }
 
-            var response = await _inventoryService.GetStockLevelsAsync(finalFilter, true, true);
-            var stockLevels = response;
+            var stockLevels = await _inventoryService.GetStockLevelsAsync(finalFilter, true, true);
 
             await _uiThreadHelper.RunOnUIThreadAsync(async () => {
                 // Filtra apenas os que têm estoque disponível

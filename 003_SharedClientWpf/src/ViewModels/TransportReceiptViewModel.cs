@@ -19,13 +19,11 @@ public partial class TransportReceiptViewModel : ObservableObject
     public static async Task ReadBarcode()
     {
         new DocumentBarcodeDialog().ShowDialog();
-        await Task.CompletedTask;
     }
 
     [RelayCommand]
     public static async Task ReadQR()
     {
         new DocumentIntegrationDialog().ShowDialog();
-        await Task.CompletedTask;
     }
 }
