@@ -161,7 +161,7 @@ public abstract partial class ProductionRunViewModelBase : ViewModelBase
     [ObservableProperty] private ProductionRunSupplyModel? _selectedProductionRunSupply;
 
     /// <summary>
-    /// HashSet of production run product IDs that have replenishments. PR001-009
+    /// HashSet of production run product IDs that have replenishments.
     /// </summary>
     [ObservableProperty] private HashSet<Guid> _productionRunProductsWithReplenishments = [];
 
@@ -713,7 +713,7 @@ public abstract partial class ProductionRunViewModelBase : ViewModelBase
     /// Handles property changes in ProductionRunModel to trigger updates in dependent properties.
     /// Ensures UI updates occur on the UI thread to maintain responsiveness.
     /// </summary>
-    private void ProductionRunModel_PropertyChanged(object? o, PropertyChangedEventArgs args)
+    private void ProductionRunModel_PropertyChanged(object? sender, PropertyChangedEventArgs args)
     {
         // Model changes can come from background refreshes, so the switch and the subclass hook
         // always run on the UI thread.
@@ -732,7 +732,7 @@ public abstract partial class ProductionRunViewModelBase : ViewModelBase
                     break;
             }
 
-            OnProductionRunModelPropertyChanged(o, args);
+            OnProductionRunModelPropertyChanged(sender, args);
         });
     }
 

@@ -148,9 +148,9 @@ namespace Shared.Client.Wpf.ViewModels
         }
 
         /// <summary>
-        /// This uses WhenAll so more independent loads can run in parallel alongside this one.
+        /// Loads the lookup data for the filters; at present only the egg production systems.
         /// </summary>
-        private async Task RefreshDataAsync() => await Task.WhenAll(RefreshEggProductionSystems());
+        private async Task RefreshDataAsync() => await RefreshEggProductionSystems();
         private async Task RefreshEggProductionSystems()
         {
             var eggProductionSystems = await _eggProductionSystemService.GetAllAsync();
@@ -201,7 +201,7 @@ namespace Shared.Client.Wpf.ViewModels
             // Lots without a lay date are excluded. Rows are grouped by product and then by lot,
             // and quantities are summed. For example, two rows of one lot holding 30 and 20 become
             // one item of 50.
-            var stockLevelsByProductAndLayDate = filteredStocks.Where(sl => sl.Lot is not null && sl.Lot.LayDate is not null)
+            var stockLevelsByProductAndLot = filteredStocks.Where(sl => sl.Lot is not null && sl.Lot.LayDate is not null)
                 .GroupBy(sl => sl.Product.Id)
                 .Select(productGroup => new
                 {
@@ -222,9 +222,9 @@ namespace Shared.Client.Wpf.ViewModels
 
             List<ProductionStockMapItem> items = [];
 
-            foreach (var stockLevel in stockLevelsByProductAndLayDate)
+            foreach (var productStock in stockLevelsByProductAndLot)
             {
-                foreach (var lotQuantity in stockLevel.Lots)
+                foreach (var lotQuantity in productStock.Lots)
                 {
                     var lot = lotQuantity.Lot;
 
@@ -284,11 +284,11 @@ namespace Shared.Client.Wpf.ViewModels
                         EggProducerTypeCode = eggSourceTypeCode,
                         Supplier = supplier,
                         Location = location,
-                        Product = stockLevel.Product,
+                        Product = productStock.Product,
                         Lot = lot,
                         Quantity = lotQuantity.TotalQuantity,
                         LayDate = lot.LayDate,
-                        UOM = stockLevel.Product.UOM
+                        UOM = productStock.Product.UOM
                     };
 
                     items.Add(item);

@@ -23,14 +23,14 @@ public partial class ProductionReplenishmentsView : UserControl
         _viewModel = ServiceLocator.GetRequiredService<ProductionReplenishmentsViewModel>();
 
         DataContext = _viewModel;
-        Loaded += ProductionRunView_Loaded;
+        Loaded += ProductionReplenishmentsView_Loaded;
     }
 
     /// <summary>
     /// Runs on every Loaded, including after re-parenting; repeated initialization is left to
     /// EnsureInitializedAsync.
     /// </summary>
-    private async void ProductionRunView_Loaded(object? sender, RoutedEventArgs e)
+    private async void ProductionReplenishmentsView_Loaded(object? sender, RoutedEventArgs e)
     {
         if (_viewModel is null)
             return;

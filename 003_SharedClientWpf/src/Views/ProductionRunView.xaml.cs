@@ -18,11 +18,11 @@ public partial class ProductionRunView : UserControl
     /// The view model is passed in by the caller, not resolved, so one view can serve any
     /// ProductionRunViewModelBase.
     /// </summary>
-    public ProductionRunView(ProductionRunViewModelBase viewmodel)
+    public ProductionRunView(ProductionRunViewModelBase viewModel)
     {
         InitializeComponent();
 
-        _viewModel = viewmodel;
+        _viewModel = viewModel;
 
         DataContext = _viewModel;
 
@@ -51,7 +51,7 @@ public partial class ProductionRunView : UserControl
             return;
 
         // A change can arrive before _viewModel is assigned in the constructor; it is skipped, and
-        // line 414 then copies the value.
+        // the constructor then copies the value.
         if (view._viewModel is null)
             return;
 
