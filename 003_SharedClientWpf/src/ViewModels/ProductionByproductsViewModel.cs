@@ -211,7 +211,6 @@ public partial class ProductionByproductsViewModel : ViewModelBase
         var distinctEggProductionSystems = productionRunSupplyBatches
             .Select(x => x.ProductionBatch?.EggProductionSystem ?? x.ProductionRunSupply?.EggProductionSystem)
             .Where(x => x != null)
-            .Select(x => x)
             .DistinctBy(x => x!.Id)
             .ToList();
 
@@ -273,7 +272,7 @@ public partial class ProductionByproductsViewModel : ViewModelBase
 
             SelectedItem = selectedItemId == null
                 ? null
-                : Items.FirstOrDefault(po => po.Id == selectedItemId);
+                : Items.FirstOrDefault(x => x.Id == selectedItemId);
 
             // Refresh regroups and resorts after the bulk refill.
             ItemsView.Refresh();

@@ -360,7 +360,7 @@ public partial class ProductionConfirmationViewModel : ViewModelBase
         this.Items.Add(productionRunProductBatch);
       }
 
-      this.SelectedItem = selectedItemId == null ? null : this.Items.FirstOrDefault(po => po.Id == selectedItemId);
+      this.SelectedItem = selectedItemId == null ? null : this.Items.FirstOrDefault(x => x.Id == selectedItemId);
       this.RefreshStats();
     });
   }
@@ -800,17 +800,17 @@ public partial class ProductionConfirmationViewModel : ViewModelBase
         }
         else
         {
-          ProductionRunBoxSearchDialog boxSearchdialog = new(unconfirmedProductionRunBoxes);
+          ProductionRunBoxSearchDialog boxSearchDialog = new(unconfirmedProductionRunBoxes);
 
-          bool? boxResult = boxSearchdialog.ShowDialog();
-          if (boxResult == false || boxSearchdialog.Result == null)
+          bool? boxResult = boxSearchDialog.ShowDialog();
+          if (boxResult == false || boxSearchDialog.Result == null)
           {
             // Operation cancelled
             return;
           }
 
           selectedBox = unconfirmedProductionRunBoxes
-            .First(x => x.Id == boxSearchdialog.Result.Id);
+            .First(x => x.Id == boxSearchDialog.Result.Id);
         }
 
         await this.ExecuteExclusiveAsync(_ => ConfirmBoxAsync(selectedBox), CancellationToken.None);
@@ -1143,7 +1143,7 @@ public partial class ProductionConfirmationViewModel : ViewModelBase
     // The label quantity is eggs per box: eggs per unit from the BOM times units per packaging.
     // Example: 6 eggs per unit and 10 units per box give 60. Bulk products (no packaging) use the
     // BOM figure alone, and the GTIN comes from the product, not the packaging.
-    decimal boxFreshEggQuantity = (decimal)productionRunProduct.BOM.FreshEggQuantity;
+    decimal boxFreshEggQuantity = productionRunProduct.BOM.FreshEggQuantity;
 
     if (productionRunProduct.ProductPackaging != null)
     {

@@ -98,7 +98,7 @@ public partial class TerminalViewModel : ObservableObject
     {
         if (SelectedTerminalScreen == null) return;
         if (_terminalScreenViews.GetValueOrDefault(SelectedTerminalScreen.Code) == null) return;
-        if ((CurrentView?.DataContext) is not ITextInputHandler handler) return;
+        if (CurrentView?.DataContext is not ITextInputHandler handler) return;
         await handler.HandleTextInputAsync(text);
     }
     private async Task RefreshConnectionStatus(bool isConnected)
@@ -121,11 +121,11 @@ public partial class TerminalViewModel : ObservableObject
         {
             // The terminal must be loaded first, because the screen refresh reads its template id.
             await RefreshTerminal();
-            await Task.WhenAll(RefreshTerminalScreens());
+            await RefreshTerminalScreens();
         }
         catch (Exception ex)
         {
-            _messageDialogService.Show(ex.Message, $"Error - TerminalViewModel.InitializeAsync", MessageDialogButton.OK, MessageDialogIcon.Error);
+            _messageDialogService.Show(ex.Message, "Error - TerminalViewModel.InitializeAsync", MessageDialogButton.OK, MessageDialogIcon.Error);
             // A failed start shows the error and then asks the window to close.
             RequestClose?.Invoke(this, EventArgs.Empty);
         }
@@ -248,12 +248,11 @@ public partial class TerminalViewModel : ObservableObject
                 CurrentView = null;
                 return;
             }
-            UserControl currentView = GetOrCreateView(newValue);
-            CurrentView = currentView;
+            CurrentView = GetOrCreateView(newValue);
         }
         catch (Exception ex)
         {
-            _messageDialogService.Show(ex.Message, $"Error - TerminalViewModel.OnSelectedTerminalScreenChanged", MessageDialogButton.OK, MessageDialogIcon.Error);
+            _messageDialogService.Show(ex.Message, "Error - TerminalViewModel.OnSelectedTerminalScreenChanged", MessageDialogButton.OK, MessageDialogIcon.Error);
         }
     }
 }

@@ -22,13 +22,13 @@ public partial class ProductionByproductsView : UserControl
         _viewModel = ServiceLocator.GetRequiredService<ProductionByproductsViewModel>();
 
         DataContext = _viewModel;
-        Loaded += ProductionRunView_Loaded;
+        Loaded += ProductionByproductsView_Loaded;
     }
 
     /// <summary>
     /// Runs on every Loaded; repeated initialization is left to EnsureInitializedAsync.
     /// </summary>
-    private async void ProductionRunView_Loaded(object? sender, RoutedEventArgs e)
+    private async void ProductionByproductsView_Loaded(object? sender, RoutedEventArgs e)
     {
         if (_viewModel is null)
             return;

@@ -21,13 +21,13 @@ public partial class ProductionConfirmationView : UserControl
 
         _viewModel = ServiceLocator.GetRequiredService<ProductionConfirmationViewModel>();
         DataContext = _viewModel;
-        Loaded += ProductionRunView_Loaded;
+        Loaded += ProductionConfirmationView_Loaded;
     }
 
     /// <summary>
     /// Runs on every Loaded; repeated initialization is left to EnsureInitializedAsync.
     /// </summary>
-    private async void ProductionRunView_Loaded(object? sender, RoutedEventArgs e)
+    private async void ProductionConfirmationView_Loaded(object? sender, RoutedEventArgs e)
     {
         if (_viewModel is null)
             return;
