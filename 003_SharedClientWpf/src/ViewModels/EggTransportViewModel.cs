@@ -264,8 +264,7 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
             SelectedVehicle = Vehicles.FirstOrDefault();
             SelectedDriver = Drivers.FirstOrDefault();
 
-            var user = await _userService.FindByIdAsync(_sessionManager.UserId!.Value) ?? throw new Exception("Utilizador não encontrado");
-            _user = user;
+            _user = await _userService.FindByIdAsync(_sessionManager.UserId!.Value) ?? throw new Exception("Utilizador não encontrado");
 
             // Defaults to the employee linked to the logged-in user, otherwise the first one.
             // Setting it can cascade to the driver and then the vehicle.
@@ -298,9 +297,7 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
             // parent, one level up. Origins are looked up under that building.
             if (_terminalBuilding.ParentId.HasValue)
             {
-                var res = await _locationService.FindByIdAsync(_terminalBuilding.ParentId!.Value);
-                
-                _terminalBuilding = res ?? throw new Exception("Edificio não encontrado");
+                _terminalBuilding = await _locationService.FindByIdAsync(_terminalBuilding.ParentId!.Value) ?? throw new Exception("Edificio não encontrado");
             }
 
         });
@@ -493,23 +490,23 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
             // The selection is copied, then rebuilt from the freshly loaded available list.
             // Selected pallets that no longer have stock at the origin are dropped. The kept ones
             // are replaced by their new instances.
-            var oldLines = new ObservableCollection<Shared.Common.Entities.HandlingUnit>(SelectedHandlingUnits);
+            var oldHandlingUnits = new ObservableCollection<Shared.Common.Entities.HandlingUnit>(SelectedHandlingUnits);
 
             SelectedHandlingUnits.Clear();
 
-            foreach (var line in AvailableHandlingUnits)
+            foreach (var hu in AvailableHandlingUnits)
             {
-                if (oldLines.Any(l => l.Id == line.Id))
+                if (oldHandlingUnits.Any(l => l.Id == hu.Id))
                 {
-                    SelectedHandlingUnits.Add(line);
+                    SelectedHandlingUnits.Add(hu);
                 }
             }
 
             // The units are removed from the available list after the first loop. Doing it inside
             // that loop would modify AvailableHandlingUnits while it is being enumerated.
-            foreach (var line in SelectedHandlingUnits)
+            foreach (var hu in SelectedHandlingUnits)
             {
-                AvailableHandlingUnits.Remove(line);
+                AvailableHandlingUnits.Remove(hu);
             }
 
             if (selectedSelectedHandlingUnitId.HasValue)
@@ -634,8 +631,6 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
 
         var dialog = ServiceLocator.GetRequiredService<Func<ReprintDocumentViewModel, IReprintDocumentDialog>>().Invoke(viewModel);
         dialog.ShowDialog();
-
-        await Task.CompletedTask;
     }
 
     protected async Task<bool> Validate()
@@ -643,7 +638,7 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
         if (SelectedEmployee == null)
         {
             _messageDialogService.Show("Funcionário vazio ou inválido", "Erro validação", icon: MessageDialogIcon.Error);
-            return await Task.FromResult(false);
+            return false;
         }
 
         if (SelectedOriginLocation == null)
@@ -676,7 +671,7 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
             return false;
         }
 
-        return await Task.FromResult(true);
+        return true;
     }
 
     protected bool ValidateDocument(Document document)
@@ -696,25 +691,25 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
         // Allocations are grouped per product only. The UOM of the first entry is used for the
         // whole group. For example, two pallets of one product with 30 and 40 give one line of 70
         // with two allocations.
-        var groupedSameProductAndUom = stockLevels
+        var stockLevelsByProduct = stockLevels
             .GroupBy(c => c.Product!.Id!.Value)
             .ToDictionary(g => g.Key, g => g.ToList());
 
         var documentLines = new List<DocumentLine>();
 
-        foreach (var (productId, contents) in groupedSameProductAndUom)
+        foreach (var (productId, contents) in stockLevelsByProduct)
         {
             var uom = contents[0].UOM!;
 
             var product = await _productService.FindByIdAsync(productId, ProductUtil.MinimalIncludes);
-            var prouductUom = product!.ProductUoms.FirstOrDefault(x => x.UOMId == uom.Id);
+            var productUom = product!.ProductUoms.FirstOrDefault(x => x.UOMId == uom.Id);
 
             var documentLine = new DocumentLine()
             {
                 LineNumber = 1,
                 Product = product!,
                 UOM = uom,
-                UOMToMainNumerator = (long)(prouductUom?.ToBaseFactor ?? 1.0M),
+                UOMToMainNumerator = (long)(productUom?.ToBaseFactor ?? 1.0M),
                 UOMToMainDenominator = 1,
                 Quantity = contents.Sum(c => c.Quantity),
                 DocumentLineAllocations = []
@@ -724,7 +719,7 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
             {
                 // Each pallet moves whole, so the origin and destination handling unit are the
                 // same.
-                var documentLineItem = new DocumentLineAllocation()
+                var documentLineAllocation = new DocumentLineAllocation()
                 {
                     OriginLocation = SelectedOriginLocation!,
                     DestinationLocation = SelectedDestinationLocation!,
@@ -734,17 +729,15 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
                     OriginHandlingUnit = content.HandlingUnit!,
                     DestinationHandlingUnit = content.HandlingUnit!,
                     UOM = uom,
-                    UOMToMainNumerator = (long)(prouductUom?.ToBaseFactor ?? 1.0M),
+                    UOMToMainNumerator = (long)(productUom?.ToBaseFactor ?? 1.0M),
                     UOMToMainDenominator = 1
                 };
 
-                documentLine.DocumentLineAllocations.Add(documentLineItem);
+                documentLine.DocumentLineAllocations.Add(documentLineAllocation);
             }
 
             documentLines.Add(documentLine);
         }
-
-        await Task.CompletedTask;
 
         return documentLines;
     }
@@ -770,16 +763,16 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
         };
 
         // The levels of all picked pallets are grouped together, so one product gives one line.
-        var hasAvailable = new List<StockLevel>();
+        var availableStockLevels = new List<StockLevel>();
 
-        foreach (var line in SelectedHandlingUnits)
+        foreach (var hu in SelectedHandlingUnits)
         {
-            var stockLevels = await _inventoryService.GetStockLevelsAsync(new InventoryFilter { HandlingUnitId = line.Id }, true, true);
+            var stockLevels = await _inventoryService.GetStockLevelsAsync(new InventoryFilter { HandlingUnitId = hu.Id }, true, true);
             // Only stock levels with Available above zero become document lines.
-            hasAvailable.AddRange(stockLevels.Where(hu => hu.Available > 0));
+            availableStockLevels.AddRange(stockLevels.Where(sl => sl.Available > 0));
         }
 
-        document.DocumentLines = await GenerateDocumentLines(hasAvailable);
+        document.DocumentLines = await GenerateDocumentLines(availableStockLevels);
 
         // Lines are built before validation, so a rejected document leaves the selection untouched
         // for correction.

@@ -208,15 +208,15 @@ namespace Shared.Client.Wpf.ViewModels
                 SaveCommand.NotifyCanExecuteChanged();
             }
         }
-        /// <summary>Initializes the asynchronous.</summary>
+        /// <summary>Initializes this instance asynchronously.</summary>
         private async Task InitializeAsync()
         {
             try
             {
-                var documentType = await _documentTypeService.GetAllAsync();
+                var documentTypes = await _documentTypeService.GetAllAsync();
                 // First throws when no type has code "MS" or no status has code "finished". The
                 // catch below reports that, and initialisation stops at that point.
-                _msDocumentType = documentType.First(d => d.Code == "MS");
+                _msDocumentType = documentTypes.First(d => d.Code == "MS");
                 _documentStatuses = await _documentStatusService.GetAllAsync();
                 _closedDocumentStatus = _documentStatuses.First(ds => ds.Code == "finished");
                 // The terminal must be loaded before RefreshData, because non-Enterprise origin
@@ -243,8 +243,8 @@ namespace Shared.Client.Wpf.ViewModels
             // The Value calls throw when the session has no terminal, or the terminal has no
             // series or location. During start-up this surfaces through the catch in
             // InitializeAsync.
-            var temp = await _terminalService.FindByIdAsync(_sessionManager.TerminalId.Value, Shared.Common.Util.TerminalUtil.PdaIncludes);
-            _terminal = new TerminalModel(temp);
+            var terminal = await _terminalService.FindByIdAsync(_sessionManager.TerminalId.Value, Shared.Common.Util.TerminalUtil.PdaIncludes);
+            _terminal = new TerminalModel(terminal);
             _terminalSeries = await _seriesService.FindByIdAsync(_terminal.SeriesId.Value);
             _terminalBuilding = await _locationService.FindByIdAsync(_terminal.LocationId.Value);
             // The terminal's location may be an area inside a building. Only one level is climbed,
@@ -522,7 +522,7 @@ namespace Shared.Client.Wpf.ViewModels
             });
             await tcs.Task;
         }
-        /// <summary>Double clicks this instance.</summary>
+        /// <summary>Moves the selected available line to the selected lines.</summary>
         [RelayCommand]
         public async Task DoubleClick()
         {
@@ -533,7 +533,6 @@ namespace Shared.Client.Wpf.ViewModels
             // a bound list may clear that selection.
             SelectedLines.Add(SelectedAvailableLine);
             AvailableLines.Remove(SelectedAvailableLine);
-            await Task.CompletedTask;
         }
         /// <summary>Reprints this instance.</summary>
         [RelayCommand]
