@@ -185,7 +185,7 @@ namespace Shared.Client.Wpf.ViewModels
             var result = dialog.ShowDialog();
 
             // ShowDialog returns bool?; only an explicit true means the user confirmed a choice.
-            if (result == true && result != null)
+            if (result == true)
             {
                 SelectedSupplier = dialog.Result;
             }

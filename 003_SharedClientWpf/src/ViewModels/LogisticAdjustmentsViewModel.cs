@@ -154,7 +154,7 @@ namespace Shared.Client.Wpf.ViewModels
         {
             // Counts are loaded at start and on document changes; lease events refresh only the
             // lists.
-            await Task.WhenAll([RefreshStats()]);
+            await RefreshStats();
             await RefreshDocuments();
         }
 
@@ -310,9 +310,7 @@ namespace Shared.Client.Wpf.ViewModels
             if (!dialog.ShowDialog().HasValue || dialog.Result == null)
                 return;
 
-            Guid? documentId = null;
-            Guid? fromDocumentId = dialog.Result.Id.Value;
-            await ShowDocumentDetailDialogAsync(documentId, fromDocumentId);
+            await ShowDocumentDetailDialogAsync(documentId: null, fromDocumentId: dialog.Result.Id.Value);
         }
 
         [RelayCommand]
@@ -398,8 +396,7 @@ namespace Shared.Client.Wpf.ViewModels
 
         public async Task HandleTextInputAsync(string text)
         {
-            var barcode = text;
-            await TryProcessBarcodeAsync(barcode);
+            await TryProcessBarcodeAsync(text);
         }
 
         private async Task<bool> TryProcessBarcodeAsync(string barcode)

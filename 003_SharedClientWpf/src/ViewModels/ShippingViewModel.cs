@@ -132,7 +132,7 @@ public partial class ShippingViewModel : ViewModelBase, ITextInputHandler
     {
         // Stats complete before the lists are reloaded; the three counts run one after another
         // inside RefreshStats.
-        await Task.WhenAll(RefreshStats());
+        await RefreshStats();
         await RefreshDocuments();
     }
 
@@ -184,7 +184,7 @@ public partial class ShippingViewModel : ViewModelBase, ITextInputHandler
             DocumentStatusIds = [DocumentStatus.OpenId]
         };
 
-        List<Document> documents = await _documentService.GetAllAsync(OpenSearchQuery, filter, [.. DocumentUtil.DocumentEXIncludes]);
+        List<Document> documents = await _documentService.GetAllAsync(OpenSearchQuery, filter, DocumentUtil.DocumentEXIncludes);
         // Newest number first; sorting is done here after the query returns.
         documents = documents.OrderByDescending(d => d.Number).ToList();
 
@@ -231,7 +231,7 @@ public partial class ShippingViewModel : ViewModelBase, ITextInputHandler
             ExcludedDocumentStatusIds = [DocumentStatus.OpenId]
         };
 
-        List<Document> documents = await _documentService.GetAllAsync(PreviousSearchQuery, filter, [.. DocumentUtil.DocumentEXIncludes]);
+        List<Document> documents = await _documentService.GetAllAsync(PreviousSearchQuery, filter, DocumentUtil.DocumentEXIncludes);
         documents = documents.OrderByDescending(d => d.Number).ToList();
         if (version != _previousDocumentsVersion) return;
 

@@ -54,7 +54,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
         IProductService productService,
         ISeriesService seriesService,
         SessionManager sessionManager,
-        ICustomerService supplierService,
+        ICustomerService customerService,
         ITerminalService terminalService,
         IToastManager toastManager,
         IUOMService uomService)
@@ -67,7 +67,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
         _messageDialogService = messageDialogService;
         _seriesService = seriesService;
         _sessionManager = sessionManager;
-        _customerService = supplierService;
+        _customerService = customerService;
         _toastManager = toastManager;
         _terminalService = terminalService;
         _uomService = uomService;
@@ -112,11 +112,9 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
 
     protected async Task RefreshData()
     {
-        var t1 = RefreshStats();
-
         // The stats run before the lists rather than alongside them. RefreshStats already awaits
         // its three counts one after another.
-        await Task.WhenAll(t1);
+        await RefreshStats();
 
         await RefreshDocuments();
     }
@@ -157,10 +155,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
 
     protected async Task RefreshDocuments()
     {
-        var t1 = RefreshOpenDocuments();
-        var t2 = RefreshPreviousDocuments();
-
-        await Task.WhenAll(t1, t2);
+        await Task.WhenAll(RefreshOpenDocuments(), RefreshPreviousDocuments());
     }
 
     private async Task RefreshOpenDocuments()
@@ -301,10 +296,9 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
 
         if (result == null || dialog.Result == null) return;
 
-        var documentId = dialog.Result.Id;
         // The new receipt is started from the chosen delivery note with no document Id. The lists
         // are not refreshed here; the document change event is expected to do that.
-        await ShowDocumentDetailDialogAsync(documentId: null, fromDocumentId: documentId!.Value);
+        await ShowDocumentDetailDialogAsync(documentId: null, fromDocumentId: dialog.Result.Id!.Value);
     }
 
     [RelayCommand]
@@ -332,8 +326,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
 
     private static bool CanAddDocument()
     {
-        var result = true;
-        return result;
+        return true;
     }
 
     [RelayCommand]
@@ -349,8 +342,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
         // directly and skips CanExecute.
         if (SelectedOpenDocument == null) return;
 
-        var documentId = SelectedOpenDocument.Id;
-        await ShowDocumentDetailDialogAsync(documentId: documentId!.Value);
+        await ShowDocumentDetailDialogAsync(documentId: SelectedOpenDocument.Id!.Value);
         await RefreshDocuments().ShowExceptions(_messageDialogService);
     }
 
@@ -358,8 +350,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
     {
         if (SelectedOpenDocument == null) return false;
 
-        var result = true;
-        return result;
+        return true;
     }
 
     [RelayCommand]
@@ -374,8 +365,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
         // This guard repeats CanViewDocument because the double-click path bypasses CanExecute.
         if (SelectedPreviousDocument == null) return;
 
-        var documentId = SelectedPreviousDocument.Id;
-        await ShowDocumentDetailDialogAsync(documentId: documentId!.Value);
+        await ShowDocumentDetailDialogAsync(documentId: SelectedPreviousDocument.Id!.Value);
         await RefreshDocuments().ShowExceptions(_messageDialogService);
     }
 
@@ -383,8 +373,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
     {
         if (SelectedPreviousDocument == null) return false;
 
-        var result = true;
-        return result;
+        return true;
     }
 
     #endregion
@@ -481,8 +470,7 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
 
         try
         {
-            var result = await ProcessBarcodeAsync(barcode);
-            return result;
+            return await ProcessBarcodeAsync(barcode);
         }
         catch (Exception ex)
         {
@@ -543,10 +531,9 @@ public partial class SupplierReceiptViewModel : ViewModelBase, ITextInputHandler
             return false;
         }
 
-        var id = document.Id;
         // A scan opens the document without refreshing the lists, unlike EditDocument; the change
         // event covers any edits.
-        await ShowDocumentDetailDialogAsync(documentId: id!.Value);
+        await ShowDocumentDetailDialogAsync(documentId: document.Id!.Value);
 
         return true;
     }

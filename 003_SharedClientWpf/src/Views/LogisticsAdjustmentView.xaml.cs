@@ -27,14 +27,14 @@ public partial class LogisticsAdjustmentView : UserControl
         _viewModel = ServiceLocator.GetRequiredService<LogisticAdjustmentsViewModel>();
         DataContext = _viewModel;
 
-        Loaded += ShippingView_Loaded;
+        Loaded += LogisticsAdjustmentView_Loaded;
     }
 
     /// <summary>
     /// Loaded can fire again after the control is re-parented; only a new owner window rewires the
     /// handlers.
     /// </summary>
-    private void ShippingView_Loaded(object? sender, RoutedEventArgs e)
+    private void LogisticsAdjustmentView_Loaded(object? sender, RoutedEventArgs e)
     {
         var owner = Window.GetWindow(this);
 
