@@ -108,7 +108,7 @@ namespace Shared.Client.Wpf.TerminalDialogs
         public ProductSearchDialog(
             ProductFilter? productFilter = null,
             bool showHasStock = false,
-            bool ShowHasOutstandingOrders = false,
+            bool showHasOutstandingOrders = false,
             Location? stockLocation = null)
         {
             // Bindings in the XAML resolve against the dialog's own properties.
@@ -124,7 +124,7 @@ namespace Shared.Client.Wpf.TerminalDialogs
             ShowHasStockFilter = showHasStock;
             // The stock filter starts switched on whenever its toggle is shown.
             HasStock = showHasStock;
-            ShowHasOutstandingOrdersFilter = ShowHasOutstandingOrders;
+            ShowHasOutstandingOrdersFilter = showHasOutstandingOrders;
             // The outstanding-orders column is shown exactly when its filter toggle is.
             ShowHasOutstandingOrdersColumn = ShowHasOutstandingOrdersFilter;
             StockLocation = stockLocation;
@@ -155,7 +155,7 @@ namespace Shared.Client.Wpf.TerminalDialogs
 
         private async Task RefreshDataAsync()
         {
-            await Task.WhenAll(this.RefreshProductTypes());
+            await this.RefreshProductTypes();
         }
 
         protected async Task RefreshProductTypes()
@@ -217,7 +217,7 @@ namespace Shared.Client.Wpf.TerminalDialogs
                     productFilter.ProductTypeIds = new List<Guid>(1) { selectedProductTypeId.Value };
                 }
 
-                var outstandingOrdersByproduct = new Dictionary<Guid, List<OutstandingOrderDemandEntry>>();
+                var outstandingOrdersByProduct = new Dictionary<Guid, List<OutstandingOrderDemandEntry>>();
 
                 // Open orders are fetched only when the filter or the column needs them.
                 if (HasOutstandingOrders || ShowHasOutstandingOrdersColumn)
@@ -231,7 +231,7 @@ namespace Shared.Client.Wpf.TerminalDialogs
                         // the first line only. Then group by product, giving one entry per unit.
                         // Example: product A with 3 boxes, 2 boxes and 10 units maps to [5 boxes,
                         // 10 units].
-                        outstandingOrdersByproduct = outstandingOrders
+                        outstandingOrdersByProduct = outstandingOrders
                             .GroupBy(e => new { ProductId = e.Product.Id, e.Uom })
                             .Select(g => new OutstandingOrderDemandEntry
                             {
@@ -293,7 +293,7 @@ namespace Shared.Client.Wpf.TerminalDialogs
 
                         // The dictionary is empty unless the column is shown, so OutstandingOrders
                         // is only set in that case.
-                        if (outstandingOrdersByproduct.TryGetValue(model.Id!.Value, out var outstandingOrdersItems))
+                        if (outstandingOrdersByProduct.TryGetValue(model.Id!.Value, out var outstandingOrdersItems))
                         {
                             decimal total = 0m;
 

@@ -25,7 +25,7 @@ namespace Shared.Client.Wpf.ViewModels
         private DocumentModel _documentModel = new();
 
         [ObservableProperty]
-        private bool _isProductPackaginColumnVisible = false;
+        private bool _isProductPackagingColumnVisible = false;
 
         public Window Window { get; set; }
         private readonly IDocumentService _documentService;
@@ -109,7 +109,7 @@ namespace Shared.Client.Wpf.ViewModels
             DocumentModel = new DocumentModel(document);
             // The packaging column is shown only when at least one line's product type has code
             // "packagedegg".
-            IsProductPackaginColumnVisible = DocumentModel.DocumentLines.Any(dl => dl.Product?.ProductType?.Code == "packagedegg");
+            IsProductPackagingColumnVisible = DocumentModel.DocumentLines.Any(dl => dl.Product?.ProductType?.Code == "packagedegg");
             await RefreshFulfilledQuantitiesAsync();
         }
 

@@ -155,7 +155,7 @@ namespace Shared.Client.Wpf.ViewModels
 
             // The search closes with the selected document only when the preview dialog returns
             // true. False or null keep the search open.
-            if (dialogResult != true || dialogResult == false) return;
+            if (dialogResult != true) return;
 
             RequestClose?.Invoke(true, SelectedDocument.GetEntity());
         }

@@ -46,7 +46,7 @@ namespace Shared.Client.Wpf.ViewModels
         public string? DocumentTitle => _rfDocumentType?.Description + " " + DocumentModel.Barcode;
 
         [ObservableProperty]
-        private bool isProductPackaginColumnVisible;
+        private bool isProductPackagingColumnVisible;
 
         public DocumentRFPreviewViewModel(Guid documentId)
         {
@@ -116,7 +116,7 @@ namespace Shared.Client.Wpf.ViewModels
             DocumentModel = new DocumentModel(document);
             // The packaging column is shown only when at least one line's product type code is
             // "packagedegg".
-            IsProductPackaginColumnVisible = DocumentModel.DocumentLines.Any(dl => dl.Product?.ProductType?.Code == "packagedegg");
+            IsProductPackagingColumnVisible = DocumentModel.DocumentLines.Any(dl => dl.Product?.ProductType?.Code == "packagedegg");
         }
 
 
