@@ -166,11 +166,11 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
 
         // Any document change can move stock, so the available pallets are reloaded first. The
         // selected list is then reconciled against them. This order matters because
-        // RefreshSelectedLines reads AvailableHandlingUnits.
+        // RefreshSelectedHandlingUnits reads AvailableHandlingUnits.
         _entityEventStore.RegisterHandler<EntitiesChangedEvent<Document, Guid>>(async (EntitiesChangedEvent<Document, Guid> evt) =>
         {
             await RefreshAvailableHandlingUnits();
-            await RefreshSelectedLines();
+            await RefreshSelectedHandlingUnits();
         });
 
         _entityEventStore.RegisterHandler<EntitiesChangedEvent<Shared.Common.Entities.Location, Guid>>(async (EntitiesChangedEvent<Shared.Common.Entities.Location, Guid> evt) =>
@@ -277,7 +277,7 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, "Erro - StockEntryViewModel.InitializeAsync");
+            _logger.LogError(ex, "Erro - EggTransportViewModel.InitializeAsync");
             _messageDialogService.Show(ex.Message, "Erro - TransportViewModel.InitializeAsync", MessageDialogButton.OK, MessageDialogIcon.Error);
         }
     }
@@ -482,7 +482,7 @@ public partial class EggTransportViewModel : ObservableObject, ITextInputHandler
             SelectAllCommand.NotifyCanExecuteChanged();
         });
     }
-    protected async Task RefreshSelectedLines()
+    protected async Task RefreshSelectedHandlingUnits()
     {
         await _uiThreadHelper.RunOnUIThreadAsync(() =>
         {

@@ -45,7 +45,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
     private readonly IHandlingUnitService _handlingUnitService;
     private readonly IHandlingUnitTypeService _handlingUnitTypeService;
     private readonly ILocationService _locationService;
-    private readonly ILogger<DocumentRMDetailViewModel> _logger;
+    private readonly ILogger<PackagingConversionDetailViewModel> _logger;
     private readonly ILotTypeService _lotTypeService;
     private readonly IMessageDialogService _messageDialogService;
     private readonly IProductService _productService;
@@ -157,7 +157,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
         _handlingUnitTypeService = ServiceLocator.GetRequiredService<IHandlingUnitTypeService>();
         _locationService = ServiceLocator.GetRequiredService<ILocationService>();
         _lotTypeService = ServiceLocator.GetRequiredService<ILotTypeService>();
-        _logger = ServiceLocator.GetRequiredService<ILogger<DocumentRMDetailViewModel>>();
+        _logger = ServiceLocator.GetRequiredService<ILogger<PackagingConversionDetailViewModel>>();
         _messageDialogService = ServiceLocator.GetRequiredService<IMessageDialogService>();
         _productService = ServiceLocator.GetRequiredService<IProductService>();
         _sequenceCounterService = ServiceLocator.GetRequiredService<ISequenceCounterService>();
@@ -232,7 +232,7 @@ public partial class PackagingConversionDetailViewModel : ViewModelBase, ITextIn
         catch (Exception error)
         {
 
-            _logger.LogError(error, "DocumentRMDetailVM.InitializeAsync");
+            _logger.LogError(error, "PackagingConversionDetailVM.InitializeAsync");
             _messageDialogService.Show(error.Message, "Erro interno", MessageDialogButton.OK, MessageDialogIcon.Error);
 
             // Any failure during loading closes the screen instead of leaving it half-initialised.
